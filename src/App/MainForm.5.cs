@@ -13,10 +13,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using ValriNo.Core;
-using ValriNo.Native;
-using ValriNo.Pe;
-using ValriNo.Strings;
-using ValriNo.UsbImg;
 
 namespace ValriNo.App
 {

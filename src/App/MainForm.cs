@@ -17,8 +17,6 @@ namespace ValriNo.App
         const string APP_NAME = "快马一键重装系统";
         const int W = 900, H = 580;
         const int SideW = 100, CY = 120;
-        static readonly Color ClrPageBg = Color.FromArgb(235, 238, 243);
-        static readonly Rectangle RcContent = new Rectangle(100, CY, W - 100, H - CY);
 
         // ---- images ----
         Image _banner, _bannerScaled;
@@ -56,7 +54,6 @@ namespace ValriNo.App
         ToolTip _tipBox;
         string _tipShowing = "";
         readonly List<UsbDev> _usbDevs = new List<UsbDev>();
-        readonly HashSet<char> _usbSel = new HashSet<char>();
         readonly List<OsEntry> _usbSysList = new List<OsEntry>();
         int _usbSysSel = -1;
         bool _bkGho = true;
@@ -542,7 +539,6 @@ namespace ValriNo.App
             }
             catch { return ""; }
         }
-        static bool _diagReset;
         void AppendDiag(string s)
         {
             try
