@@ -9,7 +9,7 @@ namespace ValriNo.App
         {
             if (string.IsNullOrEmpty(suffix)) return "";
             string s = suffix;
-            // "_v1.2" and "_1.2" both become "_1.2", so the tag never doubles its prefix.
+            // "_v1.2" and "_1.2" both become "_1.2"; NewVersionedName skips it when the name has it.
             if (s.StartsWith("_v", StringComparison.OrdinalIgnoreCase)) s = s.Substring(2);
             else if (s.StartsWith("_", StringComparison.Ordinal)) s = s.Substring(1);
             if (s.Length == 0) return "";
@@ -43,7 +43,10 @@ namespace ValriNo.App
             // A suffix of two characters or fewer, such as "_v" alone, holds no version text, so
             // it is dropped and the name gets no tag.
             if (suffix.Length <= 2) suffix = "";
-            return PlatformBaseName(u) + VersionTag(suffix) + ".exe";
+            string name = PlatformBaseName(u), tag = VersionTag(suffix);
+            // SaveFileName often already ends with the version ("..._v3.0.0"); it gets no second tag.
+            if (tag.Length > 0 && name.EndsWith(tag.Substring(1), StringComparison.OrdinalIgnoreCase)) tag = "";
+            return name + tag + ".exe";
         }
     }
 }

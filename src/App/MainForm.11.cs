@@ -353,7 +353,7 @@ namespace ValriNo.App {
         int maxS=Math.Max(0,_usbSysList.Count-4);
         _usbSysScroll=Math.Max(0,Math.Min(maxS,_usbSysScroll+(e.Delta<0?1:-1)));
         // A selection of -1 means none and is left untouched.
-        if (_usbSysSel>=0 && _usbSysSel<_usbSysScroll) _usbSysSel=_usbSysScroll;
+        if (_usbSysSel>=0 && _usbSysSel<_usbSysScroll) { _usbSysSel=_usbSysScroll; _usbSysEntry=_usbSysList[_usbSysSel]; }
       } else return;
       Invalidate();
     }

@@ -156,6 +156,9 @@ namespace ValriNo.App
         {
             // 重选流程: 清掉旧的自动安装计划
             ClearAutoInstallPlans();
+            // 同 StartInstall: 先中止上一轮仍存活(暂停中)的引擎线程, 防止两个引擎同时下载
+            if (_engineThread != null && _engineThread.IsAlive)
+            { _paused = true; _aborting = true; try { ValriNo.Core.ProcessRunner.KillCurrent(); } catch { } try { _engineThread.Abort(); } catch { } try { _engineThread.Join(1500); } catch { } }
             SetPage(3); // 只下载PE的进度页
 
             _engineDone = false; _aborting = false; _verifying = false; _paused = false;

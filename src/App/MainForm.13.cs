@@ -457,14 +457,14 @@ namespace ValriNo.App
 
         bool CheckNetwork()
         {
-            // 联网判定: 先看网卡是否可用, 再对配置站 443 端口做 TCP 连接, 2.5s 超时.
+            // 联网判定: 先看网卡是否可用, 再对配置站(KmApiClient.BaseUrl)的端口做 TCP 连接, 2.5s 超时.
             try
             {
                 if (!NetworkInterface.GetIsNetworkAvailable()) return false;
                 using (TcpClient client = new TcpClient())
                 {
-                    string host = new Uri("https://netcheck.example").Host;
-                    System.IAsyncResult ar = client.BeginConnect(host, 443, null, null);
+                    Uri site = new Uri(KmApiClient.BaseUrl);
+                    System.IAsyncResult ar = client.BeginConnect(site.Host, site.Port, null, null);
                     // Connected is checked as well because the wait handle also signals when the
                     // connect fails. The TcpClient is disposed even if the connect has not
                     // finished.

@@ -104,7 +104,7 @@ namespace ValriNo.App
         static readonly Rectangle RcDbBtnBackup = new Rectangle(130, 460, 150, 40);
         static readonly Rectangle RcDbBtnRestore= new Rectangle(530, 460, 150, 40);
 
-        static readonly Dictionary<string, Font> _uiFontCache = new Dictionary<string, Font>();
+        internal static readonly Dictionary<string, Font> _uiFontCache = new Dictionary<string, Font>();
 
         static readonly string[] CatNames = { "WIN10", "WIN11", "WIN8", "WIN7", "其它" };
         static readonly string[] PeNames = { "7PE", "10PE" };

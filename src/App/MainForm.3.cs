@@ -342,7 +342,7 @@ namespace ValriNo.App
             wait.Show();
             Thread th = new Thread(delegate()
             {
-                string msg;
+                string msg, pef = "";
                 bool ok = false;
                 try
                 {
@@ -403,7 +403,7 @@ namespace ValriNo.App
                         try { File.SetAttributes(ini, FileAttributes.Hidden | FileAttributes.System); } catch { }
                     }
                     catch (Exception e) { throw new Exception("写入计划文件失败: " + e.Message); }
-                    string pef = pe;
+                    pef = pe;
                     PeBootResult r = PeBoot.Prepare(pef, delegate(string s) { AppendDiag("BK-PE " + s); });
                     // A null result from PeBoot.Prepare is the failure signal. It goes through the
                     // same catch path as the errors above.
@@ -440,7 +440,7 @@ namespace ValriNo.App
                             // Only reached after an ok result, a Yes answer and a passed BitLocker
                             // check. Key writing and the volume flush run before the reboot call.
                             WriteReKeySilently("install");
-                            try { KmVolumeFlush.SettleBeforeReboot(_engine == null ? "" : _engine.PeWimPath, AppendDiag); } catch { }
+                            try { KmVolumeFlush.SettleBeforeReboot(pef, AppendDiag); } catch { }
                             ProcessRunner.RebootNow();
                         }
                     }));

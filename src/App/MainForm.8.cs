@@ -16,8 +16,8 @@ namespace ValriNo.App {
                 // 进度弹窗(WinForms线程)
                 wait = new RoundWaitForm(this, "正在效验PE文件...");
                 RoundWaitForm.SuppressProgress(wait);
-                RoundWaitForm.SuppressHint(wait);
                 try { wait.SetHint(UsbHintPreparing); } catch { }
+                RoundWaitForm.SuppressHint(wait);
                 wait.Show(); Application.DoEvents();
                 var dl = new InstallEngine();
                 // Without the config there are no download URLs; the finally block still closes
@@ -83,9 +83,9 @@ namespace ValriNo.App {
 
             var wait = new RoundWaitForm(this, "正在制作U盘...");
             RoundWaitForm.SuppressProgress(wait);
+            try { wait.SetHint("请勿拔出U盘"); } catch { }
             RoundWaitForm.SuppressHint(wait);
             RoundWaitForm.SuppressParens(wait);
-            try { wait.SetHint("请勿拔出U盘"); } catch { }
             wait.Show();
 
             // All preparation, verification and writing run on this background thread; the wait
@@ -323,9 +323,9 @@ namespace ValriNo.App {
                 if (string.IsNullOrEmpty(mode)) return;
                 var wait = new RoundWaitForm(this, "正在制作U盘...");
                 RoundWaitForm.SuppressProgress(wait);
+                try { wait.SetHint("请勿拔出U盘"); } catch { }
                 RoundWaitForm.SuppressHint(wait);
                 RoundWaitForm.SuppressParens(wait);
-                try { wait.SetHint("请勿拔出U盘"); } catch { }
                 wait.Show();
                 try { wait.SetMain("正在写入U盘 63%"); } catch { }
                 bool fail = string.Equals(mode, "fail", StringComparison.OrdinalIgnoreCase);

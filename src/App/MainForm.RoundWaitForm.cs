@@ -89,6 +89,15 @@ namespace ValriNo.App
         }
         private Rectangle CancelRect { get { return new Rectangle(325, _cy + 128, 150, 40); } }
         public void SetCancelAction(Action a) { _onCancel = a; RecalcGroupCenter(); try { if (IsHandleCreated && !IsDisposed) Invalidate(); } catch { } }
+        // 写盘阶段不可取消: 去掉取消按钮(可在后台线程调用)
+        public void HideUsbCancelButton()
+        {
+            _onCancel = null; _hoverCancel = false;
+            try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new MethodInvoker(() => { try { Cursor = Cursors.Default; Invalidate(); } catch { } })); }
+            catch { }
+        }
+        // 状态行带时间戳写入
+        public void WriteStatusTextTimed(string text) { AppendLine(DateTime.Now.ToString("HH:mm:ss") + "  " + text); }
         public void SetHint(string s)
         {
             // Once hints are turned off, later calls are ignored even with an empty string.

@@ -124,9 +124,8 @@ namespace ValriNo.App
                                 "U盘制作", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             return;
                         }
-                        // The old key is removed only when it equals the new letter, which is then
-                        // added back right away.
-                        _usbSel.Remove(d.Letter == nl ? nl : '\0');
+                        // The placeholder key is replaced by the new letter.
+                        _usbSel.Remove(d.Letter); d.Letter = nl;
                         _usbSel.Add(nl);
                         Invalidate(RcContent);
                         break;
@@ -197,7 +196,8 @@ namespace ValriNo.App
                 string isoTarget = isoPath;
                 Thread isoThread = new Thread(delegate()
                 {
-                    isoR = _engine.BuildIso(isoTarget);
+                    isoR = (_engine ?? new InstallEngine()).BuildIso(isoTarget);
+                    try { BeginInvoke(new MethodInvoker(delegate { wp.Close(); })); } catch { }
                 });
                 isoThread.IsBackground = true;
                 wp.Show();
@@ -379,7 +379,7 @@ namespace ValriNo.App
             if (disk < 0)
             {
                 var dm = AllVolumeDiskIndexMap();
-                dm.TryGetValue(letter, out disk);
+                if (!dm.TryGetValue(letter, out disk)) disk = -1;
             }
             return disk >= 0;
         }

@@ -10,7 +10,7 @@ namespace ValriNo.Core
     /// 一键装机引擎：下载系统镜像 / PE / 网卡驱动 / 增强包（断点续传 + MD5 校验），
     /// 配置 PE 启动项，并把安装计划加密写入系统分区根目录下的 AutoInstall.ini。
     /// </summary>
-    public class InstallEngine
+    public partial class InstallEngine
     {
         // ------- 回调（工具侧注入）-------
         public Action<string> Log;

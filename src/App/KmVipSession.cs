@@ -1,0 +1,47 @@
+using System;
+using System.Text;
+using ValriNo.Core;
+
+namespace ValriNo.App
+{
+    /// <summary>
+    /// 管理员登录状态(平台验证) 与首页 VIP 口令比对。
+    /// </summary>
+    internal static class KmVipSession
+    {
+        static volatile bool _active;
+
+        internal static bool Active { get { return _active; } }
+
+        internal static void Reset() { _active = false; }
+
+        // VipLoginForm.VerifyHandler: 返回空串 = 平台验证通过, 否则为错误文案
+        internal static string TryActivate(string password)
+        {
+            KmApiResponse r = new KmApiClient().Post("/api/v1/gateway",
+                "{\"action\":\"adminLogin\",\"password\":" + JsonStr(password) + "}");
+            // ErrorText is never empty, so a refusal never reads as success to VipLoginForm.
+            if (!r.BusOk) return r.ErrorText();
+            _active = true;
+            return "";
+        }
+
+        // 首页口令门: 与服务端配置的 VIP 密码逐字比对, 空密码永不匹配
+        internal static bool PasswordMatches(string expected, string typed)
+        {
+            return !string.IsNullOrEmpty(expected) && string.Equals(expected, typed ?? "", StringComparison.Ordinal);
+        }
+
+        static string JsonStr(string s)
+        {
+            StringBuilder sb = new StringBuilder("\"");
+            foreach (char c in s ?? "")
+            {
+                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
+                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
+                else sb.Append(c);
+            }
+            return sb.Append('"').ToString();
+        }
+    }
+}
