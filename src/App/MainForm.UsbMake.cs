@@ -355,7 +355,7 @@ namespace ValriNo.App
         }
 
         // 把本地 PE 与数据清单({源, 相对路径, 分区})写到 root 下的标准数据目录; 写入了返回该目录, 否则空串
-        private string WriteCanonicalDat(InstallEngine eng, string root, object scan, List<string[]> data, string peLocal, string sub)
+        private string WriteCanonicalDat(InstallEngine eng, string root, InstallEngine.LmtPeScan scan, List<string[]> data, string peLocal, string sub)
         {
             try
             {
@@ -389,27 +389,29 @@ namespace ValriNo.App
         // U盘页列表框下方的 ISO 路径框 + 生成按钮, 只在 ISO 模式打开时显示
         private void BuildIsoControls()
         {
+            _isoBarPanel = new Panel();
+            _isoBarPanel.Bounds = new Rectangle(130, 370, 540, 30);
+            _isoBarPanel.BackColor = ClrPageBg;
             _isoPath = new TextBox();
-            _isoPath.Bounds = new Rectangle(130, 372, 420, 26);
+            _isoPath.Bounds = new Rectangle(0, 2, 420, 26);
             _isoPath.Font = UiFonts.Ui("Microsoft YaHei UI", 10f);
             _isoPath.Text = IsoDefaultPath();
-            _isoGenBtn = new Button();
-            _isoGenBtn.Bounds = new Rectangle(560, 371, 110, 28);
-            _isoGenBtn.Text = "生成ISO";
-            _isoGenBtn.Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
-            _isoGenBtn.FlatStyle = FlatStyle.Flat;
-            _isoGenBtn.BackColor = Color.White;
-            _isoGenBtn.Click += delegate { GenIsoClick(); };
-            Controls.Add(_isoPath);
-            Controls.Add(_isoGenBtn);
+            Button gen = new Button();
+            gen.Bounds = new Rectangle(430, 1, 110, 28);
+            gen.Text = "生成ISO";
+            gen.Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
+            gen.FlatStyle = FlatStyle.Flat;
+            gen.BackColor = Color.White;
+            gen.Click += delegate { GenIsoClick(); };
+            _isoBarPanel.Controls.Add(_isoPath);
+            _isoBarPanel.Controls.Add(gen);
+            Controls.Add(_isoBarPanel);
             UpdateIsoBar();
         }
 
         private void UpdateIsoBar()
         {
-            bool on = _page == 4 && _isoBar;
-            if (_isoPath != null) _isoPath.Visible = on;
-            if (_isoGenBtn != null) _isoGenBtn.Visible = on;
+            if (_isoBarPanel != null) _isoBarPanel.Visible = _page == 4 && _isoBar;
         }
 
         private static string IsoDefaultPath()

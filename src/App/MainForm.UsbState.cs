@@ -21,7 +21,7 @@ namespace ValriNo.App
         bool _usbFresh, _usbAllReadySaid;
         bool _isoEnabled, _isoBar, _hoverRefresh, _peLocalInstalled;
         int _usbNoLetterBusy;
-        Button _isoGenBtn;
+        Panel _isoBarPanel;                                       // ISO 路径框 + 生成按钮
         string PeWimPath = "";                                   // 制作时 PE wim 的本地路径
 
         const string AutoRunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer";
