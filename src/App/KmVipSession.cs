@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using ValriNo.Core;
 
 namespace ValriNo.App
@@ -19,7 +18,7 @@ namespace ValriNo.App
         internal static string TryActivate(string password)
         {
             KmApiResponse r = new KmApiClient().Post("/api/v1/gateway",
-                "{\"action\":\"adminLogin\",\"password\":" + JsonStr(password) + "}");
+                "{\"action\":\"adminLogin\",\"password\":" + KmApiClient.Q(password) + "}");
             // ErrorText is never empty, so a refusal never reads as success to VipLoginForm.
             if (!r.BusOk) return r.ErrorText();
             _active = true;
@@ -30,18 +29,6 @@ namespace ValriNo.App
         internal static bool PasswordMatches(string expected, string typed)
         {
             return !string.IsNullOrEmpty(expected) && string.Equals(expected, typed ?? "", StringComparison.Ordinal);
-        }
-
-        static string JsonStr(string s)
-        {
-            StringBuilder sb = new StringBuilder("\"");
-            foreach (char c in s ?? "")
-            {
-                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else sb.Append(c);
-            }
-            return sb.Append('"').ToString();
         }
     }
 }

@@ -134,7 +134,7 @@ namespace ValriNo.Core
             return r;
         }
 
-        static string Q(string s)
+        internal static string Q(string s)
         {
             StringBuilder sb = new StringBuilder("\"");
             foreach (char c in s ?? "")
