@@ -196,7 +196,7 @@ namespace ValriNo.App
                 string isoTarget = isoPath;
                 Thread isoThread = new Thread(delegate()
                 {
-                    isoR = (_engine ?? new InstallEngine { SelectedIsoLocalPath = FindLocalIso() }).BuildIso(isoTarget);
+                    isoR = (_engine ?? new InstallEngine { SelectedIsoLocalPath = FindLocalIso(), WorkspaceOverride = UsbDownloadDir() }).BuildIso(isoTarget);
                     try { BeginInvoke(new MethodInvoker(delegate { wp.Close(); })); } catch { }
                 });
                 isoThread.IsBackground = true;
