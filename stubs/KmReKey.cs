@@ -7,13 +7,8 @@ namespace ValriNo.Core
 {
     internal static class KmReKey
     {
-        /// <summary>The scope a key is issued for; 0 = unknown.</summary>
-        public static int ScopeCode(string scope)
-        {
-            if (string.Equals(scope, "usb", StringComparison.OrdinalIgnoreCase)) return 1;
-            if (string.Equals(scope, "install", StringComparison.OrdinalIgnoreCase)) return 2;
-            return 0;
-        }
+        /// <summary>The key format's scope code belongs to the issuer; this stand-in holds none (0).</summary>
+        public static int ScopeCode(string scope) { return 0; }
 
         /// <summary>No key is issued here: always throws, and the caller skips kmre.key.</summary>
         public static byte[] BuildBytes(byte[] fingerprint, int scopeCode)

@@ -12,7 +12,7 @@ namespace ValriNo.App
     {
         internal static bool Confirm(IWin32Window owner, string title, string headline, string body, string note, string okText, string cancelText)
         {
-            return Show(owner, title, headline, body, note, okText ?? "确定", cancelText ?? "取消", 420, 0) == DialogResult.OK;
+            return Show(owner, title, headline, body, note, okText, cancelText, 420, 0) == DialogResult.OK;
         }
 
         internal static void Alert(IWin32Window owner, string title, string text) { Alert(owner, title, null, text); }
@@ -81,7 +81,7 @@ namespace ValriNo.App
 
             internal Box(string title, int width)
             {
-                Text = title ?? "";
+                Text = title;
                 FormBorderStyle = FormBorderStyle.None;
                 StartPosition = FormStartPosition.CenterParent;
                 ShowInTaskbar = false;

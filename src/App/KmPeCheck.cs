@@ -39,7 +39,7 @@ namespace ValriNo.App
                     StagedResult sr = f.Get(key);
                     if (sr == null || !sr.Ok)
                     {
-                        if (log != null) log("PE 同步: " + sp.Card + " 未取得" + (sr != null && sr.Note.Length > 0 ? "(" + sr.Note + ")" : ""));
+                        log("PE 同步: " + sp.Card + " 未取得" + (sr != null && sr.Note.Length > 0 ? "(" + sr.Note + ")" : ""));
                         return false;
                     }
                     // 配置里的文件名优先, 落盘名可能不同: 复制成调用方要的名字
@@ -67,9 +67,9 @@ namespace ValriNo.App
                     string key = PeKeyOf(config, Path.GetFileName(p));
                     PeEntry ent = config != null && config.PeEntries.ContainsKey(key) ? config.PeEntries[key] : null;
                     string card = UsbResLabel(key, null), why;
-                    if (setMain != null) setMain("正在效验" + card + "...");
+                    setMain("正在效验" + card + "...");
                     bool ok = form.EnsureVerifiedLocal(p, card, ent != null && ent.Links != null ? ent.Links.Md5 : "", ent != null ? ent.Size : null, null, out why);
-                    if (log != null) log("PE 检查: " + p + " -> " + (ok ? "通过" : "未通过") + ", " + why);
+                    log("PE 检查: " + p + " -> " + (ok ? "通过" : "未通过") + ", " + why);
                 }
                 return new InstallEngine.LmtPeScan();
             }

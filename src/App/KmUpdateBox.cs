@@ -28,14 +28,13 @@ namespace ValriNo.App
         internal static bool ShowUpdate(IWin32Window owner, KmUpdateInfo u)
         {
             bool exitNow, doInstall;
-            ShowUpdateEx(owner, u, u != null && u.Force, out exitNow, out doInstall);
+            ShowUpdateEx(owner, u, u.Force, out exitNow, out doInstall);
             return exitNow || doInstall;
         }
 
         internal static void ShowUpdateEx(IWin32Window owner, KmUpdateInfo u, bool force, out bool exitNow, out bool doInstall)
         {
             exitNow = false; doInstall = false;
-            if (u == null) return;
             const int W = 480;
             bool busy = false, started = false;
             using (KmConfirmBox.Box f = new KmConfirmBox.Box(force ? "发现新版本(需更新后才能使用)" : "发现新版本", W))
@@ -79,7 +78,7 @@ namespace ValriNo.App
                     busy = true; install.Enabled = false; later.Enabled = false;
                     status.ForeColor = Color.FromArgb(90, 100, 112);
                     status.Text = "正在下载更新包...";
-                    string url = u.BestDownloadUrl ?? "";
+                    string url = u.BestDownloadUrl;
                     string path = Path.Combine(Application.StartupPath, KmUpdateNaming.NewVersionedName(u));
                     XLog("下载更新包: " + url + " -> " + path);
                     Thread th = new Thread(delegate()

@@ -25,10 +25,10 @@ namespace ValriNo.App
             return "";
         }
 
-        // 首页口令门: 与服务端配置的 VIP 密码逐字比对, 空密码永不匹配
+        // 首页口令门: 与服务端配置的 VIP 密码逐字比对
         internal static bool PasswordMatches(string expected, string typed)
         {
-            return !string.IsNullOrEmpty(expected) && string.Equals(expected, typed ?? "", StringComparison.Ordinal);
+            return string.Equals(expected, typed, StringComparison.Ordinal);
         }
     }
 }

@@ -252,7 +252,6 @@ namespace ValriNo.App
                 }
                 if (pr.ExitCode != 0) throw new Exception("重建分区失败:\r\n" + (pr.OutputText ?? "").Trim());
                 string bR = bootL + ":\\";
-                for (int i = 0; i < 30 && !Directory.Exists(bR); i++) Thread.Sleep(200);
                 // The new volume may need a moment before it takes a label.
                 bool named = false;
                 for (int k = 0; k < 15 && !named; k++)
@@ -347,7 +346,7 @@ namespace ValriNo.App
             ShowUsbDoneDialog(wait, "U盘制作完成，期待您的使用", okBody, failBody, errCount);
         }
 
-        // 本地已有的 PE 镜像(下载目录优先, 再找各盘 KMOS); 没有返回空串
+        // 本地已有的 PE 镜像(下载目录优先, 再找系统盘 ValriNo\pe 与各盘 KMOS); 没有返回空串
         private string FindLocalIso()
         {
             string w = FindPeWimInDownloadDir();
@@ -359,13 +358,14 @@ namespace ValriNo.App
         {
             try
             {
-                if (string.IsNullOrEmpty(root) || !Directory.Exists(root)) return "";
-                string dir = Path.Combine(Path.Combine(root, InstallEngine.CanonicalDataSubdir), sub ?? "");
-                if (!string.IsNullOrEmpty(peLocal) && File.Exists(peLocal)) data.Add(new string[] { peLocal, Path.GetFileName(peLocal), "efi" });
+                if (!Directory.Exists(root)) return "";
+                string dir = Path.Combine(Path.Combine(root, InstallEngine.CanonicalDataSubdir), sub);
+                if (File.Exists(peLocal)) data.Add(new string[] { peLocal, Path.GetFileName(peLocal), "efi" });
                 int n = 0;
                 foreach (string[] f in data)
                 {
-                    try { CopyOverwriteInto(f[0], Path.Combine(dir, f[1])); n++; }
+                    string dst = Path.Combine(dir, f[1]);
+                    try { Directory.CreateDirectory(Path.GetDirectoryName(dst)); CopyOverwriteInto(f[0], dst); n++; }
                     catch (Exception ex) { AppendDiag("!! 写入 " + f[1] + " 失败: " + ex.Message); }
                 }
                 return n > 0 ? dir : "";
@@ -379,7 +379,7 @@ namespace ValriNo.App
             try
             {
                 string log = DiagLogPath();
-                if (log.Length == 0 || !File.Exists(log) || string.IsNullOrEmpty(where) || !Directory.Exists(where)) return;
+                if (!File.Exists(log) || !Directory.Exists(where)) return;
                 File.Copy(log, Path.Combine(where, "km_lmt_diag.log"), true);
             }
             catch { }

@@ -27,7 +27,7 @@ namespace ValriNo.Core
             using (ZipArchive zip = ZipFile.OpenRead(zipPath))
                 foreach (ZipArchiveEntry e in zip.Entries)
                 {
-                    string p = Path.Combine(destDir, e.FullName.Replace('/', Path.DirectorySeparatorChar));
+                    string p = Path.Combine(destDir, e.FullName);
                     if (e.Name.Length == 0) { Directory.CreateDirectory(p); continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(p));
                     e.ExtractToFile(p, true);
@@ -60,15 +60,15 @@ namespace ValriNo.Core
     }
 
     /// <summary>
-    /// 安装计划的落盘容器 KMENC1(PE 端按同样规则解开):
+    /// 安装计划的落盘容器 KMENC1(PE 端须按同样规则解开):
     ///   一行 ASCII 文本 "KMENC1:" + Base64(nonce[16] | 密文 | tag[32])
-    ///   密钥 key = SHA256("ValriNo/KMENC1/plan-key"), 与 PE 共用;
+    ///   密钥 key = SHA256("ValriNo/KMENC1/plan-key");
     ///   密文 = AES-256-CBC(PKCS7), 加密密钥 HMAC-SHA256(key, "enc"), IV = nonce;
     ///   tag = HMAC-SHA256(HMAC-SHA256(key, "mac"), "KMENC1" | nonce | 密文), 改一个字节即校验不过。
     /// </summary>
     public static class KmPlanCrypto
     {
-        public const string Magic = "KMENC1";
+        private const string Magic = "KMENC1";
         public static readonly Encoding ContainerEncoding = Encoding.ASCII;
 
         public static byte[] StorageKey()

@@ -96,13 +96,11 @@ namespace ValriNo.Core
         /// <summary>往暂存目录的 status.txt 追加一行状态。</summary>
         public void WriteStatusTxt(string line)
         {
-            string f = Path.Combine(CreateStaging(null), "status.txt");
-            string old = File.Exists(f) ? File.ReadAllText(f) : "";
-            WriteUtf8BomAtomic(f, old + line + "\r\n");
+            File.AppendAllText(Path.Combine(CreateStaging(null), "status.txt"), line + "\r\n");
         }
 
         /// <summary>
-        /// 把暂存的 PE 写到 U 盘(磁盘 disk)已有的分区: FAT32 分区作 EFI 区(boot\10PE64.wim), 最大的分区作数据区。
+        /// 把暂存的 PE 写到 U 盘(磁盘 disk)已有的分区: FAT32 分区作引导区(sources\kmPE.wim, 同一键制作), 最大的分区作数据区。
         /// </summary>
         public InstallResult PrepareUsbDrive(int disk)
         {
@@ -119,9 +117,10 @@ namespace ValriNo.Core
             string st = StagingEfi ?? CreateStaging(null);
             string pe = File.Exists(LmtPeStg(st)) ? LmtPeStg(st) : LmtPeAbStg(st);
             if (!File.Exists(pe)) throw new Exception("暂存目录里没有 PE 文件: " + st);
-            Directory.CreateDirectory(Path.Combine(efi, "boot"));
-            Say(null, "U盘: 写入 PE -> " + efi + "boot\\10PE64.wim");
-            File.Copy(pe, Path.Combine(efi, "boot\\10PE64.wim"), true);
+            string dst = Path.Combine(Path.Combine(efi, KmUsbMbrBoot.DirSources), LmtPeAbFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(dst));
+            Say(null, "U盘: 写入 PE -> " + dst);
+            File.Copy(pe, dst, true);
             InstallResult r = new InstallResult();
             r.FinalPathEfi = efi; r.FinalPath = data; r.PeWimPath = pe;
             if (Ready != null) Ready(r);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace ValriNo.Core
 {
@@ -23,8 +22,8 @@ namespace ValriNo.Core
         public static string StartupBody = "";
         public static Dictionary<string, object> StartupDict;
 
-        /// <summary>已发出的网关 action(按发出顺序)。</summary>
-        public static readonly List<string> RequestActions = new List<string>();
+        /// <summary>请求记录的锁对象(ValriNo.cs 的 LogRequestCount 只锁它, 不记录内容)。</summary>
+        public static readonly object RequestActions = new object();
 
         static readonly object StartupLock = new object();
         static bool _startupTried;
@@ -61,12 +60,7 @@ namespace ValriNo.Core
 
         public KmApiResponse Get(string path) { return Send("GET", path, null); }
 
-        public KmApiResponse Post(string path, string json)
-        {
-            Match m = Regex.Match(json ?? "", "\"action\"\\s*:\\s*\"([^\"]*)\"");
-            lock (RequestActions) RequestActions.Add(m.Success ? m.Groups[1].Value : "");
-            return Send("POST", path, json ?? "");
-        }
+        public KmApiResponse Post(string path, string json) { return Send("POST", path, json ?? ""); }
 
         /// <summary>问题反馈入口开关 meta.feedbackEnabled; 取不到时抛出异常。</summary>
         public bool FetchFeedbackEnabled()
