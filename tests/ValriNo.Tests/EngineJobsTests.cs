@@ -10,20 +10,13 @@ using System.Windows.Forms;
 using ValriNo.App;
 using ValriNo.Core;
 using Xunit;
+using static ValriNo.Tests.Reflect;
 
 namespace ValriNo.Tests
 {
     /// <summary>Issue 3's engine jobs: J3 (StartInstall → Run → PE prompt), J4 (StartPeOnly → RunPeOnly), and their rules.</summary>
     public class EngineJobsTests
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        static object Get(object o, string n) { return o.GetType().GetField(n, Any).GetValue(o); }
-        static void Set(object o, string n, object v) { o.GetType().GetField(n, Any).SetValue(o, v); }
-        static object Call(object o, string n, params object[] a)
-        {
-            try { return (o as Type ?? o.GetType()).GetMethod(n, Any).Invoke(o is Type ? null : o, a); }
-            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
 
         static string Md5Of(string file)
         {

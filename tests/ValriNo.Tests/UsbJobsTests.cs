@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using ValriNo.App;
 using ValriNo.Core;
 using Xunit;
+using static ValriNo.Tests.Reflect;
 using Timer = System.Windows.Forms.Timer;
 
 namespace ValriNo.Tests
@@ -17,14 +18,6 @@ namespace ValriNo.Tests
     /// <summary>Issue 5's USB jobs: J6 (USB list), J7 (make button, system pick), J8 (boot ISO), and their rules.</summary>
     public class UsbJobsTests
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        static object Get(object o, string n) { return (o as Type ?? o.GetType()).GetField(n, Any).GetValue(o is Type ? null : o); }
-        static void Set(object o, string n, object v) { (o as Type ?? o.GetType()).GetField(n, Any).SetValue(o is Type ? null : o, v); }
-        static object Call(object o, string n, params object[] a)
-        {
-            try { return (o as Type ?? o.GetType()).GetMethod(n, Any).Invoke(o is Type ? null : o, a); }
-            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
         static void Click(MainForm f, int x, int y) { Call(f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
         static void Wheel(MainForm f, int delta) { Call(f, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 400, 300, delta)); }
         static IList Devs(MainForm f) { return (IList)Get(f, "_usbDevs"); }

@@ -10,21 +10,14 @@ using System.Windows.Forms;
 using ValriNo.App;
 using ValriNo.Core;
 using Xunit;
+using static ValriNo.Tests.Reflect;
 
 namespace ValriNo.Tests
 {
     /// <summary>Issue 4's window jobs (J1, J2/J3 window side, J5, J11-J15, J17) driven through the main window's own handlers.</summary>
     public class WindowJobsTests
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        static object Get(object o, string n) { return o.GetType().GetField(n, Any).GetValue(o); }
-        static void Set(object o, string n, object v) { o.GetType().GetField(n, Any).SetValue(o, v); }
         static Rectangle Rc(string n) { return (Rectangle)typeof(MainForm).GetField(n, Any).GetValue(null); }
-        static object Call(object o, string n, params object[] a)
-        {
-            try { return o.GetType().GetMethod(n, Any).Invoke(o, a); }
-            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
         static Rectangle Nav(int i) { return ((Rectangle[])typeof(MainForm).GetField("NavRects", Any).GetValue(null))[i]; }
         static string TempDir() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "km_t4_" + Guid.NewGuid().ToString("N"))).FullName; }
 

@@ -10,20 +10,13 @@ using Microsoft.Win32;
 using ValriNo.App;
 using ValriNo.Core;
 using Xunit;
+using static ValriNo.Tests.Reflect;
 
 namespace ValriNo.Tests
 {
     /// <summary>The jobs that end in Windows-only calls (J9, J10, J16, J18): each runs as far as it can here and ends in the program's own error handling.</summary>
     public class WindowsBoundJobsTests
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        static object Get(object o, string n) { return o.GetType().GetField(n, Any).GetValue(o); }
-        static void Set(object o, string n, object v) { o.GetType().GetField(n, Any).SetValue(o, v); }
-        static object Call(object o, string n, params object[] a)
-        {
-            try { return o.GetType().GetMethod(n, Any).Invoke(o, a); }
-            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
         // a left click at the centre of MainForm's static rectangle n (or NavRects[i]), through the form's MouseDown
         static void Click(MainForm f, string n, int i = 0)
         {
