@@ -25,10 +25,10 @@ namespace ValriNo.App
             return "";
         }
 
-        // 首页口令门: 与服务端配置的 VIP 密码逐字比对
+        // 首页口令门: 与服务端配置的 VIP 密码比对。口令框只收小写字母和数字, 故不分大小写
         internal static bool PasswordMatches(string expected, string typed)
         {
-            return string.Equals(expected, typed, StringComparison.Ordinal);
+            return string.Equals(expected, typed, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

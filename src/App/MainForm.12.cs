@@ -111,7 +111,7 @@ namespace ValriNo.App
             _engine.EnableAdmin = _optMsdn[0];
             _engine.DownloadDriver = _optCommon[0];
             _engine.BackupDrivers = _optCommon[1];
-            _engine.DownloadEnhance = true;   // 默认开启
+            _engine.DownloadEnhance = _optCommon[2];   // 默认开启
             _engine.WipeOtherDisks = _optMsdn[2];
             _engine.UnattendAsUser = _optMsdn[3];
             _engine.InjectNvmeUsb3 = _optCommon[3];
@@ -130,7 +130,7 @@ namespace ValriNo.App
             _engineThread = new Thread(delegate() {
                 // These fields are set on the engine thread. Only the repaint and the PE
                 // confirmation are marshalled to the UI thread.
-                try { _engine.Run(_config, entry); _engineDone = true; _verifying = false; _progPct = 100; _infoText = "安装完成"; _progValues[4] = "已就绪";
+                try { _engine.Run(_config, entry); if (_aborting) return; _engineDone = true; _verifying = false; _progPct = 100; _infoText = "安装完成"; _progValues[4] = "已就绪";
                     // The reboot confirmation is offered only when auto reboot is on. Otherwise
                     // the progress page simply shows the finished state.
                     MethodInvoker ph = delegate { Invalidate(); if (_autoReboot) { ShowPeConfirm(); } };
@@ -221,6 +221,7 @@ namespace ValriNo.App
             _engineThread = new Thread(delegate() {
                 try {
                     _engine.RunPeOnly(_config);
+                    if (_aborting) return;
                     _engineDone = true; _verifying = false; _progPct = 100; _infoText = "PE 环境准备完成!";
                     _progValues[4] = "已就绪";
                     MethodInvoker ph = delegate { Invalidate();
@@ -257,8 +258,9 @@ namespace ValriNo.App
                     // Test mode suppresses only the dialog. The watch below still starts when
                     // decryption is needed.
                     if (rep.NeedDecrypt && !GateTestMode()) ShowBitLockerNotice(rep);
+                    // The WinForms timer ticks only on the thread that creates it: the UI thread.
+                    if (rep.NeedDecrypt) StartBitLockerWatch();
                 }));
-                if (rep.NeedDecrypt) StartBitLockerWatch();
             }
             catch { /* 检测失败不影响重装流程 */ }
         }

@@ -408,6 +408,7 @@ namespace ValriNo.App
                     // A null result from PeBoot.Prepare is the failure signal. It goes through the
                     // same catch path as the errors above.
                     if (r == null) throw new Exception("PE引导准备失败");
+                    PeBoot.SetPeDefault(r.PeGuid, delegate(string s) { AppendDiag("BK-PE " + s); });
                     msg = "PE环境已就绪!\r\n\r\n" + verb + "将在PE中自动完成:\r\n镜像: " + img +
                           "\r\n\r\n是否立即重启进入PE?";
                     ok = true;

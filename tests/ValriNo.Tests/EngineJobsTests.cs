@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -132,6 +133,53 @@ namespace ValriNo.Tests
                 Assert.Equal(new[] { "done=True 已就绪", "PeConfirmForm", "MessageBoxForm" }, dialogs.ToArray());
                 Assert.Contains(log, s => s.StartsWith("配置 PE 环境失败, 稍后重试一次") && s.Contains("无法取得分区设备路径"));
                 Assert.Equal(3, Get(f, "_page"));
+            }
+        }
+
+        [Fact]
+        public void J3_GoBackWhileTheLastFileIsVerified_StaysOnTheSelectPage_ClearedEnhanceBoxSkipsEnhance()
+        {
+            StandIn.Up();
+            string dir = TempDir();
+            List<string> dialogs = new List<string>();
+            using (MainForm f = new MainForm())
+            {
+                IntPtr h = f.Handle;
+                Call(f, "LoadConfig");
+                Set(f, "_downloadDir", dir);
+                ((bool[])Get(f, "_optCommon"))[2] = false;   // 下载增强 cleared: netdrv is the last file
+                bool back = false;
+                Thread th;
+                using (System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 50 })
+                {
+                    t.Tick += delegate
+                    {
+                        foreach (Form o in Application.OpenForms.Cast<Form>().ToArray())
+                            if (!(o is MainForm) && o.Visible && o.DialogResult == DialogResult.None) { dialogs.Add(o.GetType().Name); o.DialogResult = DialogResult.Yes; }
+                    };
+                    t.Start();
+                    Call(f, "StartInstall", ((List<OsEntry>[])Get(f, "_cats"))[0][0]);
+                    th = (Thread)Get(f, "_engineThread");
+                    DateTime end = DateTime.Now.AddSeconds(120);
+                    while (th.IsAlive && DateTime.Now < end)
+                    {
+                        Application.DoEvents(); Thread.Sleep(20);
+                        // the sidebar's U盘启动 while netdrv is verified (重新选择系统 is off then); 是 by the timer
+                        if (!back && (bool)Get(f, "_verifying") && "网卡驱动".Equals(Get(f, "_activeTaskName")))
+                        {
+                            back = true;
+                            Rectangle usb = ((Rectangle[])typeof(MainForm).GetField("NavRects", Any).GetValue(null))[1];
+                            Call(f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, usb.X + 5, usb.Y + 5, 0));
+                        }
+                    }
+                    for (int i = 0; i < 50; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                }
+                Assert.True(back && !th.IsAlive);   // the last file's run ended, not paused before an enhance download
+                Assert.Equal(new[] { "MessageBoxForm" }, dialogs.ToArray());   // the go-back question only, no PE confirm
+                Assert.Equal(1, Get(f, "_page"));
+                Assert.False((bool)Get(f, "_engineDone"));
+                Assert.True(File.Exists(Path.Combine(dir, "netdrv.exe")));
+                Assert.False(File.Exists(Path.Combine(dir, "enhance.dat")));
             }
         }
 

@@ -274,7 +274,7 @@ namespace ValriNo.Tests
                 Set(f, "_downloadDir", TempDir());
                 Call(f, "LoadSystemInfo");
                 Call(f, "LoadConfig");   // uses up the startup reply; the reload asks for "config"
-                WithConfig(s => s.Replace("\"vipPassword\": \"\"", "\"vipPassword\": \" km2024 \""), () => Call(f, "LoadConfig"));
+                WithConfig(s => s.Replace("\"vipPassword\": \"\"", "\"vipPassword\": \" Km2024 \""), () => Call(f, "LoadConfig"));
                 Assert.True((bool)Get(f, "_homeReady"));
                 Rectangle input = Rc("RcVipInput"), install = Rc("RcInstall"), badge = Rc("RcVipSysLabel");
                 Func<bool> inputBox = () => Has(Paint(f), Rectangle.Inflate(input, -3, -3), c => c.ToArgb() == Color.White.ToArgb());
