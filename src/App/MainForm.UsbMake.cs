@@ -22,6 +22,8 @@ namespace ValriNo.App
                 while (_usbScanPending)
                 {
                     _usbScanPending = false;
+                    // Each pass collects under the toggle as it is now, so ApplyUsbScan keeps it.
+                    _usbShowAtScan = _usbShowRemovable;
                     EnsureUsbWmiWarm();
                     List<UsbDev> rows = UsbFastCollect();
                     AppendDiag("U盘扫描: 完成, " + rows.Count + " 项");
@@ -111,6 +113,9 @@ namespace ValriNo.App
             catch { }
         }
 
+        // 无盘符行的占位键: 私用区字符, 不与真实盘符(A-Z)重复
+        static char NoLetterKey(int disk) { return (char)(0xE000 + disk); }
+
         // 没有盘符的 USB 盘(卷没挂盘符, 或整盘未分区)另扫一遍, 作为 NoLetter 行补进列表
         private void ScheduleNoLetterScan()
         {
@@ -133,7 +138,7 @@ namespace ValriNo.App
                         if (hasVol && ls.Length > 0) continue;
                         var u = new UsbDev();
                         u.DiskNo = n; u.NoLetter = true; u.BlankDisk = !hasVol; u.Removable = rmb; u.Model = model ?? "";
-                        u.Letter = (char)('0' + n);    // 占位键, 不与真实盘符重复
+                        u.Letter = NoLetterKey(n);
                         u.Letters = u.BlankDisk ? "(未分区)" : "(无盘符)";
                         u.Label = rmb ? "可移动磁盘" : "移动硬盘";
                         found.Add(u);

@@ -107,6 +107,12 @@ namespace ValriNo.Tests
                 Click(f, 600, 177);                                    // off again: no warning
                 Quiet(f);
                 Assert.False((bool)Get(f, "_usbShowAtScan")); Assert.Single(seen);
+                // the toggle clicked while a scan runs queues a pass: it collects under the new state and is applied
+                Set(f, "_usbShowRemovable", true); Set(f, "_usbScanWork", true); Set(f, "_usbScanPending", true);
+                applied = (int)Get(f, "_usbApplyCount");
+                Call(f, "UsbScanWorker", new object[] { null });
+                Assert.True((bool)Get(f, "_usbShowAtScan") && (int)Get(f, "_usbApplyCount") > applied);
+                Quiet(f);
             }
         }
 
@@ -218,6 +224,8 @@ namespace ValriNo.Tests
                 Call(f, "MergeUsbScan", new object[] { null });
                 Call(f, "MergeUsbScan", Rows(Dev('E', -1), Dev('3', 2, true), Dev('4', 4, true, true), Dev('F', -1)));
                 Assert.Equal("4EF/E/E:", Str(Devs(f)) + "/" + Str(sel) + "/" + Get(f, "_usbDrives"));   // same letter or disk: not added
+                Call(f, "MergeUsbScan", Rows(Dev((char)Call(typeof(MainForm), "NoLetterKey", 21), 21, true)));
+                Assert.Equal(4, Devs(f).Count);                        // disk 21's placeholder key is no drive letter ('0' + 21 was 'E')
 
                 object[] a = { '\0', 0 };
                 Func<string> target = () => Call(f, "SelectedTarget", a) + "/" + (char)a[0] + "/" + a[1];
