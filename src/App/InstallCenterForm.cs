@@ -129,6 +129,7 @@ namespace ValriNo.App
                 ForeColor = ClrTextGray
             };
             bar.Controls.Add(hint);
+            hint.BringToFront();   // Fill 控件最后停靠, 不压住同级控件
             Controls.Add(bar);
 
             // 底部状态条
@@ -144,6 +145,7 @@ namespace ValriNo.App
                 Text = "就绪"
             };
             status.Controls.Add(_lblStatus);
+            _lblStatus.BringToFront();
             Controls.Add(status);
 
             // 主体分割: 左侧系统标签页  |  右侧 详情卡片 + 资源包 + 日志
@@ -164,13 +166,14 @@ namespace ValriNo.App
             split.Panel1.Controls.Add(_tabs);
 
             Panel rightPanel = new Panel { Dock = DockStyle.Fill, BackColor = ClrPageBg };
+            rightPanel.Controls.Add(BuildLogPanel());
             rightPanel.Controls.Add(BuildDetailCard());
             rightPanel.Controls.Add(BuildResourcesPanel());
-            rightPanel.Controls.Add(BuildLogPanel());
             split.Panel2.Controls.Add(rightPanel);
             // SplitterDistance 留到 OnLoad 做（此刻控件尚无尺寸）
 
             Controls.Add(split);
+            split.BringToFront();
 
             FormClosing += delegate(object s, FormClosingEventArgs e)
             {
@@ -318,6 +321,7 @@ namespace ValriNo.App
             }
 
             pnl.Controls.Add(grid);
+            grid.BringToFront();
             return pnl;
         }
 
@@ -348,6 +352,7 @@ namespace ValriNo.App
                 BorderStyle = BorderStyle.None
             };
             bp.Controls.Add(_log);
+            _log.BringToFront();
             return bp;
         }
 
@@ -489,6 +494,7 @@ namespace ValriNo.App
 
             page.Tag = lv;
             page.Controls.Add(lv);
+            lv.BringToFront();
             _tabs.TabPages.Add(page);
         }
 
@@ -867,7 +873,10 @@ namespace ValriNo.App
             long needBytes = Workspace.EstimateNeedBytes(entry.Size);
             _workspace = Workspace.PlanWorkspace(needBytes, out _workspaceOnSystem, delegate(string s) { Report(-1, s); });
 
-            string ariaExe = Aria2Downloader.EnsureAria2(_workspace, delegate(string s) { Report(-1, s); });
+            // 先确保本机 aria2; 失败则改用内置下载引擎
+            string ariaExe = "";
+            try { ariaExe = Aria2Downloader.EnsureAria2(_workspace, delegate(string s) { Report(-1, s); }); }
+            catch (Exception ea) { Report(-1, "aria2 不可用, 将改用内置下载引擎: " + ea.Message); }
 
             // [0] 系统镜像 (必须成功)
             string imageFile = SafeFileName(entry.Filename);
@@ -930,9 +939,9 @@ namespace ValriNo.App
                     continue;
                 }
                 ReportItem(idx, 1, name + ": 开始下载 " + link.Url);
-                ok = Aria2Downloader.DownloadWithPause(
+                ok = Aria2Downloader.DownloadResilient(
                     link.Url, dir, file, aria2,
-                    delegate(double pct, string st) { ReportItem(idx, (int)pct, name + ": " + st); },
+                    delegate(DownloadProgressInfo pi) { ReportItem(idx, (int)pi.Percent, name + ": " + pi.StatusText); },
                     delegate { return _pauseRequested; });
                 if (ok)
                 {
@@ -994,6 +1003,7 @@ namespace ValriNo.App
             Report(94, "写入自动安装计划 ...");
             string plan = Path.Combine(_workspace, "AutoInstall.ini");
             WritePlan(plan, disk, part, pb);
+            PeBoot.SetPeDefault(pb.PeGuid, delegate(string s) { Report(-1, s); });
 
             Report(98, "全部准备完成!");
         }

@@ -316,12 +316,17 @@ namespace ValriNo.Tests
         public void J17_InstallCentreOpensWithATabPerFamilyListingTheStandInEntries()
         {
             StandIn.Up();
-            string[] tabs = null; string title = null;
+            string[] tabs = null; string title = null; int[] tops = null;
             List<string> seen = Answering(delegate
             {
                 using (InstallCenterForm c = new InstallCenterForm())
                 {
                     c.Show(); Application.DoEvents();
+                    // docked Fill controls leave their siblings room: tab strip under header (66) and toolbar (44), list
+                    // under its count line, log under its heading
+                    Func<Control, int> top = x => { int y = 0; for (; x != c; x = x.Parent) y += x.Top; return y; };
+                    TabControl tc = (TabControl)Get(c, "_tabs");
+                    tops = new[] { top(tc), ((Control)tc.TabPages[0].Tag).Top, ((Control)Get(c, "_log")).Top };
                     tabs = ((TabControl)Get(c, "_tabs")).TabPages.Cast<TabPage>().Select(p => p.Text + ":"
                         + string.Join(",", ((ListView)p.Tag).Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[2].Text))).ToArray();
                     title = ((Label)Get(c, "_lblTitle")).Text;
@@ -332,6 +337,24 @@ namespace ValriNo.Tests
             Assert.Equal(new[] { "Windows 11:Windows 11 23H2 64位 专业版 WIM", "Windows 10:Windows 10 22H2 64位 专业版 WIM",
                 "Windows 7:Windows 7 SP1 64位 旗舰版 ESD" }, tabs);
             Assert.Equal("Windows 11 23H2 64位 专业版", title);   // first entry selected and detailed
+            Assert.Equal(new[] { 110, 30, 60 }, tops);
+        }
+
+        [Fact]
+        public void J17_InstallCentreDownloadCompletesWithoutAria2()
+        {
+            StandIn.Up();
+            string dir = TempDir();
+            using (InstallCenterForm c = new InstallCenterForm())
+            {
+                c.Show(); Application.DoEvents();
+                OsEntry e = (OsEntry)Get(c, "_current");
+                // DownloadAll passes "" when EnsureAria2 fails (no aria2c.exe in this tree)
+                Call(c, "DownloadOne", 0, "系统镜像", dir, e.Filename, e.Links, e.Links.Md5, true, "");
+                byte[] want = File.ReadAllBytes(Path.Combine(StandIn.DataDir, "files", e.Filename));
+                Assert.Equal(want, File.ReadAllBytes(Path.Combine(dir, e.Filename)));
+                c.Close();
+            }
         }
 
         // ---------------- rules ----------------
