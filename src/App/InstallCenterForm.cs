@@ -965,7 +965,14 @@ namespace ValriNo.App
             ReportItem(idx, 90, name + ": 下载完成, 正在校验 MD5 ...");
             if (md5 != null && md5.Trim().Length > 0)
             {
-                Md5Helper.Verify(outPath, md5, delegate(double p) { ReportItem(idx, 90 + (int)(p * 10), null); });
+                try { Md5Helper.Verify(outPath, md5, delegate(double p) { ReportItem(idx, 90 + (int)(p * 10), null); }); }
+                catch
+                {
+                    if (essential) throw;
+                    ReportItem(idx, 0, name + ": MD5 校验失败(已跳过)");
+                    try { File.Delete(outPath); } catch { }
+                    return;
+                }
             }
             else
             {
@@ -1073,7 +1080,10 @@ namespace ValriNo.App
                 sb.AppendLine("PeEntryGuid=" + pb.PeGuid);
                 sb.AppendLine("SdiEntryGuid=" + pb.SdiGuid);
             }
-            byte[] plain = System.Text.Encoding.ASCII.GetBytes(sb.ToString());
+            byte[] plain;
+            // 计划正文按 GBK 编码(同 InstallEngine.WritePlan), 中文镜像名/路径不丢字
+            try { plain = System.Text.Encoding.GetEncoding(936).GetBytes(sb.ToString()); }
+            catch { plain = System.Text.Encoding.ASCII.GetBytes(sb.ToString()); }
             byte[] key = KmPlanCrypto.StorageKey();
             byte[] nonce = KmPlanCrypto.DeriveNonce(key, plain);
             string container = KmPlanCrypto.SealText(key, plain, nonce);

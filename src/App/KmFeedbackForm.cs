@@ -462,7 +462,8 @@ namespace ValriNo.App
                     try
                     {
                         Stream dib = data.GetData(DataFormats.Dib) as Stream;
-                        if (dib != null) using (dib) img = Image.FromStream(dib);
+                        // The image is copied, since one read from a stream needs it open.
+                        if (dib != null) using (dib) using (Image raw = Image.FromStream(dib)) img = new Bitmap(raw);
                     }
                     catch { }
                 }
@@ -880,6 +881,8 @@ namespace ValriNo.App
                 _txtDesc.ClearAll();
                 ClearShots();
                 ClearTip();
+                // A draft saved by closing the window during the upload is already submitted.
+                _draftTitle = ""; _draftDesc = ""; _draftShots.Clear();
 
                 // 显示成功提示
                 _tipOk.Text = "反馈已提交，感谢你的帮助！";
@@ -927,15 +930,17 @@ namespace ValriNo.App
             KmApiClient c = _client; if (c == null) c = new KmApiClient();
 
             List<string> urls = new List<string>();
-            for (int i = 0; i < _paths.Count; i++)
+            // Pump lets a tile be removed meanwhile: the screenshots are those of the click.
+            string[] shots = _paths.ToArray();
+            for (int i = 0; i < shots.Length; i++)
             {
-                ShowProgress("正在上传截图 " + (i + 1) + "/" + _paths.Count + "...");
+                ShowProgress("正在上传截图 " + (i + 1) + "/" + shots.Length + "...");
                 Pump();
-                byte[] data = File.ReadAllBytes(_paths[i]);
+                byte[] data = File.ReadAllBytes(shots[i]);
                 // The size is checked again on the bytes actually read, in case the file grew
                 // after the earlier check.
                 if (data.Length > MaxShotBytes) return "单张截图不能超过 5MB";
-                KmApiResponse up = c.UploadFeedbackImage(System.IO.Path.GetFileName(_paths[i]), data);
+                KmApiResponse up = c.UploadFeedbackImage(System.IO.Path.GetFileName(shots[i]), data);
                 if (up == null) return "上传截图失败: 无响应";
                 if (!up.BusOk) return "上传截图失败: " + up.ErrorText();
                 // A missing or unparsable body yields an empty URL, which is reported below as the

@@ -49,10 +49,10 @@ namespace ValriNo.App
                 btnOk.Height = 38;
                 // Centres the 130-wide button in the 500-wide client area: (500 - 130) / 2 = 185.
                 btnOk.Left = (ClientSize.Width - 130) / 2;
-                // The table starts at y = 124 and 12 rows of 25 end at y = 424, which overlaps
-                // this button at 416. Adding brands means enlarging ClientSize and moving the
-                // button down.
-                btnOk.Top = 416;
+                // The table starts at y = 124 and 12 rows of 25 end at y = 424, just above this
+                // button at 428. Adding brands means enlarging ClientSize and moving the button
+                // down.
+                btnOk.Top = 428;
                 btnOk.BackColor = Color.FromArgb(0, 116, 214);
                 btnOk.ForeColor = Color.White;
                 btnOk.FlatStyle = FlatStyle.Flat;

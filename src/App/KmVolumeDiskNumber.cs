@@ -336,8 +336,8 @@ namespace ValriNo.App
             static string Field(string s, int start)
             {
                 int i = start;
-                while (i < s.Length && s[i] != '_' && s[i] != '#' && s[i] != '&') i++;
-                // No '_' can remain after the scan, so this Replace never changes anything.
+                while (i < s.Length && s[i] != '#' && s[i] != '&') i++;
+                // The device path writes a name's spaces as '_'.
                 return s.Substring(start, i - start).Replace('_', ' ');
             }
 

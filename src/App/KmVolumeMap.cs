@@ -171,7 +171,7 @@ namespace ValriNo.App
                         // Letters are always "X:", so a substring check is enough to skip
                         // duplicates. A letterless volume never adds to an existing entry.
                         if (letter.Length > 0 && existing.IndexOf(letter, StringComparison.Ordinal) < 0)
-                            acc[disk] = existing + " " + letter;
+                            acc[disk] = existing.Length > 0 ? existing + " " + letter : letter;
                     }
                     else
                         acc[disk] = letter;

@@ -346,9 +346,9 @@ namespace ValriNo.App {
         // row, and the result is clamped to 0..maxScroll.
         int maxScroll=Math.Max(0,_cats[_cat].Count-4);
         _scroll=Math.Max(0,Math.Min(maxScroll,_scroll+(e.Delta<0?1:-1)));
-        // Keep the selection from sitting above the visible rows. A selection below them is left
-        // as it is.
-        if (_selRow<_scroll) _selRow=_scroll;
+        // Keep the selection from sitting above the visible rows. A selection below them, or none
+        // (-1), is left as it is.
+        if (_selRow>=0 && _selRow<_scroll) _selRow=_scroll;
       } else if (_page==5) {
         int maxS=Math.Max(0,_usbSysList.Count-4);
         _usbSysScroll=Math.Max(0,Math.Min(maxS,_usbSysScroll+(e.Delta<0?1:-1)));

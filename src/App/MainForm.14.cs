@@ -306,7 +306,7 @@ namespace ValriNo.App
                         Log("freebytes=" + free);
                         // A free-space result of -1 (unknown drive or query failure) skips the
                         // check entirely, so the copy proceeds without a space guard.
-                        if (free > 0) {
+                        if (free >= 0) {
                             long needTotal = 0; for (int i = 0; i < _names.Count; i++) needTotal += _itemBytes[i];
                             long budget = free;
                             StringBuilder over = new StringBuilder();

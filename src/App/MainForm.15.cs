@@ -125,7 +125,8 @@ namespace ValriNo.App
             private Rectangle CellR(int i) { int col = i % 2; int row = i / 2; return new Rectangle(22 + col * 284, RowsTop + row * RowH, ColW, RowH); }
             /// <summary>
             /// Items 5 and 6 are never drawn or hit-tested, yet they are still counted in the grid,
-            /// so their cells stay empty. Select-all and select-none still change them.
+            /// so their cells stay empty. Select-all leaves them as the select page set them; select-none
+            /// clears them.
             /// </summary>
             private static bool IsDupOption(int i) { return i == 5 || i == 6; }
             private static int NextVisible(int from)
@@ -161,7 +162,7 @@ namespace ValriNo.App
                 int h = Hit(p);
                 if (h >= 0 && h < 15) { Check[h] = !Check[h]; Relayout(); Invalidate(); return; }
                 if (h == SideW || h == 103) { Close(); return; }
-                if (h == 101) { for (int i = 0; i < 15; i++) Check[i] = true; Relayout(); Invalidate(); return; }
+                if (h == 101) { for (int i = 0; i < 15; i++) if (!IsDupOption(i)) Check[i] = true; Relayout(); Invalidate(); return; }
                 if (h == 102) { for (int i = 0; i < 15; i++) Check[i] = false; Relayout(); Invalidate(); return; }
                 // Apply only sets the Applied flag and repaints; the window stays open, and the
                 // caller has to read Applied, Check and PowerPlan.
@@ -305,11 +306,12 @@ namespace ValriNo.App
                     int h = -1;
                     if (PtIn(e.Location, _closeR)) h = 90; else if (PtIn(e.Location, _rowR)) h = 91; else if (PtIn(e.Location, _setBtn)) h = 92;
                     // 下拉列表的悬停跟踪
+                    int dropHover0 = _dropHover;
                     if (_dropOpen) { Rectangle dl = DropRect(); if (dl.Contains(e.Location)) { int li = _dropTop + (e.Location.Y - dl.Y - 1) / 27; _dropHover = li >= 0 && li < _items.Count ? li : -1; } else _dropHover = -1; }
                     else _dropHover = -1;
-                    // The cursor changes and the window repaints only when the hovered region
-                    // changes, so constant mouse moves do not cause constant repaints.
-                    if (h != _hover) { _hover = h; Cursor = h >= 0 ? Cursors.Hand : Cursors.Default; Invalidate(); }
+                    // The cursor changes and the window repaints only when the hovered region or
+                    // list row changes, so constant mouse moves do not cause constant repaints.
+                    if (h != _hover || _dropHover != dropHover0) { _hover = h; Cursor = h >= 0 ? Cursors.Hand : Cursors.Default; Invalidate(); }
                 };
                 MouseUp += (s, e) => { bool drag = _dragging; _mayDrag = false; _dragging = false; if (e.Button == MouseButtons.Left && !drag) ClickUp(e.Location); };
                 MouseWheel += (s, e) =>

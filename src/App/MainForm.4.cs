@@ -77,9 +77,8 @@ namespace ValriNo.App {
                         int txtW = TextRenderer.MeasureText(g, txt, fTxt, new Size(int.MaxValue, 24), TextFormatFlags.NoPadding).Width;
                         // Only labels whose measured width exceeds the label rectangle get a hover
                         // rectangle; _tipTxt and _tipCount are filled for every row, so tip slots
-                        // stay aligned with row index. A slot that fits keeps whatever rectangle
-                        // it already held.
-                        if (txtW > lblRc.Width) _tipRc[_tipCount] = lblRc;
+                        // stay aligned with row index. A slot that fits gets an empty rectangle.
+                        _tipRc[_tipCount] = txtW > lblRc.Width ? lblRc : Rectangle.Empty;
                         _tipTxt[_tipCount] = txt;
                         _tipCount++;
                     } catch { }

@@ -407,8 +407,8 @@ namespace ValriNo.App
                         {
                             string model = "";
                             // The model may be an empty string when WMI reported no Model for that
-                            // disk.
-                            byIndex.TryGetValue(disk, out model);
+                            // disk, or listed no such disk.
+                            if (!byIndex.TryGetValue(disk, out model)) model = "";
                             map[char.ToUpperInvariant(vol[0])] = model;
                         }
                     }

@@ -130,8 +130,8 @@ namespace ValriNo.App
                 // that a callback error cannot abort a copy that has already completed.
                 try { if (onFlush != null) onFlush(); } catch {}
                 // Flush(true) asks the OS to write the data through to the device, not just into
-                // the cache. This matters before a removable drive is ejected.
-                try { d.Flush(true); } catch {}
+                // the cache. This matters before a removable drive is ejected, so a failure fails the copy.
+                d.Flush(true);
             }
         }
         private static string CopyDirWithProgress(string srcRoot, string dstRoot, Action<int, string> onProg)

@@ -338,7 +338,7 @@ namespace ValriNo.App
             if (!double.TryParse(s.Substring(0, i), out n)) return 0;
             string u = s.Substring(i).Trim().ToUpperInvariant();
             double f;
-            if (u.StartsWith("TB")) f = 1024.0 * 1024 * 1024 * 1024;
+            if (u.StartsWith("TB") || u.StartsWith("T")) f = 1024.0 * 1024 * 1024 * 1024;
             else if (u.StartsWith("GB") || u.StartsWith("G")) f = 1024.0 * 1024 * 1024;
             else if (u.StartsWith("MB") || u.StartsWith("M")) f = 1024.0 * 1024;
             else if (u.StartsWith("KB") || u.StartsWith("K")) f = 1024.0;

@@ -213,12 +213,14 @@ namespace ValriNo.App {
                         }
                     } else err = "制作前准备: 未取得 PE 文件(10PE 已下载但本地未找到 .wim)。";
 
-                    if (err.Length == 0) {
+                    // Preparation succeeded when err names the staging directory; each branch below
+                    // clears it before going on, so an empty err again means success.
+                    if (err.Length > 0 && Directory.Exists(err)) {
                         bool cancelled = false;
                         InstallResult r = null;
-                        if (err.Length == 0 && err != null && err.Length > 0 && Directory.Exists(err)) {
+                        if (err != null && err.Length > 0 && Directory.Exists(err)) {
                             if (File.Exists(InstallEngine.LmtPeStg(err)) || File.Exists(InstallEngine.LmtPeAbStg(err))) {
-                                r = new InstallResult(); r.FinalPathEfi = err; eng.StagingEfi = err;
+                                r = new InstallResult(); r.FinalPathEfi = err; eng.StagingEfi = err; err = "";
                             } else {
                                 try { wait.SetMain("正在同步PE文件..."); } catch { }
                                 wait.HideUsbCancelButton();
@@ -230,6 +232,7 @@ namespace ValriNo.App {
                                 // The diagnostics file is written to the root of the workspace
                                 // drive, for example "D:\" for a workspace under "D:\work".
                                 WriteLmtDiagFile(Path.GetPathRoot(eng.WorkspaceRoot ?? Environment.CurrentDirectory) ?? "");
+                                err = "";
                                 try {
                                     r = eng.PrepareUsbDrive(disk);
                                 } catch (Exception ex) {

@@ -181,6 +181,7 @@ namespace ValriNo.App
                 null, "开始升级", "取消");
             if (!go) return;
 
+            _usbMaking = true; // 升级中, 防重复触发
             RoundWaitForm wait = new RoundWaitForm(this, "正在无损升级PE中，请等待...");
             wait.Show();
             Thread worker = new Thread(delegate()
@@ -286,6 +287,7 @@ namespace ValriNo.App
             // form, so this method returns only after the result box is dismissed.
             while (!wait.IsDisposed && wait.Visible) { Application.DoEvents(); Thread.Sleep(50); }
             try { wait.Dispose(); } catch { }
+            _usbMaking = false;
         }
 
         // 把内置的 7za.exe 释放到 %LOCALAPPDATA%\ValriNo\bin, 已存在就直接复用

@@ -268,14 +268,14 @@ namespace ValriNo.App
             {
                 try
                 {
-                    // The folder is always <letter>:\KMOS. If creation fails, SelectedDir keeps
-                    // its previous value, yet the dialog still returns OK.
+                    // The folder is always <letter>:\KMOS. If creation fails, the dialog stays
+                    // open and SelectedDir keeps its previous value.
                     string dir = _items[_sel].Letter + ":\\KMOS";
                     Directory.CreateDirectory(dir);
                     SelectedDir = dir;
+                    DialogResult = DialogResult.OK;
                 }
                 catch { }
-                DialogResult = DialogResult.OK;
             }
         }
 

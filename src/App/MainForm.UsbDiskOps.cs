@@ -20,7 +20,9 @@ namespace ValriNo.App
         private static ProcResult RunDiskpartLines(List<string> lines)
         {
             string path = Path.Combine(Path.GetTempPath(), "km_diskpart.txt");
-            try { File.WriteAllLines(path, lines.ToArray(), Encoding.ASCII); } catch { }
+            // An unwritten script is not run: the file may still hold an earlier run's script.
+            try { File.WriteAllLines(path, lines.ToArray(), Encoding.ASCII); }
+            catch (Exception ex) { ProcResult fail = new ProcResult(); fail.ExitCode = -3; fail.Append("写入 diskpart 脚本失败: " + ex.Message); return fail; }
             // 936 is passed as the output code page, which is the Simplified Chinese ANSI code
             // page used to read diskpart's output.
             return ProcessRunner.Run("diskpart.exe", "/s \"" + path + "\"", null, 0, 936);

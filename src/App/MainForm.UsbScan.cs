@@ -145,7 +145,7 @@ namespace ValriNo.App
                     char L = char.ToUpperInvariant(d.Name[0]);
                     bool removable = d.DriveType == DriveType.Removable;
                     string model = "";
-                    models.TryGetValue(L, out model);
+                    if (!models.TryGetValue(L, out model)) model = "";
                     // Fixed drives are listed only while the removable-disk toggle is on and the
                     // model map has an entry for that letter.
                     bool

@@ -229,6 +229,17 @@ namespace ValriNo.Tests
             Assert.DoesNotContain("PeEntryGuid=", text2);
             Assert.Contains("InjectDrivers=1", text2);
 
+            // the install centre seals its plan the same way, a Chinese image name and workspace kept
+            StandIn.Up();
+            using (InstallCenterForm c = new InstallCenterForm())
+            {
+                c.Show(); Application.DoEvents();
+                Set(c, "_workspace", "D:\\系统"); Set(c, "_downloadedImage", "D:\\系统\\中文版.wim");
+                Call(c, "WritePlan", plan, 1, 3, null);
+                string text3 = Encoding.GetEncoding(936).GetString(Open(File.ReadAllText(plan, Encoding.ASCII)));
+                Assert.Contains("Workspace=D:\\系统" + Environment.NewLine + "ImageFile=D:\\系统\\中文版.wim" + Environment.NewLine, text3);
+            }
+
             byte[] body = Convert.FromBase64String(container.Substring(7));
             for (int i = 0; i < body.Length; i += 17)
             {

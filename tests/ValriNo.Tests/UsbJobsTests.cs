@@ -146,6 +146,23 @@ namespace ValriNo.Tests
                 Click(f, 515, 525);                                    // 仅制作启动U盘: the ticked letter maps to no disk
                 Assert.Equal(new[] { "一键制作U盘: 请选择需要下载的系统。", "一键制作U盘: 请先在列表中勾选一个U盘/移动硬盘。" }, seen.Skip(1).ToArray());
                 Assert.False((bool)Get(f, "_usbMaking"));
+
+                // 无损升级 with a PE in the download folder; clicked again while it runs (its wait form up): ignored
+                string dl = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "km_t5_" + Guid.NewGuid().ToString("N"))).FullName;
+                using (FileStream pe = File.Create(Path.Combine(dl, "km10PE64.wim"))) pe.SetLength(100L << 20);
+                Set(f, "_downloadDir", dl);
+                Devs(f).Clear(); Devs(f).Add(Dev('Q', 9)); Sel(f).Clear(); Sel(f).Add('Q');
+                seen.Clear();
+                using (Timer again = new Timer { Interval = 50 })
+                {
+                    again.Tick += delegate { if (Application.OpenForms.Cast<Form>().Any(o => o.GetType().Name == "RoundWaitForm")) { again.Stop(); Call(f, "LosslessUpgradeUsb"); } };
+                    again.Start();
+                    Call(f, "LosslessUpgradeUsb");
+                }
+                Assert.Equal(2, seen.Count);                           // one confirm, one result (no boot partition found here)
+                Assert.StartsWith("无损升级: 无损升级失败:", seen[1]);
+                Quiet(f);
+                Assert.False((bool)Get(f, "_usbMaking"));
             }
         }
 
@@ -273,6 +290,12 @@ namespace ValriNo.Tests
             Assert.Equal(head + "convert mbr|create partition primary|select partition 1|format fs=ntfs quick label=KMPE|active|assign|exit",
                 s("DiskpartScript", new object[] { 3, "" }));
             Assert.EndsWith("|active|assign letter=K|exit", s("DiskpartScript", new object[] { 3, "K" }));
+
+            // a script that cannot be written is not run: diskpart would read an earlier run's file
+            string path = Path.Combine(Path.GetTempPath(), "km_diskpart.txt");
+            File.Delete(path); Directory.CreateDirectory(path);
+            try { Assert.StartsWith("写入 diskpart 脚本失败: ", ((ProcResult)Call(typeof(MainForm), "RunDiskpartLines", new List<string> { "exit" })).OutputText); }
+            finally { Directory.Delete(path); }
         }
 
         [Fact]

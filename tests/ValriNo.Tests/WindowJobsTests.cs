@@ -129,6 +129,16 @@ namespace ValriNo.Tests
                     Assert.Equal(cats[i].Count > 0 ? 0 : -1, Get(f, "_selRow"));
                     Assert.Equal(cats[i].Count > 0, Paint(f).GetPixel(5, 262).ToArgb() == Color.FromArgb(151, 209, 237).ToArgb());   // first row drawn selected
                 }
+                // the advanced dialog's select-all ticks its own items, not the select page's hidden 清空其它硬盘 (5) and 6
+                Answering(() => Click(f, Rc("RcOptMoreSet")), o => o.Text != "其他优化设置" ? null : (Action)delegate
+                {
+                    Rectangle all = (Rectangle)Get(o, "_rAll");
+                    Call(o, "ClickUp", new Point(all.X + 5, all.Y + 5));
+                    o.Close();
+                });
+                bool[] more = (bool[])Get(f, "_optMoreCheck");
+                Assert.Equal(13, more.Count(b => b));
+                Assert.False(more[5] || ((bool[])Get(f, "_optMsdn"))[2]);
                 Click(f, Rc("RcBack"));
                 Assert.Equal(0, Get(f, "_page"));
 
@@ -353,6 +363,9 @@ namespace ValriNo.Tests
                 Call(c, "DownloadOne", 0, "系统镜像", dir, e.Filename, e.Links, e.Links.Md5, true, "");
                 byte[] want = File.ReadAllBytes(Path.Combine(StandIn.DataDir, "files", e.Filename));
                 Assert.Equal(want, File.ReadAllBytes(Path.Combine(dir, e.Filename)));
+                // an optional pack whose MD5 does not match is skipped (and removed), the install goes on
+                Call(c, "DownloadOne", 2, "网卡驱动", dir, "netdrv.exe", e.Links, "0123456789ABCDEF0123456789ABCDEF", false, "");
+                Assert.False(File.Exists(Path.Combine(dir, "netdrv.exe")));
                 c.Close();
             }
         }
