@@ -84,10 +84,9 @@ namespace ValriNo.Core {
                 string id = (string)objRef["Id"];
                 if (string.IsNullOrEmpty(id)) throw new Exception("创建 PE 启动项失败: 未返回 GUID");
                 // The description is set through a freshly opened instance, because the reference
-                // returned by CreateObject is not bound for method calls. This obj is never
-                // disposed here.
-                ManagementObject obj = OpenObject(store, id);
-                SetString(obj, ElementDescription, description);
+                // returned by CreateObject is not bound for method calls.
+                using (ManagementObject obj = OpenObject(store, id))
+                    SetString(obj, ElementDescription, description);
                 if (log != null) log("PE 启动项已创建: " + id);
                 return id;
             } finally { store.Dispose(); }

@@ -431,10 +431,11 @@ namespace ValriNo.Core
                 // 魔数: "MSWIM"
                 if (hdr[0] != 0x4D || hdr[1] != 0x53 || hdr[2] != 0x57 ||
                     hdr[3] != 0x49 || hdr[4] != 0x4D) return false;
-                UInt32 offLow = BitConverter.ToUInt32(hdr, 0x0C);
-                UInt32 sizeLow = BitConverter.ToUInt32(hdr, 0x10);
-                if (offLow == 0 || sizeLow == 0) return false;
-                if ((long)offLow + (long)sizeLow > fi.Length) return false;
+                // 资源查找表的资源头(0x30): 7 字节大小 + 1 字节标志, 其后 8 字节偏移
+                long resSize = BitConverter.ToInt64(hdr, 0x30) & 0x00FFFFFFFFFFFFFFL;
+                long resOff = BitConverter.ToInt64(hdr, 0x38);
+                if (resOff <= 0 || resSize == 0) return false;
+                if (resOff + resSize > fi.Length) return false;
                 return true;
             }
             catch { return false; }

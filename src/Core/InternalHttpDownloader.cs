@@ -115,8 +115,9 @@ namespace ValriNo.Core
                                 if (rd <= 0) break;
                                 sLen += rd;
                             }
+                            // A resumed (206) body starts mid-file, so only a whole body is sniffed by its first byte.
                             bool isHtml = ct.IndexOf("text/html", StringComparison.Ordinal) >= 0 ||
-                                          (sLen > 0 && (sniff[0] == '<' || sniff[0] == 0xEF));
+                                          (sLen > 0 && resp.StatusCode != HttpStatusCode.PartialContent && (sniff[0] == '<' || sniff[0] == 0xEF));
                             if (isHtml)
                             {
                                 if (!clientGotCookie && sLen > 0)
@@ -180,7 +181,7 @@ namespace ValriNo.Core
                                     if (n <= 0) break;
                                     fs.Write(buf, 0, n);
                                     got += n;
-                                    long now = Environment.TickCount;
+                                    long now = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
                                     if (progress != null && (now - lastT) >= 200)
                                     {
                                         double spd = 0;

@@ -98,15 +98,15 @@ namespace ValriNo.Core
                 ZipExtractor.ExtractTo(zipTmpS, outDir);
                 try { File.Delete(zipTmpS); } catch { }
 
-                // The tag is written before the bin/ud/efi check, so an incomplete extraction
-                // still carries a matching tag; the next run skips re-extraction only if
-                // fbinst.exe exists.
+                // The tag is written before the bin/ud/efi check; an incomplete extraction takes
+                // it away again, so the next run extracts anew.
                 try { File.WriteAllText(tagFile, vTag); } catch { }
 
                 if (!File.Exists(Path.Combine(outDir, "bin\\fbinst.exe"))
                     || !Directory.Exists(Path.Combine(outDir, "ud"))
                     || !Directory.Exists(Path.Combine(outDir, "efi")))
                 {
+                    try { File.Delete(tagFile); } catch { }
                     L("!! 释放内置资源: 解压后三件套不全(bin/ud/efi)");
                     return "";
                 }
@@ -182,6 +182,14 @@ namespace ValriNo.Core
                             if (wimT > iso) isoFresh = false;
                         }
                         catch { }
+                    }
+                    // 底wim 还须是当前配置的版本(体积足够, 配置有 MD5 时一致), 否则 ISO 也是旧版本
+                    if (isoFresh && desiredWim.Length > 0)
+                    {
+                        PeEntry fe = cfg != null && cfg.PeEntries.ContainsKey(peKey) ? cfg.PeEntries[peKey] : null;
+                        string fm = fe != null && fe.Links != null && fe.Links.Md5 != null ? fe.Links.Md5.Trim() : "", got = "";
+                        try { if (fm.Length == 32) got = Md5Helper.Compute(desiredWim, null); } catch { }
+                        if (new FileInfo(desiredWim).Length < MinWimBytes || (fm.Length == 32 && !string.Equals(got, fm, StringComparison.OrdinalIgnoreCase))) isoFresh = false;
                     }
                     // Reuse needs the wim as well, because callers receive it via wimLocal for the
                     // UEFI step; a fresh ISO with no wim still fetches the wim below.

@@ -71,6 +71,8 @@ namespace ValriNo.Core
         /// </summary>
         private readonly Dictionary<string, StagedResult> _results = new Dictionary<string, StagedResult>(StringComparer.OrdinalIgnoreCase);
         private readonly List<Thread> _threads = new List<Thread>();
+        // AddLocal 登记的项: 结果已定, 工作线程不再下载
+        private readonly HashSet<StagingSpec> _localSpecs = new HashSet<StagingSpec>();
         private readonly object _lk = new object();
         private bool _started;
         private int _running;
@@ -128,6 +130,7 @@ namespace ValriNo.Core
             lock (_lk)
             {
                 _specs.Add(s);
+                _localSpecs.Add(s);
                 _results[s.Key] = r;
             }
             L("暂存 " + s.Key + ": 登记既有结果 -> " + (r.Ok ? r.LocalPath : "未取得(" + r.Note + ")"));
@@ -148,7 +151,7 @@ namespace ValriNo.Core
                     try
                     {
                         for (int i = 0; i < _specs.Count; i++)
-                            Work(_specs[i]);
+                            if (!_localSpecs.Contains(_specs[i])) Work(_specs[i]);
                     }
                     finally { Interlocked.Decrement(ref _running); }
                 });

@@ -91,8 +91,9 @@ namespace ValriNo.Core
                 if (v != null)
                 {
                     // The startup body counts only if it carries a non-empty versions array.
-                    // Otherwise the code falls through to a live request, with v still set.
+                    // Otherwise the code falls through to a live request, whose body is parsed.
                     if (FromDict(v, r)) { LogRequestCount(); return r; }
+                    v = null;
                 }
 
                 KmApiResponse resp = api.Post("/api/v1/gateway", "{\"action\":\"versions\"}");
@@ -111,9 +112,8 @@ namespace ValriNo.Core
                 if (resp == null) { r.Error = "接口无响应"; LogVersionDiag("versions 请求失败: " + dbg); return r; }
                 if (!resp.BusOk) { r.Error = resp.ErrorText(); LogVersionDiag("versions 请求失败: " + dbg); return r; }
                 LogVersionDiag("versions 请求成功: " + dbg);
-                // The live response body is parsed only when the startup data gave no version
-                // object. When v came from startup but FromDict failed, FromDict runs on that same
-                // dictionary again, and the response body is not read.
+                // The live response body is parsed here (v is null whenever the startup data gave
+                // no usable version list).
                 if (v == null)
                 {
                     Dictionary<string, object> root = KmJson.Obj(KmJson.TryParse(resp.Body));

@@ -251,6 +251,7 @@ namespace ValriNo.Tests
         [Fact]
         public void SizeTextAndMd5Cache_Rules()
         {
+            KmConfig cfg = LoadStandInConfig();   // before any engine: the server address is read once
             const long G = 1L << 30;
             Assert.Equal((long)(9.2 * G), Workspace.EstimateNeedBytes("约 5.2 GB"));
             Assert.Equal(8 * G, Workspace.EstimateNeedBytes("3G"));          // floor
@@ -288,14 +289,51 @@ namespace ValriNo.Tests
             Assert.False(InstallEngine.TryMd5Cache(stg));
             File.Delete(stg);
             Assert.False(InstallEngine.TryMd5Cache(stg));
+
+            // a WIM is complete when its header's lookup-table resource (size at 0x30, offset at 0x38) lies
+            // within the file; version and flags (0x0C, 0x10) are no range
+            string wim = Path.Combine(dir, "cut.wim");
+            byte[] hdr = new byte[208];
+            Encoding.ASCII.GetBytes("MSWIM").CopyTo(hdr, 0);
+            BitConverter.GetBytes(0x10D00).CopyTo(hdr, 0x0C); BitConverter.GetBytes(0x20082).CopyTo(hdr, 0x10);
+            BitConverter.GetBytes(0x1000L).CopyTo(hdr, 0x30); BitConverter.GetBytes(200L << 20).CopyTo(hdr, 0x38);
+            using (FileStream fs = File.Create(wim)) { fs.Write(hdr, 0, hdr.Length); fs.SetLength(150L << 20); }
+            Func<bool> complete = () => (bool)Call(typeof(InstallEngine), "WimLooksComplete", wim);
+            Assert.False(complete());                              // cut short before its lookup table
+            using (FileStream fs = File.OpenWrite(wim)) fs.SetLength(201L << 20);
+            Assert.True(complete());
+
+            // a result registered by AddLocal is final: the fetcher does not download its spec again
+            StagingFetcher sf = new StagingFetcher(cfg, TempDir(), null, null);
+            StagedResult mine = new StagedResult { LocalPath = src };
+            sf.AddLocal(new StagingSpec { Key = "km10pe", ConfigKey = "km10pe", FileName = "km10PE64.wim" }, mine);
+            sf.Start(); sf.Wait();
+            Assert.True(sf.Get("km10pe") == mine && mine.LocalPath == src && !mine.Downloaded);
+
+            // a built PE ISO is reused only with a local wim of the configured version; an older one is replaced by
+            // a download (whose ISO build then fails here, so the old ISO stays as the fallback)
+            string lmt = TempDir(), stage = TempDir(), iso = Path.Combine(lmt, "ud", "ILMT", "KM10PE.iso"), wimLocal, err;
+            Directory.CreateDirectory(Path.GetDirectoryName(iso));
+            using (FileStream fs = File.Create(iso)) fs.SetLength(60L << 20);
+            using (FileStream fs = File.Create(wim)) fs.SetLength(60L << 20);
+            File.SetLastWriteTimeUtc(wim, File.GetLastWriteTimeUtc(iso).AddHours(-1));
+            Assert.Equal(iso, LmtPrep.EnsurePeIso(lmt, stage, cfg, "km10pe", "10PE", "km10PE64.wim", "iso10", "winpe_x64.wim", "KM10PE.iso",
+                wim, false, null, null, out wimLocal, out err).Replace('\\', '/'));
+            Assert.Equal(Path.Combine(stage, "km10PE64.wim"), wimLocal);
+            Assert.Equal(cfg.PeEntries["km10pe"].Links.Md5.ToUpperInvariant(), Md5Of(wimLocal));
+        }
+
+        static KmConfig LoadStandInConfig()
+        {
+            StandIn.Up();
+            string src, err;
+            return KmConfigSource.Load(null, null, out src, out err);
         }
 
         [Fact]
         public void RunPeOnly_Md5FailCountStopsDownload_BadLocalCopyIsReplaced()
         {
-            StandIn.Up();
-            string src, err;
-            KmConfig cfg = KmConfigSource.Load(null, null, out src, out err);
+            KmConfig cfg = LoadStandInConfig();
             string md5 = cfg.PeEntries["km10pe"].Links.Md5, dir = TempDir(), pe = Path.Combine(dir, "km10PE64.wim");
             InstallEngine e = new InstallEngine();
             e.Log = delegate(string s) { }; e.Progress = delegate(int p) { };

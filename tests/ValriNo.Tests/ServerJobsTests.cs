@@ -84,6 +84,17 @@ namespace ValriNo.Tests
             Assert.Equal("", u.CurrentVersion);
             Assert.Equal("http://127.0.0.1:18790/files/soft/ValriNo_v1.0.1.exe", u.BestDownloadUrl);
             Assert.Equal(Md5Of(Path.Combine(StandIn.DataDir, "files", "soft", "ValriNo_v1.0.1.exe")), u.Md5);
+
+            // a startup reply whose version object has no list: the live "versions" reply is read instead
+            // (set by reflection: naming the field here would read KM_API_BASE when this method is compiled)
+            System.Reflection.FieldInfo body = typeof(KmApiClient).GetField("StartupBody");
+            object startup = body.GetValue(null);
+            try
+            {
+                body.SetValue(null, "{\"version\":{\"latestVersion\":\"1.0.1\"}}");
+                Assert.Equal(new[] { "1.0.0", "1.0.1" }, KmSoftVersion.Resolve().Versions.Select(v => v.Version).ToArray());
+            }
+            finally { body.SetValue(null, startup); }
         }
 
         [Fact]
@@ -153,6 +164,17 @@ namespace ValriNo.Tests
             Assert.True(Aria2Downloader.DownloadResilient(pe.Links.Links[0].Url, dir, pe.Filename, "", null, () => false));
             Md5Helper.Verify(target, pe.Links.Md5);
             Assert.False(File.Exists(target + ".kmresume"));
+
+            // the resumed part of a binary file may begin with '<': it is no web page
+            byte[] bin = new byte[3000];
+            for (int i = 0; i < bin.Length; i++) bin[i] = (byte)(i * 7);
+            bin[1000] = (byte)'<';
+            File.WriteAllBytes(Path.Combine(StandIn.DataDir, "files", "lt.bin"), bin);
+            string lt = Path.Combine(dir, "lt.bin"), err;
+            File.WriteAllBytes(lt, bin.Take(1000).ToArray());
+            File.WriteAllText(lt + ".kmresume", "1000");
+            Assert.True(InternalHttpDownloader.Download(pe.Links.Links[0].Url.Replace(pe.Filename, "lt.bin"), lt, null, () => false, out err), err);
+            Assert.Equal(bin, File.ReadAllBytes(lt));
         }
 
         // ---------------- rules ----------------
