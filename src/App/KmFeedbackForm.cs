@@ -702,7 +702,7 @@ namespace ValriNo.App
             int d = radius * 2;
             // When the corner diameter does not fit inside the rectangle, a plain rectangle is
             // returned instead of overlapping arcs.
-            if (d <= 0 || rc.Width <= d || rc.Height <= d)
+            if (d <= 0 || rc.Width < d || rc.Height < d)
             {
                 path.AddRectangle(rc);
                 return path;
@@ -770,6 +770,7 @@ namespace ValriNo.App
                 try { if (kv.Value != null) kv.Value.Dispose(); } catch { }
             }
             _thumbs.Clear();
+            foreach (Control c in _items.Values) { try { c.Dispose(); } catch { } }
             _items.Clear();
             _paths.Clear();
             UpdateCount();

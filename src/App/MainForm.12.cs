@@ -687,7 +687,7 @@ namespace ValriNo.App
                 int trayTop = cupY + band + r;
                 // The tray top is band + r below the cup top, which is the lowest point of the
                 // bottom arc. The tray is 4·s wider than the cup on each side.
-                g.FillEllipse(new SolidBrush(cupRim), cupX - (int)(4f * s), trayTop, w + (int)(8f * s), (int)(7f * s));
+                using (SolidBrush tray = new SolidBrush(cupRim)) g.FillEllipse(tray, cupX - (int)(4f * s), trayTop, w + (int)(8f * s), (int)(7f * s));
 
                 // —— 杯身梯形 + 底部半圆 ——
                 using (GraphicsPath path = new GraphicsPath())

@@ -431,7 +431,8 @@ namespace ValriNo.App
                     if (!Directory.Exists(lp)) Directory.CreateDirectory(lp);
                     return;
                 }
-                if (Nat.GetFileAttributes(lp) == INVALID_ATTRS) Nat.CreateDirectory(lp, IntPtr.Zero);
+                if (Nat.GetFileAttributes(lp) == INVALID_ATTRS && !Nat.CreateDirectory(lp, IntPtr.Zero))
+                    throw new IOException("Win32 CreateDirectory 失败, 错误码 " + Marshal.GetLastWin32Error());
             }
             /// 短路径走 File.Copy, 长路径走 Win32 CopyFile
             static void CopyFileTo(string src, string dst) {

@@ -755,9 +755,7 @@ namespace ValriNo.App
                 foreach (string p in all)
                 {
                     string lower = Path.GetFileName(p).ToLowerInvariant();
-                    // The "7p" match also drops any name that merely contains those two letters,
-                    // not only 7PE images.
-                    if (lower.Contains("7pe") || lower.Contains("7p")) continue;          // 7PE 不要
+                    if (lower.Contains("7pe")) continue;          // 7PE 不要
                     // Names with "pe64" are always preferred. Other km or pe names are considered
                     // only when no 64 name exists, even if those files are larger or newer.
                     if (lower.Contains("km10pe64") || lower.Contains("pe64")) with64.Add(p);

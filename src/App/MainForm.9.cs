@@ -298,16 +298,17 @@ namespace ValriNo.App
                 string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValriNo", "bin");
                 Directory.CreateDirectory(dir);
                 string dst = Path.Combine(dir, "7za.exe");
-                // An existing file is reused without being checked, so a truncated earlier
-                // extraction is also returned.
+                // An existing file is reused without being checked; it is only ever written whole,
+                // through a temp file that is renamed once complete.
                 if (File.Exists(dst)) return dst;
                 Assembly a = Assembly.GetExecutingAssembly();
                 using (Stream s = a.GetManifestResourceStream("7za.exe"))
                 {
                     if (s != null)
                     {
-                        using (FileStream fs = File.Create(dst))
+                        using (FileStream fs = File.Create(dst + ".tmp"))
                         { byte[] bb = new byte[8192]; int r; while ((r = s.Read(bb, 0, bb.Length)) > 0) fs.Write(bb, 0, r); }
+                        File.Move(dst + ".tmp", dst);
                         return dst;
                     }
                 }

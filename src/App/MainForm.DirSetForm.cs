@@ -314,6 +314,7 @@ namespace ValriNo.App
             if (PtIn(e.Location, _closeR)) hv = 90;
             else if (PtIn(e.Location, _rowR)) hv = 91;
             else if (PtIn(e.Location, _setBtn)) hv = 92;
+            int dropHover0 = _dropHover;
             if (_dropOpen)
             {
                 var dr = DropRect();
@@ -326,7 +327,7 @@ namespace ValriNo.App
                 else _dropHover = -1;
             }
             else _dropHover = -1;
-            if (hv != _hover) { _hover = hv; Cursor = (hv >= 0) ? Cursors.Hand : Cursors.Default; Invalidate(); }
+            if (hv != _hover || _dropHover != dropHover0) { _hover = hv; Cursor = (hv >= 0) ? Cursors.Hand : Cursors.Default; Invalidate(); }
         }
 
         private void Form_MouseUp(object s, MouseEventArgs e)

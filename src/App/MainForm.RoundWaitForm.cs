@@ -31,7 +31,12 @@ namespace ValriNo.App
             StartPosition = FormStartPosition.Manual;       // 按当前属主屏幕工作区坐标定位居中
             AutoScaleMode = AutoScaleMode.None;
             ClientSize = new Size(800, 460);
-            if (owner != null) { owner.LocationChanged += delegate { SyncPos(); }; owner.Move += delegate { SyncPos(); }; SyncPos(); }
+            if (owner != null)
+            {
+                EventHandler sync = delegate { SyncPos(); };
+                owner.LocationChanged += sync; owner.Move += sync; SyncPos();
+                Disposed += delegate { owner.LocationChanged -= sync; owner.Move -= sync; };
+            }
             // 4 degrees every 30ms turns the spinner once in about 2.7 seconds.
             _timer = new Timer(); _timer.Interval = 30; _timer.Tick += delegate { _angle = (_angle + 4) % 360; Invalidate(); };
             _timer.Start();
@@ -103,7 +108,8 @@ namespace ValriNo.App
             // Once hints are turned off, later calls are ignored even with an empty string.
             if (_hintOff) return;           // 提示副本关闭则不再更新,避免文案再冒出
             if (_stripParens) s = LmtUsbMaker.NoParenText(s);
-            _hint = s ?? ""; try { if (IsHandleCreated && !IsDisposed) Invalidate(); } catch { }
+            lock (_lk) _hint = s ?? "";
+            try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new MethodInvoker(() => { try { Invalidate(); } catch { } })); } catch { }
         }
         // 提示副本关闭后不再让文案冒出
         public static void SuppressHint(RoundWaitForm f)

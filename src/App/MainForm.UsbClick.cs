@@ -210,6 +210,8 @@ namespace ValriNo.App
                     Thread.Sleep(50);
                 }
                 try { wp.Dispose(); } catch { }
+                if (isoR == null || isoR.ExitCode != 0)
+                    MessageBox.Show("生成ISO失败：\n" + (isoR != null ? isoR.OutputText.Trim() : ""), "ISO格式", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             IsoBurnUsb(isoPath);

@@ -108,15 +108,17 @@ namespace ValriNo.App
         }
         /// <summary>
         /// Scans K through Z and returns exactly `need` free letters, or an empty string if fewer
-        /// are free; a letter that throws on lookup counts as used.
+        /// are free; a letter that throws on lookup, or belongs to a drive that is not ready,
+        /// counts as used.
         /// </summary>
         private static string PickFreeLetters(int need)
         {
             var sb = new StringBuilder();
+            string taken = string.Concat(Environment.GetLogicalDrives()).ToUpperInvariant();
             for (char L = 'K'; L <= 'Z' && sb.Length < need; L++)
             {
                 bool used = false;
-                try { used = Directory.Exists(L + ":\\"); }
+                try { used = Directory.Exists(L + ":\\") || taken.IndexOf(L + ":") >= 0; }
                 catch { used = true; }
                 if (!used) sb.Append(L);
             }

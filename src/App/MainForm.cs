@@ -316,7 +316,7 @@ namespace ValriNo.App
                     // A dialog needs all three of Ok, Force and HasUpdate. _forceShown is set
                     // before the UI call so later ticks and the startup check do not open a second
                     // dialog.
-                    if (up != null && up.Ok && up.Force && up.HasUpdate)
+                    if (up != null && up.Ok && up.Force && up.HasUpdate && !_forceShown)
                     {
                         _forceShown = true;
                         KmUpdateBox.XLog("强制更新: 补次检查命中 force=true, 现在弹窗");
@@ -457,7 +457,7 @@ namespace ValriNo.App
                         }
                         catch { }
                         // 强制更新: 主线程弹更新框
-                        if (upInfo != null && upInfo.Ok && upInfo.Force && upInfo.HasUpdate)
+                        if (upInfo != null && upInfo.Ok && upInfo.Force && upInfo.HasUpdate && !_forceShown)
                         {
                             _forceShown = true;
                             try { InvokeUi(new MethodInvoker(delegate { ShowForcedUpdate(upInfo); })); } catch { }

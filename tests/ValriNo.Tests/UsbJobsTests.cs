@@ -197,18 +197,19 @@ namespace ValriNo.Tests
                 Assert.Equal(new[] { "生成ISO: 请先填写 ISO 保存路径。", "生成ISO: 生成ISO失败：\n未找到PE镜像(请先下载PE)" }, seen.Skip(1).ToArray());
                 Assert.False(File.Exists(iso));
                 path.Text = " " + iso + " ";
-                Click(f, 400, 441);                                    // 一键制作 in ISO mode, no image: build (fails here), no burn
-                Assert.True(!hung && !File.Exists(iso) && seen.Count == 3);
+                Click(f, 400, 441);                                    // 一键制作 in ISO mode, no image: build (fails here, and says so), no burn
+                Assert.True(!hung && !File.Exists(iso) && seen.Count == 4, string.Join(" / ", seen));
+                Assert.StartsWith("ISO格式: 生成ISO失败：\n", seen[3]);
                 path.Text = have;
                 Click(f, 400, 441);                                    // an image: burn confirm (closed = no)
-                Assert.StartsWith("ISO格式: ISO格式将【清空整盘】并重建分区", seen[3]); Assert.Contains("镜像: have.iso", seen[3]);
+                Assert.StartsWith("ISO格式: ISO格式将【清空整盘】并重建分区", seen[4]); Assert.Contains("镜像: have.iso", seen[4]);
                 Call(f, "IsoBurnUsb", iso);
                 Sel(f).Clear();
                 Call(f, "IsoBurnUsb", have);
-                Assert.Equal(new[] { "ISO格式: 未选择有效的 ISO 镜像文件。", "ISO格式: 请先在列表中勾选一个U盘/移动硬盘。" }, seen.Skip(4).ToArray());
+                Assert.Equal(new[] { "ISO格式: 未选择有效的 ISO 镜像文件。", "ISO格式: 请先在列表中勾选一个U盘/移动硬盘。" }, seen.Skip(5).ToArray());
                 Click(f, 300, 207);
                 Click(f, 405, 518);                                    // ISO mode off: no dialog, bar hidden
-                Assert.True(!OwnVisible(bar) && seen.Count == 6);
+                Assert.True(!OwnVisible(bar) && seen.Count == 7);
                 Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), o => o.GetType().Name == "RoundWaitForm");
             }
         }
