@@ -150,6 +150,17 @@ namespace ValriNo.Core
                 string isoPath = Path.Combine(lmtRoot, "ud\\ILMT\\" + isoName);
                 bool isoFresh = false;
                 string desiredWim = "";
+                // 期望的 MD5, 用于 ISO 配套 wim 与本地/暂存缓存 wim 的校验
+                // (与当前配置 MD5 不符说明是旧版本残留, 不能拿去做ISO)
+                string wimWantMd5 = "";
+                try
+                {
+                    PeEntry entMd = cfg != null && cfg.PeEntries.ContainsKey(peKey) ? cfg.PeEntries[peKey] : null;
+                    // An empty or non-32-character MD5 disables hash checks, so cached wims are
+                    // then accepted on size alone.
+                    if (entMd != null && entMd.Links != null) wimWantMd5 = (entMd.Links.Md5 == null) ? "" : entMd.Links.Md5.Trim();
+                }
+                catch { }
 
                 if (!force && File.Exists(isoPath))
                 {
@@ -186,10 +197,9 @@ namespace ValriNo.Core
                     // 底wim 还须是当前配置的版本(体积足够, 配置有 MD5 时一致), 否则 ISO 也是旧版本
                     if (isoFresh && desiredWim.Length > 0)
                     {
-                        PeEntry fe = cfg != null && cfg.PeEntries.ContainsKey(peKey) ? cfg.PeEntries[peKey] : null;
-                        string fm = fe != null && fe.Links != null && fe.Links.Md5 != null ? fe.Links.Md5.Trim() : "", got = "";
-                        try { if (fm.Length == 32) got = Md5Helper.Compute(desiredWim, null); } catch { }
-                        if (new FileInfo(desiredWim).Length < MinWimBytes || (fm.Length == 32 && !string.Equals(got, fm, StringComparison.OrdinalIgnoreCase))) isoFresh = false;
+                        string got = "";
+                        try { if (wimWantMd5.Length == 32) got = Md5Helper.Compute(desiredWim, null); } catch { }
+                        if (new FileInfo(desiredWim).Length < MinWimBytes || (wimWantMd5.Length == 32 && !string.Equals(got, wimWantMd5, StringComparison.OrdinalIgnoreCase))) isoFresh = false;
                     }
                     // Reuse needs the wim as well, because callers receive it via wimLocal for the
                     // UEFI step; a fresh ISO with no wim still fetches the wim below.
@@ -204,17 +214,6 @@ namespace ValriNo.Core
 
                 // ---- 取目标底 wim: 先复用真实存在的(本地候选 / 暂存目录)，否则下载 ----
                 string wim = "";
-                // 同时把期望的 MD5 取出来, 用于本地/暂存缓存 wim 的校验
-                // (与当前配置 MD5 不符说明是旧版本残留, 不能拿去做ISO)
-                string wimWantMd5 = "";
-                try
-                {
-                    PeEntry entMd = cfg != null && cfg.PeEntries.ContainsKey(peKey) ? cfg.PeEntries[peKey] : null;
-                    // An empty or non-32-character MD5 disables hash checks, so cached wims are
-                    // then accepted on size alone.
-                    if (entMd != null && entMd.Links != null) wimWantMd5 = (entMd.Links.Md5 == null) ? "" : entMd.Links.Md5.Trim();
-                }
-                catch { }
 
                 if (!string.IsNullOrEmpty(localCand) && File.Exists(localCand))
                 {

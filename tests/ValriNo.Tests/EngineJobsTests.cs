@@ -251,7 +251,8 @@ namespace ValriNo.Tests
         [Fact]
         public void SizeTextAndMd5Cache_Rules()
         {
-            KmConfig cfg = LoadStandInConfig();   // before any engine: the server address is read once
+            StandIn.Up();
+            KmConfig cfg = ServerJobsTests.LoadConfig();   // for the staging and ISO cases below
             const long G = 1L << 30;
             Assert.Equal((long)(9.2 * G), Workspace.EstimateNeedBytes("约 5.2 GB"));
             Assert.Equal(8 * G, Workspace.EstimateNeedBytes("3G"));          // floor
@@ -323,17 +324,11 @@ namespace ValriNo.Tests
             Assert.Equal(cfg.PeEntries["km10pe"].Links.Md5.ToUpperInvariant(), Md5Of(wimLocal));
         }
 
-        static KmConfig LoadStandInConfig()
-        {
-            StandIn.Up();
-            string src, err;
-            return KmConfigSource.Load(null, null, out src, out err);
-        }
-
         [Fact]
         public void RunPeOnly_Md5FailCountStopsDownload_BadLocalCopyIsReplaced()
         {
-            KmConfig cfg = LoadStandInConfig();
+            StandIn.Up();
+            KmConfig cfg = ServerJobsTests.LoadConfig();
             string md5 = cfg.PeEntries["km10pe"].Links.Md5, dir = TempDir(), pe = Path.Combine(dir, "km10PE64.wim");
             InstallEngine e = new InstallEngine();
             e.Log = delegate(string s) { }; e.Progress = delegate(int p) { };

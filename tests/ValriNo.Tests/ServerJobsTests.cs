@@ -26,7 +26,7 @@ namespace ValriNo.Tests
             return d;
         }
 
-        static KmConfig LoadConfig()
+        internal static KmConfig LoadConfig()
         {
             string src, err;
             KmConfig cfg = KmConfigSource.Load(null, null, out src, out err);
