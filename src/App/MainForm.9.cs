@@ -383,12 +383,12 @@ namespace ValriNo.App
                     {
                         uint readCount;
                         int hr = ist.Read(buf, (uint)buf.Length, out readCount);
-                        // A nonzero HRESULT or a zero-byte read both end the loop, so a stream
-                        // error shows up only as a short file; the final length check catches only
-                        // an empty file.
-                        if (hr != 0 || readCount == 0) break;
+                        // S_FALSE (1) comes with the last, short chunk, so the bytes read are
+                        // written before a nonzero HRESULT ends the loop; a zero-byte read ends it too.
+                        if (readCount == 0) break;
                         fs.Write(buf, 0, (int)readCount);
                         total += readCount;
+                        if (hr != 0) break;
                         if (progress != null)
                         {
                             // Image bytes are mapped onto 10..96 and capped at 97, leaving 98..99
@@ -400,6 +400,8 @@ namespace ValriNo.App
                         }
                     }
                 }
+                // Releasing the image objects lets IMAPI2 close the temp tree's files before it is deleted.
+                foreach (object o in new object[] { stream, res, root, img }) Marshal.ReleaseComObject(o);
                 if (progress != null) progress(99);
                 return File.Exists(targetPath) && new FileInfo(targetPath).Length > 0;
             }
