@@ -508,9 +508,8 @@ namespace ValriNo.Core {
                     ManagementBaseObject dev = (ManagementBaseObject)el["Device"];
                     if (dev == null) throw new Exception("无法读取系统分区设备数据");
                     object path = dev["Path"];
-                    string raw = path == null ? "" : path.ToString();
                     // A null Path is returned as "" rather than thrown.
-                    return raw;
+                    return path == null ? "" : path.ToString();
                 } finally { obj.Dispose(); }
             } finally { store.Dispose(); }
         }

@@ -203,8 +203,7 @@ namespace ValriNo.Core
             LinkInfo pe = PeLinks(cfg, PeKey);
             string peFn = PeFileName(cfg, PeKey, "winpe_km.wim"); // 下载带 .wim 后缀
             DownloadOne(1, "PE 环境", WorkspaceDir, peFn, pe, pe.Md5, true, aria2, PeSizeText(cfg, PeKey));
-            string peLocal = Path.Combine(WorkspaceDir, peFn);
-            PeWimPath = peLocal;
+            PeWimPath = Path.Combine(WorkspaceDir, peFn);
 
             // ---------------- 第 4 步(可选)：网卡驱动 + 增强包 ----------------
             if (DownloadDriver)
@@ -638,7 +637,6 @@ namespace ValriNo.Core
 
             if (!partial && File.Exists(target))
             {
-                Action<double> onVerify = null;
                 long fileLen = new FileInfo(target).Length;
                 if (targetIsWim)
                 {
@@ -673,7 +671,7 @@ namespace ValriNo.Core
                         // 非 .wim 文件: 平台提供 MD5 就比对
                         Log(name + ": 已存在, 校验中...");
                         FireItem(idx, name, 1, fileLen, fileLen, 0, "", "正在校验 " + DisplayName(idx, name) + " ...");
-                        Md5Helper.Verify(target, md5, onVerify = delegate(double p) {
+                        Md5Helper.Verify(target, md5, delegate(double p) {
                             FireItem(idx, name, p * 100, fileLen, fileLen, 0, "", "正在校验 " + DisplayName(idx, name) + " ...");
                         });
                         Log(name + ": 校验成功");

@@ -323,7 +323,7 @@ namespace ValriNo.Core
             {
                 using (SafeFileHandle h = OpenPhysicalDisk(diskNo, false))
                 {
-                    st = (QueryPartitionStyle(h));
+                    st = QueryPartitionStyle(h);
                 }
             }
             catch { st = -1; }

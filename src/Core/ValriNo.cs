@@ -502,8 +502,7 @@ namespace ValriNo.Core
                 md5.TransformFinalBlock(new byte[0], 0, 0);
                 // Produces uppercase hex without separators, e.g. "D41D8CD9...". Verify uppercases
                 // the expected value to match.
-                string hash = BitConverter.ToString(md5.Hash).Replace("-", "");
-                return hash;
+                return BitConverter.ToString(md5.Hash).Replace("-", "");
             }
         }
 
