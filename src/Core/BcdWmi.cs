@@ -572,17 +572,17 @@ namespace ValriNo.Core {
             try {
                 ManagementObject obj = OpenObject(store, objectId);
                 try {
-                    ManagementBaseObject p2 = obj.GetMethodParameters("SetFileDeviceElement");
-                    p2["Type"] = type;
-                    p2["DeviceType"] = deviceType;
+                    ManagementBaseObject p = obj.GetMethodParameters("SetFileDeviceElement");
+                    p["Type"] = type;
+                    p["DeviceType"] = deviceType;
                     // A null path, options or parent path is sent as "". Forward slashes in the
                     // path become backslashes, but no drive prefix is removed here.
-                    p2["Path"] = (pathNoDrive == null ? "" : pathNoDrive).Replace('/', '\\');
-                    p2["AdditionalOptions"] = (additionalOptions == null ? "" : additionalOptions);
-                    p2["ParentDeviceType"] = parentDeviceType;
-                    p2["ParentPath"] = (parentPath == null ? "" : parentPath);
-                    p2["ParentAdditionalOptions"] = "";
-                    obj.InvokeMethod("SetFileDeviceElement", p2, null);
+                    p["Path"] = (pathNoDrive == null ? "" : pathNoDrive).Replace('/', '\\');
+                    p["AdditionalOptions"] = (additionalOptions == null ? "" : additionalOptions);
+                    p["ParentDeviceType"] = parentDeviceType;
+                    p["ParentPath"] = (parentPath == null ? "" : parentPath);
+                    p["ParentAdditionalOptions"] = "";
+                    obj.InvokeMethod("SetFileDeviceElement", p, null);
                 } finally { obj.Dispose(); }
             } finally { store.Dispose(); }
         }

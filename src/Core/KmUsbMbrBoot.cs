@@ -296,11 +296,11 @@ namespace ValriNo.Core
         {
             try
             {
-                string stamp = System.IO.Path.Combine(Path.GetTempPath(), "km_style.txt");
-                File.WriteAllLines(stamp, new string[] { "select disk " + diskNo, "list partition", "exit" }, Encoding.ASCII);
+                string scriptPath = System.IO.Path.Combine(Path.GetTempPath(), "km_style.txt");
+                File.WriteAllLines(scriptPath, new string[] { "select disk " + diskNo, "list partition", "exit" }, Encoding.ASCII);
                 // 936 is passed for reading the output text. The checks only look for ASCII words,
                 // and any exception gives -1.
-                ProcResult r = ProcessRunner.Run("diskpart.exe", "/s \"" + stamp + "\"", null, 0, 936);
+                ProcResult r = ProcessRunner.Run("diskpart.exe", "/s \"" + scriptPath + "\"", null, 0, 936);
                 string txt = r.OutputText == null ? "" : r.OutputText;
                 // GPT is checked first, because GPT disks also print "Partition" lines. A disk
                 // with no partitions matches neither word and gives -1.
@@ -596,16 +596,16 @@ namespace ValriNo.Core
                 // 1) labels of the osloader entries and their device options
                 for (int i = 0; i < entries.Length; i++)
                 {
-                    string label = entries[i][0];
-                    // Labels are matched as substrings of the whole /enum all output, so one title
+                    string title = entries[i][0];
+                    // Titles are matched as substrings of the whole /enum all output, so one title
                     // inside another can hide a missing one.
-                    if (txt.IndexOf(label, StringComparison.Ordinal) < 0)
-                        sb.Append("自检: 启动项描述 \"").Append(label).AppendLine("\" 没写进 BCD");
+                    if (txt.IndexOf(title, StringComparison.Ordinal) < 0)
+                        sb.Append("自检: 启动项描述 \"").Append(title).AppendLine("\" 没写进 BCD");
                     if (entries[i].Length > 2 && entries[i][2].Length > 0)
                     {
-                        string rl = entries[i][2];
-                        if (txt.IndexOf(rl, StringComparison.Ordinal) < 0)
-                            sb.Append("自检: 设备选项描述 \"").Append(rl)
+                        string descLabel = entries[i][2];
+                        if (txt.IndexOf(descLabel, StringComparison.Ordinal) < 0)
+                            sb.Append("自检: 设备选项描述 \"").Append(descLabel)
                               .AppendLine("\" 没写进 BCD(菜单会显示成 Ramdisk options)");
                     }
                 }
@@ -861,8 +861,8 @@ namespace ValriNo.Core
                 p = p.Substring(0, p.Length - 1);
 
             // Already exists as a directory?
-            uint ex = GetFileAttributesW(p);
-            if (ex != INVALID_FILE_ATTRIBUTES && (ex & FILE_ATTRIBUTE_DIRECTORY) != 0u) return;
+            uint attrs = GetFileAttributesW(p);
+            if (attrs != INVALID_FILE_ATTRIBUTES && (attrs & FILE_ATTRIBUTE_DIRECTORY) != 0u) return;
 
             // Parent first (stop at the volume or drive root)
             int lastSep = p.LastIndexOf('\\');

@@ -309,12 +309,12 @@ namespace ValriNo.Core
                                       peKey == "km7pe" ? "KM7PE" : "KM10PE", log);
                 if (!built)
                 {
-                    bool tooOld = false;
+                    bool oldIsoUsable = false;
                     // BuildIso deletes isoPath only after a successful oscdimg run, so a failed
                     // build leaves the previous ISO untouched for this fallback.
-                    try { tooOld = File.Exists(isoPath) && new FileInfo(isoPath).Length >= MinIsoBytes; }
+                    try { oldIsoUsable = File.Exists(isoPath) && new FileInfo(isoPath).Length >= MinIsoBytes; }
                     catch { }
-                    if (tooOld)
+                    if (oldIsoUsable)
                     {
                         L("!! LMT-PE: 合成 " + isoName + " 失败, 退回使用现有 ISO 继续制作(PE 可能不是最新)");
                         return isoPath;

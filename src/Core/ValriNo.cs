@@ -81,10 +81,10 @@ namespace ValriNo.Core
                 KmApiClient api = new KmApiClient();
                 // 优先复用启动时已拿到的 version，解析不出版本时再请求 versions
                 Dictionary<string, object> v = null;
-                string sb = KmApiClient.StartupBody;
-                if (!string.IsNullOrEmpty(sb))
+                string startupBody = KmApiClient.StartupBody;
+                if (!string.IsNullOrEmpty(startupBody))
                 {
-                    Dictionary<string, object> all = KmJson.Obj(KmJson.TryParse(sb));
+                    Dictionary<string, object> all = KmJson.Obj(KmJson.TryParse(startupBody));
                     object vv;
                     if (all != null && all.TryGetValue("version", out vv)) v = KmJson.Obj(vv);
                 }
@@ -582,11 +582,11 @@ namespace ValriNo.Core
         public static bool GetSystemPartitionInfo(out int disk, out int partition, out long sizeBytes)
         {
             disk = 0; partition = 0; sizeBytes = 0;
-            string winDir = Environment.GetEnvironmentVariable("SystemDrive");
+            string systemDrive = Environment.GetEnvironmentVariable("SystemDrive");
             char letter = 'C';
             // Takes the drive letter from SystemDrive, and 'C' when that is missing or not a
             // letter.
-            if (winDir != null && winDir.Length >= 1) { char c = char.ToUpperInvariant(winDir[0]); if (c >= 'A' && c <= 'Z') letter = c; }
+            if (systemDrive != null && systemDrive.Length >= 1) { char c = char.ToUpperInvariant(systemDrive[0]); if (c >= 'A' && c <= 'Z') letter = c; }
             if (VolumeDiskInfo.GetVolumeInfo(letter, out disk, out partition, out sizeBytes)) return true;
             // 卷信息查询失败时, 回退到 diskpart 文本解析
             disk = 0; partition = 0; sizeBytes = 0;
