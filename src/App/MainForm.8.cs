@@ -126,9 +126,9 @@ namespace ValriNo.App {
                             string peFn = !string.IsNullOrEmpty(eng.SelectedIsoFileName) ? eng.SelectedIsoFileName : InstallEngine.LmtPeFnDefault;
                             // Local PE lookup order: the workspace data subfolder first (falling
                             // back to the current directory when WorkspaceRoot is null), then
-                            // More64Dir, then every CandidateDirs entry; the first existing file
+                            // PeDownloadDir, then every CandidateDirs entry; the first existing file
                             // wins.
-                            string[] peCandLocal = { Path.Combine(Path.Combine(eng.WorkspaceRoot ?? Environment.CurrentDirectory, InstallEngine.CanonicalDataSubdir), peFn), Path.Combine(eng.More64Dir, peFn) };
+                            string[] peCandLocal = { Path.Combine(Path.Combine(eng.WorkspaceRoot ?? Environment.CurrentDirectory, InstallEngine.CanonicalDataSubdir), peFn), Path.Combine(eng.PeDownloadDir, peFn) };
                             for (int ci = 0; ci < peCandLocal.Length; ci++) { if (File.Exists(peCandLocal[ci])) { peLocal = peCandLocal[ci]; break; } }
                             if (peLocal == null) try { foreach (var ch in eng.CandidateDirs()) { var cand = Path.Combine(ch, peFn); if (File.Exists(cand)) { peLocal = cand; break; } } } catch { }
                             // Setting KM_LMT_FORCE_PREP to exactly "1" bypasses the MD5 cache
@@ -143,7 +143,7 @@ namespace ValriNo.App {
                             } else {
                                 ensureFn = KmPeCheck.MakeEnsureFunc(this, LmtStageProgress(wait), eng, AppendDiag);
                                 try { wait.SetMain("正在同步PE文件..."); } catch { }
-                                try { err = eng.ResolveOsButtonState(selSys, ensureFn); }
+                                try { err = eng.SyncPeToStaging(selSys, ensureFn); }
                                 catch (Exception ex) { AppendDiag("!! PE 校验 异常(将交由后续重试): " + ex.Message); err = eng.CreateStaging(null); }
                             }
                             string heimaApproved = "";
@@ -152,7 +152,7 @@ namespace ValriNo.App {
                             // alternate one in each directory.
                             if (err != null && err.Length > 0 && Directory.Exists(err) && string.IsNullOrEmpty(peLocal)) {
                                 try {
-                                    foreach (var hpath in eng.PeMount64ToCandidateDirs()) {
+                                    foreach (var hpath in eng.PeMountDirs()) {
                                         var ti = Path.Combine(hpath, InstallEngine.LmtPeClassicFile);
                                         if (File.Exists(ti)) { heimaApproved = ti; break; }
                                         var ti2 = Path.Combine(hpath, InstallEngine.LmtPeAbFile);
@@ -172,7 +172,7 @@ namespace ValriNo.App {
                                 // mount scan and then the closing break.
                                 while (true) {
                                     try { wait.SetMain("文件下载有问题，换个人工试试, 正在同步..."); } catch { }
-                                    err = eng.ResolveOsButtonState(selSys, ensureFn);
+                                    err = eng.SyncPeToStaging(selSys, ensureFn);
                                     localExists = err != null && err.Length > 0 && Directory.Exists(err) && (File.Exists(InstallEngine.LmtPeStg(err)) || File.Exists(InstallEngine.LmtPeAbStg(err)) || File.Exists(peLocal) || (heimaApproved != null && heimaApproved.Length > 0));
                                     if (!localExists) {
                                         try {
@@ -184,7 +184,7 @@ namespace ValriNo.App {
                                         string[] pefNames = { "km7PE32.WIM", "km10PE64.wim" };
                                         bool mirepFound = false, matchFound = false;
                                         foreach (var pn in pefNames) {
-                                            foreach (var hpath in eng.PeMount64ToCandidateDirs()) {
+                                            foreach (var hpath in eng.PeMountDirs()) {
                                                 var pf = Path.Combine(hpath, pn);
                                                 if (File.Exists(pf)) {
                                                     mirepFound = true;

@@ -42,7 +42,7 @@ namespace ValriNo.Core
         public string WorkspaceRoot { get { string w = WorkDirOrOverride(); return w.Length > 0 ? Path.GetPathRoot(Path.GetFullPath(w)) : null; } }
 
         /// <summary>10PE(64 位)下载所在目录 = 下载目录。</summary>
-        public string More64Dir { get { return WorkDirOrOverride(); } }
+        public string PeDownloadDir { get { return WorkDirOrOverride(); } }
 
         /// <summary>建立(并返回)下载目录下的暂存目录 lmt_stage[\sub]。</summary>
         public string CreateStaging(string sub)
@@ -65,7 +65,7 @@ namespace ValriNo.Core
         }
 
         /// <summary>下载目录里 PE 的挂载点(km_mount / mount), 只列存在的。</summary>
-        public List<string> PeMount64ToCandidateDirs()
+        public List<string> PeMountDirs()
         {
             List<string> r = new List<string>();
             foreach (string sd in new string[] { "km_mount", "mount" })
@@ -80,7 +80,7 @@ namespace ValriNo.Core
         /// 把 PE 同步进暂存目录: 本地 PE 先复制过去, 再交给 ensureFn(文件名, null, 暂存目录) 下载/校验。
         /// 返回暂存目录; 暂存 PE 通过后记入 MD5 缓存。
         /// </summary>
-        public string ResolveOsButtonState(OsEntry selSys, Func<string, Dictionary<string, string>, string, bool> ensureFn)
+        public string SyncPeToStaging(OsEntry selSys, Func<string, Dictionary<string, string>, string, bool> ensureFn)
         {
             string st = CreateStaging(null);
             Say(null, "PE 同步: 暂存目录 " + st + (selSys != null ? ", 所选系统 " + selSys.Title : ""));

@@ -277,14 +277,14 @@ namespace ValriNo.Tests
             InstallEngine e = new InstallEngine();
             e.WorkspaceOverride = " " + dir + " ";
             e.SelectedIsoLocalPath = src;
-            string st = e.ResolveOsButtonState(null, null);
+            string st = e.SyncPeToStaging(null, null);
             string stg = InstallEngine.LmtPeStg(st);
             Assert.Equal(Path.Combine(dir, "lmt_stage"), st.TrimEnd('/', '\\'));
             Assert.Equal(st, e.StagingEfi);
             Assert.True(InstallEngine.TryMd5Cache(stg));
             File.SetLastWriteTimeUtc(stg, File.GetLastWriteTimeUtc(stg).AddSeconds(5));
             Assert.False(InstallEngine.TryMd5Cache(stg));
-            e.ResolveOsButtonState(null, null);
+            e.SyncPeToStaging(null, null);
             Assert.True(InstallEngine.TryMd5Cache(stg));
             File.AppendAllText(stg, "!");
             Assert.False(InstallEngine.TryMd5Cache(stg));
@@ -360,14 +360,14 @@ namespace ValriNo.Tests
             e.WorkspaceDir = b;
             Assert.Equal(Path.Combine(b, "lmt_stage", "x"), e.CreateStaging("x"));
             e.WorkspaceOverride = "  ";                            // blank override: the run's workspace
-            Assert.Equal(b, e.More64Dir);
+            Assert.Equal(b, e.PeDownloadDir);
             e.WorkspaceOverride = " " + a + " ";
-            Assert.Equal(a, e.More64Dir);
+            Assert.Equal(a, e.PeDownloadDir);
             Assert.Equal(Path.GetPathRoot(a), e.WorkspaceRoot);
             Assert.True(Directory.Exists(e.CreateStaging("x")));
             Assert.StartsWith(a, e.CreateStaging("x"));
             Directory.CreateDirectory(Path.Combine(a, "mount"));
-            Assert.Equal(new[] { Path.Combine(a, "mount") }, e.PeMount64ToCandidateDirs().ToArray());
+            Assert.Equal(new[] { Path.Combine(a, "mount") }, e.PeMountDirs().ToArray());
         }
     }
 }
