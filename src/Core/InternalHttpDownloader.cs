@@ -32,8 +32,7 @@ namespace ValriNo.Core
             string cookie = "";
             bool clientGotCookie = false;
 
-            try
-            { try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12; } catch { } } catch { }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; } catch { }
 
             try
             {
@@ -71,14 +70,6 @@ namespace ValriNo.Core
                     try
                     {
                         // 重试前必须刷新续传偏移, 否则截掉本次半截数据会导致字节错位/内容截断
-                        if (tries > 0)
-                        {
-                            try { if (File.Exists(marker)) existing = long.Parse(File.ReadAllText(marker).Trim()); } catch { }
-                            if (existing <= 0 && File.Exists(outPath)) existing = new FileInfo(outPath).Length;
-                            if (existing < 0) existing = 0;
-                            if (existing > 0 && File.Exists(outPath))
-                                existing = Math.Min(existing, new FileInfo(outPath).Length);
-                        }
                         if (tries > 0)
                         {
                             try { if (File.Exists(marker)) existing = long.Parse(File.ReadAllText(marker).Trim()); } catch { }
