@@ -38,7 +38,7 @@ namespace ValriNo.Core
                 if (string.IsNullOrEmpty(workDir)) { L("!! 释放内置资源: 工作目录为空"); return ""; }
                 string outDir = Path.Combine(workDir, "lmt");
                 string tagFile = Path.Combine(outDir, ".lmtres");
-                string zipTmpS = Path.Combine(workDir, "lmt_res.zip");
+                string zipTmp = Path.Combine(workDir, "lmt_res.zip");
 
                 // 从 exe 自身 manifest 读取嵌入的 LmtRes.zip
                 Assembly asm = Assembly.GetExecutingAssembly();
@@ -94,9 +94,9 @@ namespace ValriNo.Core
                 Directory.CreateDirectory(outDir);
 
                 // 写入临时 zip 再解压
-                File.WriteAllBytes(zipTmpS, data);
-                ZipExtractor.ExtractTo(zipTmpS, outDir);
-                try { File.Delete(zipTmpS); } catch { }
+                File.WriteAllBytes(zipTmp, data);
+                ZipExtractor.ExtractTo(zipTmp, outDir);
+                try { File.Delete(zipTmp); } catch { }
 
                 // The tag is written before the bin/ud/efi check; an incomplete extraction takes
                 // it away again, so the next run extracts anew.
