@@ -57,7 +57,7 @@ namespace ValriNo.App
                 btnOk.ForeColor = Color.White;
                 btnOk.FlatStyle = FlatStyle.Flat;
                 btnOk.FlatAppearance.BorderSize = 0;
-                btnOk.Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                btnOk.Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 // The button sets DialogResult itself, so closing the dialog does not depend on
                 // Button.DialogResult.
                 btnOk.Click += delegate { DialogResult = DialogResult.OK; };
@@ -85,8 +85,8 @@ namespace ValriNo.App
                     // font or text keeps it centred.
                     g.DrawString(title, t1, wb, (ClientSize.Width - ts.Width) / 2f, 14);
                 }
-                Font t2 = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
-                using (SolidBrush grayBrush = new SolidBrush(Color.FromArgb(CY, 130, 142)))
+                Font t2 = UiFonts.Ui("Microsoft YaHei UI", 9f);
+                using (SolidBrush grayBrush = new SolidBrush(Color.FromArgb(120, 130, 142)))
                 {
                     string sub = "开机后按表格中对应键进入\"启动设备选择\", 选择U盘/PE即可启动";
                     SizeF ss = g.MeasureString(sub, t2);
@@ -98,7 +98,7 @@ namespace ValriNo.App
                     g.DrawString("主板 / 电脑品牌", hf, hb, 24, 96);
                     g.DrawString("启动热键", hf, hb, 340, 96);
                 }
-                Font rf1 = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                Font rf1 = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 Font rf2 = UiFonts.Ui("Microsoft YaHei UI", 8.5f, FontStyle.Bold);
                 using (SolidBrush t1b = new SolidBrush(Color.FromArgb(50, 60, 72)))
                 using (SolidBrush t2b = new SolidBrush(Color.FromArgb(0, 116, 214)))
@@ -155,11 +155,11 @@ namespace ValriNo.App
                 btnCancel.Width = 160; btnCancel.Height = 40;
                 btnCancel.Left = 40; btnCancel.Top = 176;
                 btnCancel.BackColor = Color.White;
-                btnCancel.ForeColor = Color.FromArgb(80, 90, SideW);
+                btnCancel.ForeColor = Color.FromArgb(80, 90, 100);
                 btnCancel.FlatStyle = FlatStyle.Flat;
                 btnCancel.FlatAppearance.BorderColor = Color.FromArgb(205, 210, 218);
                 btnCancel.FlatAppearance.BorderSize = 1;
-                btnCancel.Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                btnCancel.Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 btnCancel.DialogResult = DialogResult.Cancel;
                 Controls.Add(btnCancel);
 
@@ -222,7 +222,7 @@ namespace ValriNo.App
                 ClientSize = new Size(430, 180);
                 StartPosition = FormStartPosition.CenterParent;
                 BackColor = Color.FromArgb(240, 243, 248);
-                Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 ShowInTaskbar = false;
                 MaximizeBox = false; MinimizeBox = false;
 
@@ -314,7 +314,7 @@ namespace ValriNo.App
                 ClientSize = new Size(470, 240);
                 StartPosition = FormStartPosition.CenterParent;
                 BackColor = Color.FromArgb(240, 243, 248);
-                Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 ShowInTaskbar = false;
                 MaximizeBox = false; MinimizeBox = false;
                 ControlBox = false;
@@ -378,7 +378,7 @@ namespace ValriNo.App
                 ClientSize = new Size(490, 260);
                 StartPosition = FormStartPosition.CenterParent;
                 BackColor = Color.FromArgb(240, 243, 248);
-                Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 ShowInTaskbar = false;
                 MaximizeBox = false; MinimizeBox = false;
                 ControlBox = false;
@@ -476,7 +476,7 @@ namespace ValriNo.App
                 AutoScaleMode = AutoScaleMode.None;
                 ClientSize = new Size(780, 520);
                 BackColor = Color.FromArgb(243, 246, 250);
-                Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 ShowInTaskbar = false;
 
                 Label info = new Label();
@@ -508,7 +508,7 @@ namespace ValriNo.App
                 btnOk.ForeColor = Color.White;
                 btnOk.FlatStyle = FlatStyle.Flat;
                 btnOk.FlatAppearance.BorderSize = 0;
-                btnOk.Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                btnOk.Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 btnOk.Click += delegate { Accept(); };
                 Controls.Add(btnOk);
                 AcceptButton = btnOk;

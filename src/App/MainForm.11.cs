@@ -197,7 +197,7 @@ namespace ValriNo.App {
         return;
       }
       // 「高级设置」开关
-      if (new Rectangle(615,162,SideW,20).Contains(p)) { _optMore = !_optMore; Invalidate(RcContent); return; }
+      if (new Rectangle(615,162,100,20).Contains(p)) { _optMore = !_optMore; Invalidate(RcContent); return; }
       // 「高级自定义装机」独立窗口
       if (RcOptMoreSet.Contains(p)) { OpenOptMoreDialog(); return; }
       // Each ToggleCheck flips at most the one option whose 20px-high row contains the point.

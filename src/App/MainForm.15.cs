@@ -39,7 +39,7 @@ namespace ValriNo.App
                 BackColor = Color.White;
                 StartPosition = FormStartPosition.Manual;
                 AutoScaleMode = AutoScaleMode.None;
-                Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 Relayout();
                 Paint += (s, e) => DrawMe(e.Graphics);
                 // Only a press inside the title band (above TitleH) and outside the close-X box
@@ -136,12 +136,11 @@ namespace ValriNo.App
             }
             private int Hit(Point p)
             {
-                // When the list is open, a hit on it returns CY plus the row index, so these codes
-                // must not collide with the 0–14 checkbox codes or with the 101–105 button codes.
-                if (_dropOpen) { Rectangle dl = DropList(); if (dl.Contains(p)) return CY + Math.Max(0, (p.Y - dl.Y - 2) / 22); }
-                // SideW is used as the close-X hit code; ClickUp and DrawMe compare against the
-                // same value.
-                if (_rCloseX.Contains(p)) return SideW; if (_rAll.Contains(p)) return 101; if (_rNone.Contains(p)) return 102; if (_rCloseBtn.Contains(p)) return 103; if (_rApply.Contains(p)) return 104;
+                // When the list is open, a hit on it returns 120 plus the row index, so these codes
+                // must not collide with the 0–14 checkbox codes or with the 100–105 button codes.
+                if (_dropOpen) { Rectangle dl = DropList(); if (dl.Contains(p)) return 120 + Math.Max(0, (p.Y - dl.Y - 2) / 22); }
+                // 100 is the close-X hit code; ClickUp and DrawMe compare against the same value.
+                if (_rCloseX.Contains(p)) return 100; if (_rAll.Contains(p)) return 101; if (_rNone.Contains(p)) return 102; if (_rCloseBtn.Contains(p)) return 103; if (_rApply.Contains(p)) return 104;
                 if (_dropR.Contains(p)) return 105;
                 for (int i = 0; i < 15; i++) { if (!IsDupOption(i) && CellR(i).Contains(p)) return i; }
                 return -1;
@@ -161,7 +160,7 @@ namespace ValriNo.App
                 }
                 int h = Hit(p);
                 if (h >= 0 && h < 15) { Check[h] = !Check[h]; Relayout(); Invalidate(); return; }
-                if (h == SideW || h == 103) { Close(); return; }
+                if (h == 100 || h == 103) { Close(); return; }
                 if (h == 101) { for (int i = 0; i < 15; i++) if (!IsDupOption(i)) Check[i] = true; Relayout(); Invalidate(); return; }
                 if (h == 102) { for (int i = 0; i < 15; i++) Check[i] = false; Relayout(); Invalidate(); return; }
                 // Apply only sets the Applied flag and repaints; the window stays open, and the
@@ -187,7 +186,7 @@ namespace ValriNo.App
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
                 using (Pen pen = new Pen(Color.FromArgb(43, 136, 223), 1.4f)) g.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
-                Font hintF = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont, FontStyle.Bold);
+                Font hintF = UiFonts.Ui("Microsoft YaHei UI", 9f, FontStyle.Bold);
                 TextRenderer.DrawText(g, "其他优化设置", hintF, new Rectangle(0, 12, ClientSize.Width, 24), Color.FromArgb(31, 42, 55), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 using (Pen pen = new Pen(Color.FromArgb(227, 234, 242))) g.DrawLine(pen, 1, TitleH - 1, ClientSize.Width - 2, TitleH - 1);
                 for (int i = 0; i < 15; i++) if (!IsDupOption(i)) DrawCheckBoxLine(g, i);
@@ -208,10 +207,10 @@ namespace ValriNo.App
                 DrawSmallBtn(g, _rNone, "全不选", _hover == 102);
                 DrawSmallBtn(g, _rCloseBtn, "关闭", _hover == 103);
                 using (GraphicsPath path = MainForm.RoundedPath(_rApply, 6))
-                using (SolidBrush b = new SolidBrush(_hover == 104 ? Color.FromArgb(0, 140, 244) : Color.FromArgb(0, CY, 224))) g.FillPath(b, path);
+                using (SolidBrush b = new SolidBrush(_hover == 104 ? Color.FromArgb(0, 140, 244) : Color.FromArgb(0, 120, 224))) g.FillPath(b, path);
                 Font af = UiFonts.Ui("Microsoft YaHei UI", 9.5f, FontStyle.Bold);
                 TextRenderer.DrawText(g, "应用", af, _rApply, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-                if (_hover == SideW) using (SolidBrush b = new SolidBrush(Color.FromArgb(232, 17, 35))) { g.FillRectangle(b, _rCloseX); }
+                if (_hover == 100) using (SolidBrush b = new SolidBrush(Color.FromArgb(232, 17, 35))) { g.FillRectangle(b, _rCloseX); }
                 using (Pen xp = new Pen(Color.FromArgb(136, 136, 136), 2f))
                 {
                     int cxp = _rCloseX.X + 16, cyp = _rCloseX.Y + 16;
@@ -283,7 +282,7 @@ namespace ValriNo.App
                 _rowR = new Rectangle(20, 148, 424, 34);
                 _setBtn = new Rectangle(158, 226, 148, 42);
                 _closeR = new Rectangle(422, 4, 34, 34);
-                Font = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                Font = UiFonts.Ui("Microsoft YaHei UI", 9f);
 
                 BuildItems(current);
                 Paint += (s, e) => DrawMe(e.Graphics);

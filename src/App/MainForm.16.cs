@@ -38,7 +38,7 @@ namespace ValriNo.App
                 // A negative progress value means no percentage, in which case the progress bar
                 // block below is skipped entirely.
                 sub = prog >= 0 ? prog + "%" : "";
-                var f = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                var f = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", 9f);
                 using (var db = new SolidBrush(Color.FromArgb(60, 60, 60)))
                 { var sz = g.MeasureString(main, f); g.DrawString(main, f, db, cx - sz.Width / 2f, cy + 56); }
                 float y = cy + 96;
@@ -57,8 +57,8 @@ namespace ValriNo.App
                     // the rectangle.
                     using (var pen = new Pen(Color.FromArgb(180, 180, 180))) g.DrawRectangle(pen, r.X, r.Y, r.Width - 1, r.Height - 1);
                     g.SmoothingMode = oldS;
-                    var pf = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
-                    using (var db = new SolidBrush(Color.FromArgb(90, SideW, 112)))
+                    var pf = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", 9f);
+                    using (var db = new SolidBrush(Color.FromArgb(90, 100, 112)))
                     { var sz = g.MeasureString(sub, pf); g.DrawString(sub, pf, db, cx - sz.Width / 2f, r.Bottom + 3); }
                     // The text below moves down when the bar is shown; otherwise it starts at cy +
                     // 96.
@@ -67,13 +67,13 @@ namespace ValriNo.App
                 string hint = _hint;
                 if (hint.Length > 0)
                 {
-                    var hf = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
-                    using (var db = new SolidBrush(Color.FromArgb(90, SideW, 112)))
+                    var hf = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", 9f);
+                    using (var db = new SolidBrush(Color.FromArgb(90, 100, 112)))
                     { var sz = g.MeasureString(hint, hf); g.DrawString(hint, hf, db, cx - sz.Width / 2f, y); }
                     y += 30;
                 }
-                var lf = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
-                using (var db = new SolidBrush(Color.FromArgb(90, SideW, 112)))
+                var lf = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", 9f);
+                using (var db = new SolidBrush(Color.FromArgb(90, 100, 112)))
                 {
                     float ly = y;
                     for (int i = 0; i < lines.Length; i++)

@@ -75,9 +75,9 @@ namespace ValriNo.App
             {
                 try
                 {
-                    // An offset of 0 means the descriptor has no such string; offsets beyond W are
-                    // refused so the pointer stays inside the returned data.
-                    if (off <= 0 || off > W) return "";
+                    // An offset of 0 means the descriptor has no such string; offsets beyond 900
+                    // are refused so the pointer stays inside the returned data.
+                    if (off <= 0 || off > 900) return "";
                     IntPtr p = new IntPtr(buf.ToInt64() + off);
                     string s = Marshal.PtrToStringAnsi(p) ?? ""; return s.Trim();
                 }

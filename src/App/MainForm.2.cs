@@ -19,7 +19,7 @@ namespace ValriNo.App
             if (_warnText.Length > 0)
                 DrawText(g, _warnText, new Rectangle(55, 174, 694, 20), Color.FromArgb(201, 52, 40), 9.5f, TextFormatFlags.EndEllipsis);
             DrawText(g, _infoText, new Rectangle(60, 230, 500, 25), ClrTextDark, 11, TextFormatFlags.Default);
-            DrawText(g, "预计剩余时间:", new Rectangle(570, 240, SideW, 20), ClrTextGray, 9, TextFormatFlags.Default);
+            DrawText(g, "预计剩余时间:", new Rectangle(570, 240, 100, 20), ClrTextGray, 9, TextFormatFlags.Default);
             DrawText(g, _etaText, new Rectangle(675, 240, 65, 20), ClrTextDark, 9, TextFormatFlags.Default);
             // 白色进度条 + 蓝色进度 + 灰色边框
             Rectangle barRc = new Rectangle(55, 270, 694, 18);
@@ -67,7 +67,7 @@ namespace ValriNo.App
             // skipped.
             if (_verifying) { DrawBtn(g, _paused ? "继续下载" : "暂停下载", RcPauseBtn, Color.FromArgb(230, 230, 230), Color.FromArgb(210, 210, 210), Color.FromArgb(160, 160, 160), 10); DrawBtn(g, "重新选择系统", RcReselect, Color.FromArgb(240, 243, 246), Color.FromArgb(205, 214, 222), Color.FromArgb(168, 178, 188), 10); return; }
             // The pause button is green while paused (continue) and orange while downloading.
-            DrawBtn(g, _paused ? "继续下载" : "暂停下载", RcPauseBtn, _paused ? Color.FromArgb(92, 184, 92) : Color.FromArgb(240, 173, 78), Color.FromArgb(60, CY, 60), Color.White, 10);
+            DrawBtn(g, _paused ? "继续下载" : "暂停下载", RcPauseBtn, _paused ? Color.FromArgb(92, 184, 92) : Color.FromArgb(240, 173, 78), Color.FromArgb(60, 120, 60), Color.White, 10);
             DrawBtn(g, "重新选择系统", RcReselect, Color.FromArgb(238, 244, 251), Color.FromArgb(163, 193, 224), Color.FromArgb(41, 98, 160), 10);
         }
         private string BkDefaultFileName()
@@ -127,7 +127,7 @@ namespace ValriNo.App
             DrawText(g, "一键备份系统", new Rectangle(32, 218, 200, 40), ClrBkTitleL, 19, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawText(g, "一键备份当前系统，在系统软件安装完毕后进行此操作", new Rectangle(33, 283, 380, 18), ClrBkDesc, 10, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawText(g, "方便日后一键恢复当前状态。", new Rectangle(33, 306, 380, 18), ClrBkDesc, 10, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-            DrawText(g, "备份镜像支持格式：", new Rectangle(31, 330, CY, 18), ClrBkGreen, 8.5f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            DrawText(g, "备份镜像支持格式：", new Rectangle(31, 330, 120, 18), ClrBkGreen, 8.5f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawRadio(g, 165, 339, _bkGho, ClrBkMark, ClrBkMark);
             DrawText(g, "GHO", new Rectangle(174, 330, 40, 18), Color.Black, 8.5f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawRadio(g, 227, 339, !_bkGho, ClrBkMark, ClrBkMark);
@@ -139,7 +139,7 @@ namespace ValriNo.App
             { Rectangle pl = RcBkPathL; using (var plate = RoundedPath(new Rectangle(pl.X, RcBkPathL.Y + 2, 40, RcBkPathL.Height - 4), 3)) using (var pb = new SolidBrush(ClrBkPlate)) g.FillPath(pb, plate); }
             DrawFolderIcon(g, new Rectangle(RcBkPathL.X + 10, RcBkPathL.Y + 11, 20, 16), ClrBkPlateIcon);
             DrawText(g, BkBackupPathValue(), new Rectangle(DbPathTextL, RcBkPathL.Y + 11, 240, 18), ClrBkPathText, 8.5f, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-            DrawFolderIcon(g, new Rectangle(RcBkFolderL.X, RcBkFolderL.Y + 3, 25, 21), Color.FromArgb(0, CY, 227));
+            DrawFolderIcon(g, new Rectangle(RcBkFolderL.X, RcBkFolderL.Y + 3, 25, 21), Color.FromArgb(0, 120, 227));
             } // 左列路径 clip
             // --- 右列(还原) ---
             if (ClipHit(new Rectangle(420, 210, 370, 215)))
@@ -147,7 +147,7 @@ namespace ValriNo.App
             DrawText(g, "一键还原系统", new Rectangle(434, 218, 200, 40), ClrBkTitleR, 19, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawText(g, "一键还原系统可恢复旧日备份的系统，镜像一定程度解", new Rectangle(434, 283, 380, 18), ClrBkDesc, 10, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawText(g, "决系统运行过慢，文件丢失损坏等问题。", new Rectangle(434, 306, 380, 18), ClrBkDesc, 10, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-            DrawText(g, "还原镜像支持格式：", new Rectangle(431, 330, CY, 18), ClrBkGreen, 8.5f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            DrawText(g, "还原镜像支持格式：", new Rectangle(431, 330, 120, 18), ClrBkGreen, 8.5f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawText(g, "gho, iso, wim, esd常用镜像", new Rectangle(547, 330, 250, 18), Color.Black, 8.5f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             using (var pn = new Pen(ClrBkBorder)) g.DrawRectangle(pn, RcBkPathR);
             { Rectangle pr = RcBkPathR; using (var plate = RoundedPath(new Rectangle(pr.X, RcBkPathR.Y + 2, 40, RcBkPathR.Height - 4), 3)) using (var pb = new SolidBrush(ClrBkPlate)) g.FillPath(pb, plate); }
@@ -174,7 +174,7 @@ namespace ValriNo.App
             DrawRadio(g, 370, 527, _bkPe == 2, ClrBkMark, ClrBkMark);
             DrawText(g, "win10 PE", new Rectangle(387, 518, 70, 18), Color.Black, 8f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             } // 高级选项 clip
-            if (ClipHit(new Rectangle(CY, 455, 570, 50)))
+            if (ClipHit(new Rectangle(120, 455, 570, 50)))
             {
             // --- 两个大按钮 ---
             DrawBkBigBtn(g, RcBkBtnBackup, "进入备份", ClrBkBlue, _hoverBkBtnBackup);

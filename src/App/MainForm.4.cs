@@ -101,7 +101,7 @@ namespace ValriNo.App {
             }
             // 图标 + 文字 整体居中
             if (any) {
-                Font fThunder = UiFonts.Ui("Microsoft YaHei UI", SoftVerHintFont);
+                Font fThunder = UiFonts.Ui("Microsoft YaHei UI", 9f);
                 int thunderTxtW = TextRenderer.MeasureText(g, "一键制作", fThunder).Width;
                 int iconSize = 20, gap = 8;
                 // The icon, an 8px gap and the measured text are centred as one group inside the
@@ -155,7 +155,7 @@ namespace ValriNo.App {
                 string isoTxt = _isoEnabled
                     ? "智能模式"
                     : "ISO格式";
-                DrawIconBtn(g, isoTxt, new Rectangle(345, 500, CY, 36), _icIso, btC, btB, btF, 9.5f);
+                DrawIconBtn(g, isoTxt, new Rectangle(345, 500, 120, 36), _icIso, btC, btB, btF, 9.5f);
                 // 本地PE：已安装时显示卸载图标，无该图标时回退安装图标
                 string lpeTxt = _peLocalInstalled ? "卸载本地PE" : "安装本地PE";
                 // Falls back to the install icon when the uninstall icon failed to load, so the

@@ -169,9 +169,9 @@ namespace ValriNo.App
                     prog = delegate(long d, long fl)
                     {
                         long done = doneBase + d;
-                        // Progress is scaled to SideW rather than to 100. For example, with total
-                        // 400 MB and done 100 MB, pct is SideW/4.
-                        int pct = total <= 0 ? 0 : (int)(done * SideW / total);
+                        // Progress is in percent. For example, with total 400 MB and done 100 MB,
+                        // pct is 25.
+                        int pct = total <= 0 ? 0 : (int)(done * 100 / total);
                         // A callback fires only when the scaled value grows, so small chunks do
                         // not flood the UI.
                         if (pct > lastPct) { if (onProg != null) onProg(pct, name); lastPct = pct; }
@@ -181,9 +181,9 @@ namespace ValriNo.App
                     // size during the copy will skew later percentages.
                     doneBase += len;
                 }
-                // A final call at full width with an empty name marks completion, even if the last
-                // chunk rounded down.
-                if (onProg != null) onProg(SideW, "");
+                // A final call at 100 with an empty name marks completion, even if the last chunk
+                // rounded down.
+                if (onProg != null) onProg(100, "");
                 return "";
             }
             catch (Exception ex) { return "解压镜像失败: " + ex.Message; }

@@ -179,7 +179,7 @@ namespace ValriNo.App
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             using (var bord = new Pen(Color.FromArgb(43, 136, 223), 1.4f))
                 g.DrawRectangle(bord, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
-            var fTip = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", MainForm.SoftVerHintFont);
+            var fTip = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", 9f);
             using (var tb = new SolidBrush(Color.FromArgb(68, 68, 68)))
             {
                 float y = 14f;
@@ -207,7 +207,7 @@ namespace ValriNo.App
                 g.DrawString(_dropOpen ? "▴" : "▾", fArr, arr, _rowR.Right - 24, _rowR.Y + 5);
 
             using (var btnPath = MainForm.RoundedPath(_setBtn, 6))
-            using (var bb = new SolidBrush(_hover == 92 ? Color.FromArgb(0, 140, 244) : Color.FromArgb(0, CY, 224)))
+            using (var bb = new SolidBrush(_hover == 92 ? Color.FromArgb(0, 140, 244) : Color.FromArgb(0, 120, 224)))
                 g.FillPath(bb, btnPath);
             var fB = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", 8.5f, FontStyle.Bold);
             TextRenderer.DrawText(g, "设置目录", fB, _setBtn, Color.White,
@@ -235,7 +235,7 @@ namespace ValriNo.App
                 using (var hb = new SolidBrush(bgnd)) g.FillRectangle(hb, dr.X + 1, iy, dr.Width - 2, 27);
                 string fm = Mark(absIdx);
                 string fg = _items[absIdx].Label;
-                var fL = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", MainForm.SoftVerHintFont);
+                var fL = ValriNo.Core.UiFonts.Ui("Microsoft YaHei UI", 9f);
                 Color fc = absIdx == _sel ? Color.FromArgb(11, 92, 166) : Color.FromArgb(52, 52, 52);
                 var rr = new Rectangle(dr.X + 8, iy, dr.Width - 16, 27);
                 TextRenderer.DrawText(g, fg, fL, rr, fc,

@@ -205,7 +205,7 @@ namespace ValriNo.App
             DrawCheck(g, "下载增强", 125, 192, _optCommon[2], 150);
             DrawCheck(g, "注入NVMe/USB3.0驱动", 285, 192, _optCommon[3], 190);
             DrawCheck(g, "启用管理员", 505, 162, _optMsdn[0], 105);
-            DrawCheck(g, "高级设置", 615, 162, _optMore, SideW);
+            DrawCheck(g, "高级设置", 615, 162, _optMore, 100);
             DrawBtn(g, "设置", RcOptMoreSet, _hoverOptMoreSet ? Color.FromArgb(219, 235, 251) : Color.FromArgb(239, 246, 253), Color.FromArgb(200, 221, 240), Color.FromArgb(11, 92, 166), 8.5f);
             DrawCheck(g, "装完清空其它硬盘", 505, 192, _optMsdn[2], 150);
             DrawCheck(g, "指纹设置", 665, 192, _optMsdn[3], 130);

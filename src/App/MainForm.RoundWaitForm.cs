@@ -126,9 +126,9 @@ namespace ValriNo.App
             get
             {
                 bool lk = false; bool r;
-                // The progress value is clamped to SideW, so IsFull is true exactly when progress
+                // The progress value is clamped to 100, so IsFull is true exactly when progress
                 // has hit that cap.
-                try { System.Threading.Monitor.Enter(_lk, ref lk); r = _prog >= SideW; }
+                try { System.Threading.Monitor.Enter(_lk, ref lk); r = _prog >= 100; }
                 finally { if (lk) System.Threading.Monitor.Exit(_lk); }
                 return r;
             }
@@ -137,7 +137,7 @@ namespace ValriNo.App
         public void SetProgress(int pct)
         {
             bool lk = false;
-            { try { System.Threading.Monitor.Enter(_lk, ref lk); if (_progOff) return; _prog = pct < 0 ? 0 : (pct > SideW ? SideW : pct); }
+            { try { System.Threading.Monitor.Enter(_lk, ref lk); if (_progOff) return; _prog = pct < 0 ? 0 : (pct > 100 ? 100 : pct); }
               finally { if (lk) System.Threading.Monitor.Exit(_lk); } }
             // Repaints go through BeginInvoke because callers may be on worker threads; after the
             // handle is gone the update is kept but not drawn.

@@ -34,7 +34,6 @@ namespace ValriNo.App
         // VIP 口令门: 服务端下发了密码才启用
         bool VipGateOn { get { return !string.IsNullOrEmpty(_vipPwd); } }
 
-        const float SoftVerHintFont = 9f;
         const int DbPathTextL = 80, DbPathTextR = 478;      // 路径框内文字起点 x (左/右列)
 
         const int WM_NCLBUTTONDOWN = 0xA1, HTCAPTION = 2;

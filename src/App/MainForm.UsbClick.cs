@@ -77,7 +77,7 @@ namespace ValriNo.App
                 if (new Rectangle(320, 414, 160, 54).Contains(p)) { UsbBigAction("一键制作"); return; }
                 if (new Rectangle(188, 428, 116, 40).Contains(p)) { UsbBigAction("无损升级"); return; }
                 if (new Rectangle(496, 428, 116, 40).Contains(p)) { UsbBigAction("初始化U盘"); return; }
-                if (new Rectangle(345, 500, CY, 36).Contains(p)) { UsbBigAction("ISO格式"); return; }
+                if (new Rectangle(345, 500, 120, 36).Contains(p)) { UsbBigAction("ISO格式"); return; }
             }
             {
                 Rectangle r = new Rectangle(170, 500, 150, 36);

@@ -233,9 +233,7 @@ namespace ValriNo.App
             try { Icon a = KmAppIcon.Load(); if (a != null) Icon = a; }
             catch { }
             _usbScanTimer = new Timer();
-            // The USB scan interval reuses the window-width constant W, which is 900, giving a 900
-            // ms tick.
-            _usbScanTimer.Interval = W; // 900ms
+            _usbScanTimer.Interval = USBSCAN_MS;
             _usbScanTimer.Tick += delegate { UsbScanTick(); };
             _blinkSoftVerTimer = new Timer();
             _blinkSoftVerTimer.Interval = 250;
