@@ -90,7 +90,7 @@ namespace ValriNo.App
                                 // Only the first 4 bytes are read. Policies 2 and 3 count as
                                 // removable, while 1 or a failed read leaves Removable false.
                                 uint policy = (uint)(rb[0] | (rb[1] << 8) | (rb[2] << 16) | (rb[3] << 24));
-                                d.Removable = (policy == 2 || policy == 3); // ORDERLY / SURPRISE
+                                d.Removable = (policy == CM_REMOVAL_POLICY_EXPECT_ORDERLY_REMOVAL || policy == CM_REMOVAL_POLICY_EXPECT_SURPRISE_REMOVAL);
                             }
                             // USB is judged only by "USB" appearing in the friendly name, so a
                             // device with an empty name is never treated as USB.

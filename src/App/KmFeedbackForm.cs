@@ -657,7 +657,7 @@ namespace ValriNo.App
                     Bitmap bmp = new Bitmap(ThumbStore, ThumbStore);
                     using (Graphics g = Graphics.FromImage(bmp))
                     {
-                        g.Clear(Color.FromArgb(242, 244, 248));
+                        g.Clear(ClrThumbBg);
                         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                         g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
                         g.DrawImage(src, (ThumbStore - nw) / 2, (ThumbStore - nh) / 2, nw, nh);
@@ -1702,7 +1702,7 @@ namespace ValriNo.App
                     TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 Font f2 = UiFonts.Ui("微软雅黑", 7.5f);
                 TextRenderer.DrawText(g, "支持 JPG / PNG / GIF / WebP，单张 ≤5MB", f2,
-                    new Rectangle(0, 74, Width, 20), Color.FromArgb(138, 148, 166),
+                    new Rectangle(0, 74, Width, 20), KmFeedbackForm.ClrSub,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix |
                     TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }

@@ -59,9 +59,9 @@ namespace ValriNo.App
                         string root = L + ":\\";
                         uint dt = GetDriveTypeW(root);
                         types[L] = dt; // 先记下全部类型，再筛可查询字母列表
-                        // 4 and 5 are DRIVE_REMOTE and DRIVE_CDROM; those letters are still
-                        // recorded in types but are never queried.
-                        if (dt != 4u && dt != 5u) letters.Add(L); // 排除光驱/网络盘
+                        // DRIVE_REMOTE and DRIVE_CDROM letters are still recorded in types but are
+                        // never queried.
+                        if (dt != DRIVE_REMOTE && dt != DRIVE_CDROM) letters.Add(L); // 排除光驱/网络盘
                     }
                 }
                 catch { }

@@ -238,7 +238,7 @@ namespace ValriNo.App
                             wait.SetMain("正在写入引导盘提示文本(96%)...");
                             try
                             {
-                                string hintTxt = bootL + ":" + Path.DirectorySeparatorChar + "此目录文件为PE引导重要文件，请勿删除！.txt";
+                                string hintTxt = bootL + ":" + Path.DirectorySeparatorChar + UsbBootWarnFileName;
                                 string[] lines = new string[] {
                                     "制作时间: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                                     "",

@@ -62,7 +62,7 @@ namespace ValriNo.App
                     int dh = -1;
                     // Each list row is 22 px tall with a 2 px top inset; a point 30 px below the
                     // list top maps to row (30 - 2) / 22 = 1.
-                    if (_dropOpen) { Rectangle dl = DropList(); if (dl.Contains(e.Location)) dh = (e.Location.Y - dl.Y - 2) / 22; }
+                    if (_dropOpen) { Rectangle dl = DropList(); if (dl.Contains(e.Location)) dh = (e.Location.Y - dl.Y - 2) / DropItemH; }
                     if (h != _hover || dh != _dropHover) { _hover = h; _dropHover = dh; Invalidate(); }
                 };
                 // The drag flag is copied before it is reset so that releasing after a drag does
@@ -102,7 +102,7 @@ namespace ValriNo.App
                 ClientSize = new Size(W, CardH());
                 int bY = ClientSize.Height - 16 - BtnH;
                 _rCloseX = new Rectangle(582, 5, 32, 32);
-                _rAll = new Rectangle(22, bY, 84, BtnH);
+                _rAll = new Rectangle(PadX, bY, 84, BtnH);
                 _rNone = new Rectangle(114, bY, 84, BtnH);
                 _rApply = new Rectangle(494, bY, 104, BtnH);
                 _rCloseBtn = new Rectangle(_rApply.Left - 12 - 104, bY, 104, BtnH);
@@ -122,7 +122,7 @@ namespace ValriNo.App
             /// Items fill two columns 284 px apart, left to right and then down; item 7 lands in
             /// column 1, row 3.
             /// </summary>
-            private Rectangle CellR(int i) { int col = i % 2; int row = i / 2; return new Rectangle(22 + col * 284, RowsTop + row * RowH, ColW, RowH); }
+            private Rectangle CellR(int i) { int col = i % 2; int row = i / 2; return new Rectangle(PadX + col * 284, RowsTop + row * RowH, ColW, RowH); }
             /// <summary>
             /// Items 5 and 6 are never drawn or hit-tested, yet they are still counted in the grid,
             /// so their cells stay empty. Select-all leaves them as the select page set them; select-none
@@ -138,7 +138,7 @@ namespace ValriNo.App
             {
                 // When the list is open, a hit on it returns 120 plus the row index, so these codes
                 // must not collide with the 0–14 checkbox codes or with the 100–105 button codes.
-                if (_dropOpen) { Rectangle dl = DropList(); if (dl.Contains(p)) return 120 + Math.Max(0, (p.Y - dl.Y - 2) / 22); }
+                if (_dropOpen) { Rectangle dl = DropList(); if (dl.Contains(p)) return 120 + Math.Max(0, (p.Y - dl.Y - 2) / DropItemH); }
                 // 100 is the close-X hit code; ClickUp and DrawMe compare against the same value.
                 if (_rCloseX.Contains(p)) return 100; if (_rAll.Contains(p)) return 101; if (_rNone.Contains(p)) return 102; if (_rCloseBtn.Contains(p)) return 103; if (_rApply.Contains(p)) return 104;
                 if (_dropR.Contains(p)) return 105;
@@ -152,7 +152,7 @@ namespace ValriNo.App
                     Rectangle dl = DropList();
                     // A click inside the list accepts only rows 0–3, so a click in the bottom
                     // padding closes the list without changing the plan.
-                    if (dl.Contains(p)) { int it = (p.Y - dl.Y - 2) / 22; if (it >= 0 && it < 4) PowerPlan = it; _dropOpen = false; Invalidate(); return; }
+                    if (dl.Contains(p)) { int it = (p.Y - dl.Y - 2) / DropItemH; if (it >= 0 && it < 4) PowerPlan = it; _dropOpen = false; Invalidate(); return; }
                     // A click outside both the list and its box only closes the list and is
                     // consumed. A click on the box falls through to code 105, which toggles the
                     // list shut.
@@ -202,7 +202,7 @@ namespace ValriNo.App
                 // 警告说明栏：只列出当前已勾选的破坏性/高影响项
                 int hy = 302;
                 Font hf = UiFonts.Ui("Microsoft YaHei UI", 9f);
-                for (int k = 0; k < 4; k++) { if (!Check[HintIdx[k]]) continue; TextRenderer.DrawText(g, HintTxt[k], hf, new Rectangle(22, hy, ClientSize.Width - 44, HintH), Color.FromArgb(192, 69, 26), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter); hy += HintH; }
+                for (int k = 0; k < 4; k++) { if (!Check[HintIdx[k]]) continue; TextRenderer.DrawText(g, HintTxt[k], hf, new Rectangle(PadX, hy, ClientSize.Width - 44, HintH), Color.FromArgb(192, 69, 26), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter); hy += HintH; }
                 DrawSmallBtn(g, _rAll, "全选", _hover == 101);
                 DrawSmallBtn(g, _rNone, "全不选", _hover == 102);
                 DrawSmallBtn(g, _rCloseBtn, "关闭", _hover == 103);
@@ -226,11 +226,11 @@ namespace ValriNo.App
                     Font pf = UiFonts.Ui("Microsoft YaHei UI", 9.5f);
                     for (int k = 0; k < 4; k++)
                     {
-                        int iy = dl.Y + 2 + k * 22;
+                        int iy = dl.Y + 2 + k * DropItemH;
                         // 当前选中项高亮 + 悬停项高亮
                         Color itemBg = k == PowerPlan ? Color.FromArgb(207, 230, 255) : (k == _dropHover ? Color.FromArgb(233, 243, 254) : Color.FromArgb(249, 250, 252));
-                        using (SolidBrush b = new SolidBrush(itemBg)) g.FillRectangle(b, dl.X + 1, iy, dl.Width - 2, 22);
-                        TextRenderer.DrawText(g, PlanNames[k], pf, new Rectangle(dl.X + 8, iy, dl.Width - 16, 22), k == PowerPlan ? Color.FromArgb(11, 92, 166) : Color.FromArgb(52, 52, 52), TextFormatFlags.VerticalCenter);
+                        using (SolidBrush b = new SolidBrush(itemBg)) g.FillRectangle(b, dl.X + 1, iy, dl.Width - 2, DropItemH);
+                        TextRenderer.DrawText(g, PlanNames[k], pf, new Rectangle(dl.X + 8, iy, dl.Width - 16, DropItemH), k == PowerPlan ? Color.FromArgb(11, 92, 166) : Color.FromArgb(52, 52, 52), TextFormatFlags.VerticalCenter);
                     }
                 }
             }

@@ -39,13 +39,13 @@ namespace ValriNo.App
                     IntPtr outBuf = Marshal.AllocHGlobal(BUF);
                     try
                     {
-                        Marshal.WriteInt32(inBuf, 0, 0);   // PropertyId = StorageDeviceProperty
-                        Marshal.WriteInt32(inBuf, 4, 0);   // QueryType  = PropertyStandardQuery
+                        Marshal.WriteInt32(inBuf, 0, StorageDeviceProperty);
+                        Marshal.WriteInt32(inBuf, 4, PropertyStandardQuery);
                         Marshal.WriteInt32(inBuf, 8, 0);   // AdditionalParameters
                         // Access 0 opens the drive for queries only, so the device can be asked
                         // for its descriptor without read rights to its sectors.
                         using (var h = CreateFileW(@"\\.\PhysicalDrive" + disk, 0,
-                            3 /*FILE_SHARE_READ|WRITE*/, IntPtr.Zero, 3 /*OPEN_EXISTING*/, 0, IntPtr.Zero))
+                            FILE_SHARE_READ | FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero))
                         {
                             if (h == null || h.IsInvalid) return "";
                             int ret;
