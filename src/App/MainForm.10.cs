@@ -170,7 +170,7 @@ namespace ValriNo.App
                             // Retries up to 15 times, 300 ms apart, about 4.5 s in total, because
                             // the newly formatted volume may not be ready to take a label straight
                             // away. A failure here only adds a note and the burn continues.
-                            for (int k9 = 0; k9 < 15 && !named; k9++)
+                            for (int attempt = 0; attempt < 15 && !named; attempt++)
                             {
                                 try { named = SetVolumeLabel(dataL, "快马U启动"); } catch { }
                                 if (!named) System.Threading.Thread.Sleep(300);
@@ -179,9 +179,7 @@ namespace ValriNo.App
                         }
                         wait.SetProgress(10);
 
-                        // Copies of the ISO path and boot letter taken for the extraction call.
-                        string fisoL = iso; char fbootL = bootL;
-                        Action<int, string> aiso = delegate(int p, string fname)
+                        Action<int, string> onExtractProgress = delegate(int p, string fname)
                         {
                             // Maps extraction progress 0-100 into the overall range 10-88, leaving
                             // the room above for the boot steps. Example: p=50 gives 10 + 39 = 49.
@@ -193,8 +191,8 @@ namespace ValriNo.App
                         };
                         // An empty string means success. Any other text is the error shown to the
                         // user, and then no boot files are written at all.
-                        string iecx = ExtractIsoNative(fisoL, fbootL, aiso);
-                        if (iecx.Length == 0)
+                        string extractError = ExtractIsoNative(iso, bootL, onExtractProgress);
+                        if (extractError.Length == 0)
                         {
                             wait.SetProgress(90);
                             wait.SetMain("正在写入启动引导(90%)...");
@@ -314,9 +312,8 @@ namespace ValriNo.App
                                         wait.SetMain("正在复制驱动软件到数据分区...");
                                         try
                                         {
-                                            string src = drvPath;
                                             string dest = dataL + ":" + Path.DirectorySeparatorChar + Path.GetFileName(drvPath);
-                                            CopyFileWithProgress(src, dest, delegate(long done, long total)
+                                            CopyFileWithProgress(drvPath, dest, delegate(long done, long total)
                                             {
                                                 // A total of zero counts as 100%, so the division
                                                 // never runs with a zero divisor.
@@ -340,7 +337,7 @@ namespace ValriNo.App
                             ok2 = true;
                             msg = "烧录完成!\r\nISO 已写入U盘引导分区(" + bootMb + "MB FAT32, 盘符已隐藏)。\r\n" + (split ? ("U盘数据分区 " + dataL + ": 已命名 快马U启动(" + (_usbExfat ? "exFAT" : "NTFS") + ")" + (drvCopied ? "(万能网卡驱动已放入该盘)。\r\n" : "。\r\n")) : "") + (diag.Count > 0 ? ("\r\n提示:\r\n" + string.Join("\r\n", diag) + "\r\n") : "") + "可尝试用该U盘启动。";
                         }
-                        else msg = "解压ISO失败:\r\n" + iecx;
+                        else msg = "解压ISO失败:\r\n" + extractError;
                     }
                 }
                 catch (Exception e) { msg = "烧录失败: " + e.Message; }

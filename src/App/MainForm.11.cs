@@ -25,7 +25,7 @@ namespace ValriNo.App {
       if (RcClose.Contains(e.Location)) { Close(); return; }
       if (RcSite.Contains(e.Location)) { try { Process.Start("https://www.reinstall-tool.example"); } catch { } return; }   // 官网
       if (FeedbackVisible() && RcFeedback.Contains(e.Location)) {          // 问题反馈
-        try { string _vs=_softVer!=null?_softVer.DisplayText():""; KmFeedbackForm.ShowFeedback(this,_vs); } catch {}
+        try { KmFeedbackForm.ShowFeedback(this,_softVer!=null?_softVer.DisplayText():""); } catch {}
         return; }
       // 标题栏拖动区域: 左侧(x<800)高 CY, 右侧高 50px
       if ((e.X < 800 && e.Y <= CY) || (e.X >= 800 && e.Y <= 50)) {
@@ -298,7 +298,7 @@ namespace ValriNo.App {
       bool manualHover = (_page == 0 && _rcManual.Contains(e.Location));
       bool setHover = (_page == 1 && RcOptMoreSet.Contains(e.Location));    // 「高级设置」按钮
       bool vipLockHover = (_page==0 && VipGateOn && !_vipUnlocked && (RcVipLock.Contains(e.Location) || RcVipInput.Contains(e.Location)));  // VIP口令门: [解锁]按钮/口令输入框
-      bool vipRefreshHover = (_page==4 && RcRefreshBtn.Contains(e.Location));   // 刷新列表按钮
+      bool refreshHover = (_page==4 && RcRefreshBtn.Contains(e.Location));   // 刷新列表按钮
       bool bkBtnBackupHover = (_page==6 && RcBkBtnBackup.Contains(e.Location));     // 备份按钮
       bool bkBtnRestoreHover = (_page==6 && RcBkBtnRestore.Contains(e.Location));   // 还原按钮
       bool bkPathLHover = (_page==6 && (RcBkPathL.Contains(e.Location)||RcBkFolderL.Contains(e.Location)));   // 左侧路径/文件夹图标
@@ -310,8 +310,8 @@ namespace ValriNo.App {
       bool dbPathRHover=(_page==7 && (RcDbPathR.Contains(e.Location)||RcDbFolderR.Contains(e.Location)||DbHit(RcDbChkDocL,RcDbTxtDocL,e.Location)||DbHit(RcDbChkDeskL,RcDbTxtDeskL,e.Location)||DbHit(RcDbChkFavL,RcDbTxtFavL,e.Location)||DbHit(RcDbChkOvrL,RcDbTxtOvrL,e.Location)||DbHit(RcDbChkDocR,RcDbTxtDocR,e.Location)||DbHit(RcDbChkDeskR,RcDbTxtDeskR,e.Location)||DbHit(RcDbChkFavR,RcDbTxtFavR,e.Location)||DbHit(RcDbChkOvrR,RcDbTxtOvrR,e.Location)));
       // Cursor and repaint work happens only when some hover state changed, not on every mouse
       // move.
-      if (navHover!=_hoverNav || installHover!=_hoverInstall || peHover!=_hoverPE || pathHover!=_hoverPath || dirHover!=_hoverDir || manualHover!=_hoverManual || bkBtnBackupHover!=_hoverBkBtnBackup || bkBtnRestoreHover!=_hoverBkBtnRestore || setHover!=_hoverOptMoreSet || bkPathLHover!=_hoverBkPathL || bkPathRHover!=_hoverBkPathR || dbBtnBackupHover!=_hoverDbBtnBackup || dbBtnRestoreHover!=_hoverDbBtnRestore || dbPathLHover!=_hoverDbPathL || dbPathRHover!=_hoverDbPathR || vipRefreshHover!=_hoverRefresh || vipLockHover!=_vipHoverLock) {
-        Cursor = (navHover>=0 || installHover || peHover || pathHover || dirHover || manualHover || bkBtnBackupHover || bkBtnRestoreHover || bkPathLHover || bkPathRHover || dbBtnBackupHover || dbBtnRestoreHover || dbPathLHover || dbPathRHover || vipRefreshHover || vipLockHover || setHover || RcMin.Contains(e.Location) || RcClose.Contains(e.Location) || (KmVipSession.Active && RcAdminVer.Contains(e.Location)) || _rcManual.Contains(e.Location)) ? Cursors.Hand : Cursors.Default;   // 「自定义」悬浮也走手型
+      if (navHover!=_hoverNav || installHover!=_hoverInstall || peHover!=_hoverPE || pathHover!=_hoverPath || dirHover!=_hoverDir || manualHover!=_hoverManual || bkBtnBackupHover!=_hoverBkBtnBackup || bkBtnRestoreHover!=_hoverBkBtnRestore || setHover!=_hoverOptMoreSet || bkPathLHover!=_hoverBkPathL || bkPathRHover!=_hoverBkPathR || dbBtnBackupHover!=_hoverDbBtnBackup || dbBtnRestoreHover!=_hoverDbBtnRestore || dbPathLHover!=_hoverDbPathL || dbPathRHover!=_hoverDbPathR || refreshHover!=_hoverRefresh || vipLockHover!=_vipHoverLock) {
+        Cursor = (navHover>=0 || installHover || peHover || pathHover || dirHover || manualHover || bkBtnBackupHover || bkBtnRestoreHover || bkPathLHover || bkPathRHover || dbBtnBackupHover || dbBtnRestoreHover || dbPathLHover || dbPathRHover || refreshHover || vipLockHover || setHover || RcMin.Contains(e.Location) || RcClose.Contains(e.Location) || (KmVipSession.Active && RcAdminVer.Contains(e.Location)) || _rcManual.Contains(e.Location)) ? Cursors.Hand : Cursors.Default;   // 「自定义」悬浮也走手型
         Rectangle dirty = Rectangle.Empty;
         // Repaint both the old and the new hovered item, so the highlight is drawn on one and
         // cleared from the other.
@@ -332,10 +332,10 @@ namespace ValriNo.App {
         if (dbBtnBackupHover || _hoverDbBtnBackup) dirty = Union(dirty, RcDbBtnBackup);
         if (dbBtnRestoreHover || _hoverDbBtnRestore) dirty = Union(dirty, RcDbBtnRestore);
         // U盘页 刷新按钮区
-        if (vipRefreshHover || _hoverRefresh) dirty = Union(dirty, RcRefreshBtn);
+        if (refreshHover || _hoverRefresh) dirty = Union(dirty, RcRefreshBtn);
         // VIP口令门: 输入框/[解锁]按钮
         if (vipLockHover || _vipHoverLock) dirty = Union(dirty, Union(RcVipLock, RcVipInput));
-        _hoverNav=navHover; _hoverInstall=installHover; _hoverPE=peHover; _hoverPath=pathHover; _hoverDir=dirHover; _hoverManual=manualHover; _hoverOptMoreSet=setHover; _hoverBkBtnBackup=bkBtnBackupHover; _hoverBkBtnRestore=bkBtnRestoreHover; _hoverBkPathL=bkPathLHover; _hoverBkPathR=bkPathRHover; _hoverDbBtnBackup=dbBtnBackupHover; _hoverDbBtnRestore=dbBtnRestoreHover; _hoverDbPathL=dbPathLHover; _hoverDbPathR=dbPathRHover; _hoverRefresh=vipRefreshHover; _vipHoverLock=vipLockHover;
+        _hoverNav=navHover; _hoverInstall=installHover; _hoverPE=peHover; _hoverPath=pathHover; _hoverDir=dirHover; _hoverManual=manualHover; _hoverOptMoreSet=setHover; _hoverBkBtnBackup=bkBtnBackupHover; _hoverBkBtnRestore=bkBtnRestoreHover; _hoverBkPathL=bkPathLHover; _hoverBkPathR=bkPathRHover; _hoverDbBtnBackup=dbBtnBackupHover; _hoverDbBtnRestore=dbBtnRestoreHover; _hoverDbPathL=dbPathLHover; _hoverDbPathR=dbPathRHover; _hoverRefresh=refreshHover; _vipHoverLock=vipLockHover;
         // If no tracked region changed, fall back to the parameterless dynamic invalidate.
         if (!dirty.IsEmpty) InvalidateDyn(dirty); else InvalidateDyn();
       }

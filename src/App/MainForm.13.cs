@@ -44,10 +44,10 @@ namespace ValriNo.App
             {
                 string sysDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
                 string part = "";
-                int pn2, pRn2; long poff;
-                if (Workspace.GetSystemPartitionInfo(out pn2, out pRn2, out poff))
+                int sysDisk, sysPart; long sysPartSize;
+                if (Workspace.GetSystemPartitionInfo(out sysDisk, out sysPart, out sysPartSize))
                 {
-                    part = ",分区编号:" + pn2 + ":" + pRn2;
+                    part = ",分区编号:" + sysDisk + ":" + sysPart;
                 }
                 return "当前系统盘符:" + sysDrive.TrimEnd(System.IO.Path.DirectorySeparatorChar) + part;
             });
@@ -482,9 +482,9 @@ namespace ValriNo.App
         {
             try
             {
-                string callType = "";
-                int mask = DetectUefiCaMask(ref callType);
-                if (mask < 0) return "不可读" + (callType.Length > 0 ? "(" + callType + ")" : "");
+                string why = "";
+                int mask = DetectUefiCaMask(ref why);
+                if (mask < 0) return "不可读" + (why.Length > 0 ? "(" + why + ")" : "");
 
                 // CA2023 is checked first, so a db holding both CAs reports CA2023.
                 if ((mask & 2) != 0) return "CA2023";
@@ -551,28 +551,28 @@ namespace ValriNo.App
             // in the bytes read, or the walk stops so a bad length cannot loop or overrun.
             while (pos + 28 <= len) // sizeof(EFI_SIGNATURE_LIST)=28, 含 type(16)
             {
-                int sigSize = BitConverter.ToInt32(buf, pos + 16);
+                int listSize = BitConverter.ToInt32(buf, pos + 16);
                 int hdrSize = BitConverter.ToInt32(buf, pos + 20);
-                int sigListU = BitConverter.ToInt32(buf, pos + 24);
-                if (sigSize <= 0 || pos + sigSize > len) break;
+                int entrySize = BitConverter.ToInt32(buf, pos + 24);
+                if (listSize <= 0 || pos + listSize > len) break;
 
                 bool typeMatched = true;
                 for (int i = 0; i < 16; i++)
                     if (buf[pos + i] != typeMatch[i]) { typeMatched = false; break; }
                 // Only X509 lists are parsed. An entry must be longer than its 16-byte owner GUID,
                 // so certLen below is always at least 1.
-                if (typeMatched && sigListU > 16)
+                if (typeMatched && entrySize > 16)
                 {
                     // Entries start after the 28-byte header and HeaderSize more bytes. Each entry
                     // is SignatureSize bytes long, and entries never run past this list's end (pos
                     // + ListSize).
                     int p = pos + 28 + hdrSize;
-                    int end = pos + sigSize;
-                    while (p + sigListU <= end)
+                    int end = pos + listSize;
+                    while (p + entrySize <= end)
                     {
                         // For example, SignatureSize 0x5E0 gives 0x5D0 bytes of DER certificate
                         // after the 16-byte owner GUID.
-                        int certLen = sigListU - 16; // 减去 SignatureOwner
+                        int certLen = entrySize - 16; // 减去 SignatureOwner
                         byte[] rawData = new byte[certLen];
                         Array.Copy(buf, p + 16, rawData, 0, certLen);
                         try { // 方法1: 解析证书并检查 Subject
@@ -582,10 +582,10 @@ namespace ValriNo.App
                             if (!has2023 && subj.IndexOf("CA 2023", StringComparison.OrdinalIgnoreCase) >= 0) has2023 = true;
                         }
                         catch { /* 不可解为 X509 → 留方法2 */ }
-                        p += sigListU;
+                        p += entrySize;
                     }
                 }
-                pos += sigSize;
+                pos += listSize;
             }
             // If the certificates were parsed, the raw scan is skipped. Raw scanning only runs
             // when no Subject matched.
@@ -641,12 +641,12 @@ namespace ValriNo.App
             }
             catch { }
         }
-        void eu(object s, KeyEventArgs e) { try { if (HandleVipKey(e)) { e.SuppressKeyPress = true; e.Handled = true; } } catch { } }
-        static void ez(object sender, MouseEventArgs e) { }
-        void fa(object sender, EventArgs e) { _hoverNav = -1; Invalidate(); }
-        void ev(object sender, EventArgs e) { UsbScanTick(); }
-        void ew(object sender, EventArgs e) { SoftVerBlinkTick(); }
-        void ey(object sender, EventArgs e)
+        void OnFormKeyDown(object s, KeyEventArgs e) { try { if (HandleVipKey(e)) { e.SuppressKeyPress = true; e.Handled = true; } } catch { } }
+        static void OnFormMouseUp(object sender, MouseEventArgs e) { }
+        void OnFormMouseLeave(object sender, EventArgs e) { _hoverNav = -1; Invalidate(); }
+        void OnUsbScanTimerTick(object sender, EventArgs e) { UsbScanTick(); }
+        void OnSoftVerBlinkTimerTick(object sender, EventArgs e) { SoftVerBlinkTick(); }
+        void OnFormActivated(object sender, EventArgs e)
         {
             // 节流: 1.2s 内的重复激活不重绘, 避免 WM_ACTIVATEAPP 爆发.
             try
@@ -662,9 +662,9 @@ namespace ValriNo.App
         // ---------------------------------------------------------------
         // Cross-thread UI handlers (background worker → invoke UI)
         // ---------------------------------------------------------------
-        void gj(string t) { InvokeUi(new MethodInvoker(() => { _warnText = t ?? ""; InvalidateDyn(); })); } // 位置3 警示文本
+        void OnEngineSpaceWarning(string t) { InvokeUi(new MethodInvoker(() => { _warnText = t ?? ""; InvalidateDyn(); })); } // 位置3 警示文本
         // AppendDiag 写诊断日志; 日志含"工作目录:"时更新卡片目录值
-        void gk(string s)
+        void OnEngineLog(string s)
         {
             // The log line is written on the calling thread. Only the card update is marshalled to
             // the UI thread.
@@ -686,10 +686,10 @@ namespace ValriNo.App
             }));
         }
         /// <summary>
-        /// Progress here only moves forward. gm below sets _progPct directly and can move it back.
+        /// Progress here only moves forward. OnEngineItemProgress below sets _progPct directly and can move it back.
         /// </summary>
-        void gl(int pct) { InvokeUi(new MethodInvoker(() => { _progPct = Math.Max(_progPct, pct); InvalidateDyn(); })); }
-        void gm(ItemProgressInfo ip)
+        void OnEngineProgress(int pct) { InvokeUi(new MethodInvoker(() => { _progPct = Math.Max(_progPct, pct); InvalidateDyn(); })); }
+        void OnEngineItemProgress(ItemProgressInfo ip)
         {
             InvokeUi(new MethodInvoker(() =>
             {
@@ -721,6 +721,6 @@ namespace ValriNo.App
             }));
         }
         // 工作线程查询是否暂停
-        bool gn() { return _paused; }
+        bool EngineIsPaused() { return _paused; }
     }
 }

@@ -237,7 +237,7 @@ namespace ValriNo.App
             Thread th = new Thread(delegate()
             {
                 try { job.Work(); }
-                catch (Exception ex) { Log2("data copy thread: " + ex.Message); }
+                catch (Exception ex) { DebugLog("data copy thread: " + ex.Message); }
             });
             th.IsBackground = true;
             th.Start();
@@ -274,7 +274,7 @@ namespace ValriNo.App
             SetPage(7);
         }
 
-        private static void Log2(string s)
+        private static void DebugLog(string s)
         {
             try
             {

@@ -42,7 +42,6 @@ namespace ValriNo.App {
                 const int rowH = 34;
                 int y = box.Y + 10 + 32;
                 Font fTxt = UiFonts.Ui("Microsoft YaHei UI", 12.5f);
-                UiFonts.Ui("Microsoft YaHei UI", 11);
                 // Rows stop once the next full 34px row would cross the list box bottom minus a
                 // 4px margin. With the box at y 150 to 360 and rows from 192, four rows fit (192
                 // to 328); later devices are not drawn and get no tip slot.
@@ -66,8 +65,7 @@ namespace ValriNo.App {
                     // then free space only when above zero. A drive with a name and 14.32 GB free
                     // shows the letters, three spaces, the name, three spaces, then "(14.3 GB)".
                     string txt = ut.Length > 0 ? (d.FreeGB > 0 ? d.Letters + "   " + ut + "   (" + d.FreeGB.ToString("0.0") + " GB)" : d.Letters + "   " + ut) : (d.FreeGB > 0 ? d.Letters + "   (" + d.FreeGB.ToString("0.0") + " GB)" : d.Letters);
-                    using (SolidBrush tb = new SolidBrush(sel ? Color.FromArgb(0, 90, 160) : Color.FromArgb(60, 70, 82)))
-                        TextRenderer.DrawText(g, txt, fTxt, new Rectangle(box.X + 52, (r2 - 12), box.Width - 62, 24), tb.Color, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, txt, fTxt, new Rectangle(box.X + 52, (r2 - 12), box.Width - 62, 24), sel ? Color.FromArgb(0, 90, 160) : Color.FromArgb(60, 70, 82), TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                     // 记录完整文案；文字超出显示宽度时记录悬停提示区域
                     try {
                         Rectangle lblRc = new Rectangle(box.X + 52, r2 - 12, box.Width - 62, 24);
@@ -101,16 +99,16 @@ namespace ValriNo.App {
             }
             // 图标 + 文字 整体居中
             if (any) {
-                Font fThunder = UiFonts.Ui("Microsoft YaHei UI", 9f);
-                int thunderTxtW = TextRenderer.MeasureText(g, "一键制作", fThunder).Width;
+                Font fMake = UiFonts.Ui("Microsoft YaHei UI", 9f);
+                int makeTxtW = TextRenderer.MeasureText(g, "一键制作", fMake).Width;
                 int iconSize = 20, gap = 8;
                 // The icon, an 8px gap and the measured text are centred as one group inside the
                 // 160px button. For text 80px wide the group is 108px, so the icon starts at 320 +
                 // 26 = 346.
-                int iconX = 320 + (160 - (iconSize + gap + thunderTxtW)) / 2;
+                int iconX = 320 + (160 - (iconSize + gap + makeTxtW)) / 2;
                 DrawUsbGlyphWhite(g, new Rectangle(iconX, 424, iconSize, 34), Color.White);
-                TextRenderer.DrawText(g, "一键制作", fThunder,
-                    new Rectangle(iconX + iconSize + gap, 414, thunderTxtW + 4, 54),
+                TextRenderer.DrawText(g, "一键制作", fMake,
+                    new Rectangle(iconX + iconSize + gap, 414, makeTxtW + 4, 54),
                     Color.White, TextFormatFlags.VerticalCenter);
             } else {
                 DrawText(g, "一键制作", new Rectangle(320, 414, 160, 54), lockFg, 12.5f, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
@@ -139,7 +137,7 @@ namespace ValriNo.App {
                     // 1px from the list border.
                     Rectangle r = new Rectangle(RcFmtList.X + 1, RcFmtList.Y + 1 + i * 27, RcFmtList.Width - 2, 26);
                     if (sel) using (SolidBrush lb = new SolidBrush(Color.FromArgb(207, 230, 255))) g.FillRectangle(lb, r);
-                    using (SolidBrush tb = new SolidBrush(sel ? Color.FromArgb(11, 92, 166) : Color.FromArgb(52, 52, 52))) { Rectangle r2 = r; r2.X += 8; r2.Width -= 8; TextRenderer.DrawText(g, i == 0 ? "NTFS" : "exFAT", lf, r2, tb.Color, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding); }
+                    Rectangle r2 = r; r2.X += 8; r2.Width -= 8; TextRenderer.DrawText(g, i == 0 ? "NTFS" : "exFAT", lf, r2, sel ? Color.FromArgb(11, 92, 166) : Color.FromArgb(52, 52, 52), TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 }
             }
             // 刷新列表 / ISO格式 / 本地PE / 启动热键查询

@@ -146,7 +146,7 @@ namespace ValriNo.App {
                                 try { err = eng.SyncPeToStaging(selSys, ensureFn); }
                                 catch (Exception ex) { AppendDiag("!! PE 校验 异常(将交由后续重试): " + ex.Message); err = eng.CreateStaging(null); }
                             }
-                            string heimaApproved = "";
+                            string mountedPeFile = "";
                             // The mount candidate directories are searched only when no local PE
                             // file was found; the classic file name is preferred over the
                             // alternate one in each directory.
@@ -154,16 +154,16 @@ namespace ValriNo.App {
                                 try {
                                     foreach (var hpath in eng.PeMountDirs()) {
                                         var ti = Path.Combine(hpath, InstallEngine.LmtPeClassicFile);
-                                        if (File.Exists(ti)) { heimaApproved = ti; break; }
+                                        if (File.Exists(ti)) { mountedPeFile = ti; break; }
                                         var ti2 = Path.Combine(hpath, InstallEngine.LmtPeAbFile);
-                                        if (File.Exists(ti2)) { heimaApproved = ti2; break; }
+                                        if (File.Exists(ti2)) { mountedPeFile = ti2; break; }
                                     }
                                 } catch { }
                             }
                             // The result counts as present when err names an existing directory
                             // and either staged PE variant, the found local file or a mounted
                             // candidate exists; File.Exists returns false for a null peLocal.
-                            bool localExists = err != null && err.Length > 0 && Directory.Exists(err) && (File.Exists(InstallEngine.LmtPeStg(err)) || File.Exists(InstallEngine.LmtPeAbStg(err)) || File.Exists(peLocal) || heimaApproved.Length > 0);
+                            bool localExists = err != null && err.Length > 0 && Directory.Exists(err) && (File.Exists(InstallEngine.LmtPeStg(err)) || File.Exists(InstallEngine.LmtPeAbStg(err)) || File.Exists(peLocal) || mountedPeFile.Length > 0);
                             bool noNetwork = false;
                             if (!localExists) {
                                 bool wasRetry = false;
@@ -173,27 +173,27 @@ namespace ValriNo.App {
                                 while (true) {
                                     try { wait.SetMain("文件下载有问题，换个人工试试, 正在同步..."); } catch { }
                                     err = eng.SyncPeToStaging(selSys, ensureFn);
-                                    localExists = err != null && err.Length > 0 && Directory.Exists(err) && (File.Exists(InstallEngine.LmtPeStg(err)) || File.Exists(InstallEngine.LmtPeAbStg(err)) || File.Exists(peLocal) || (heimaApproved != null && heimaApproved.Length > 0));
+                                    localExists = err != null && err.Length > 0 && Directory.Exists(err) && (File.Exists(InstallEngine.LmtPeStg(err)) || File.Exists(InstallEngine.LmtPeAbStg(err)) || File.Exists(peLocal) || (mountedPeFile != null && mountedPeFile.Length > 0));
                                     if (!localExists) {
                                         try {
-                                            string ann = heimaApproved.Length > 0 ? "未通过," + Path.GetFileNameWithoutExtension(heimaApproved) : "未通过";
+                                            string ann = mountedPeFile.Length > 0 ? "未通过," + Path.GetFileNameWithoutExtension(mountedPeFile) : "未通过";
                                             eng.WriteStatusTxt("ann=" + ann);
                                         } catch { }
-                                        if (!wasRetry) { wasRetry = true; AppendDiag("★091 PE 校验重试(" + (heimaApproved.Length > 0 ? "标记=" + Path.GetFileNameWithoutExtension(heimaApproved) : "下载未通过") + ") 再试一次..."); continue; }
+                                        if (!wasRetry) { wasRetry = true; AppendDiag("★091 PE 校验重试(" + (mountedPeFile.Length > 0 ? "标记=" + Path.GetFileNameWithoutExtension(mountedPeFile) : "下载未通过") + ") 再试一次..."); continue; }
                                         try { wait.SetMain("正在同步PE文件..."); } catch { }
                                         string[] pefNames = { "km7PE32.WIM", "km10PE64.wim" };
-                                        bool mirepFound = false, matchFound = false;
+                                        bool mountedPeFound = false, matchFound = false;
                                         foreach (var pn in pefNames) {
                                             foreach (var hpath in eng.PeMountDirs()) {
                                                 var pf = Path.Combine(hpath, pn);
                                                 if (File.Exists(pf)) {
-                                                    mirepFound = true;
-                                                    string omf = ""; try { if (ensureFn != null) omf = ensureFn(pn, null, null).ToString(); } catch { }
+                                                    mountedPeFound = true;
+                                                    string ensureText = ""; try { if (ensureFn != null) ensureText = ensureFn(pn, null, null).ToString(); } catch { }
                                                     // A marker file named after the PE is written next
                                                     // to each mounted copy found, holding the ensure
                                                     // function's result as text, or an empty string when
                                                     // there is no ensure function or it throws.
-                                                    InstallEngine.WriteUtf8BomAtomic(Path.Combine(Path.GetDirectoryName(pf), pn + ".mlogin"), omf);
+                                                    InstallEngine.WriteUtf8BomAtomic(Path.Combine(Path.GetDirectoryName(pf), pn + ".mlogin"), ensureText);
                                                     AppendDiag("PE 挂载得到(保留不删除): " + pf);
                                                     matchFound = true;
                                                     break;
@@ -202,7 +202,7 @@ namespace ValriNo.App {
                                         }
                                         // noNetwork is reported only when the second attempt
                                         // failed and no mounted PE copy of either name was found.
-                                        noNetwork = !mirepFound && !matchFound;
+                                        noNetwork = !mountedPeFound && !matchFound;
                                     }
                                     break;
                                 }
@@ -365,14 +365,14 @@ namespace ValriNo.App {
                     if (File.Exists(direct10)) localPe10 = direct10;
                 }
                 try { wait.SetMain("正在准备 10PE(首次使用需下载约 700MB)..."); } catch { }
-                string local10, land10;
+                string local10, err10;
                 string p10 = ValriNo.Core.LmtPrep.EnsurePeIso(root, stageDir, _config, "km10pe",
                     "10PE文件", "km10PE64.wim", "iso10", "winpe_x64.wim", "10PEx64.iso",
-                    localPe10, forceReget, new Action<string>(AppendDiag), LmtStageProgress(wait), out local10, out land10);
-                // 10PE is required: an empty result aborts preparation with the reason in land10,
+                    localPe10, forceReget, new Action<string>(AppendDiag), LmtStageProgress(wait), out local10, out err10);
+                // 10PE is required: an empty result aborts preparation with the reason in err10,
                 // while 7PE and the PE enhancement pack below only log when missing.
                 if (p10.Length == 0)
-                    return "10PE 准备失败: " + land10 + "\r\n请检查网络后重试。";
+                    return "10PE 准备失败: " + err10 + "\r\n请检查网络后重试。";
                 if (!string.IsNullOrEmpty(local10) && File.Exists(local10))
                     dataFiles.Add(new string[] { local10, "boot\\10PE64.wim", "efi" });
                 AppendDiag("LMT准备: 10PE = " + p10);
@@ -381,12 +381,12 @@ namespace ValriNo.App {
                 // ---- 7PE(未就绪不阻断制作) ----
                 string localPe7 = FindLocalPeFile("km7PE32.WIM");
                 try { wait.SetMain("正在准备 7PE(首次使用需下载约 180MB)..."); } catch { }
-                string local7, land7;
+                string local7, err7;
                 string p7 = ValriNo.Core.LmtPrep.EnsurePeIso(root, stageDir, _config, "km7pe",
                     "7PE文件", "km7PE32.WIM", "iso7", "winpe.wim", "7PEx64.iso",
-                    localPe7, forceReget, new Action<string>(AppendDiag), LmtStageProgress(wait), out local7, out land7);
+                    localPe7, forceReget, new Action<string>(AppendDiag), LmtStageProgress(wait), out local7, out err7);
                 if (p7.Length == 0)
-                    AppendDiag("!! LMT准备: 7PE 未就绪(不阻断制作): " + land7);
+                    AppendDiag("!! LMT准备: 7PE 未就绪(不阻断制作): " + err7);
 
                 // PE增强包随U盘一次备齐
                 if (_config != null && _config.PeEntries.ContainsKey("pesoft")) {

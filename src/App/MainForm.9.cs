@@ -191,10 +191,10 @@ namespace ValriNo.App
                 try
                 {
                     wait.SetMain("正在定位并挂载PE引导分区...");
-                    string mdb; mounted = MountBootPartition(disk, out mdb);
-                    // When the mount fails, mdb holds the reason, and it becomes the failure
+                    string mountErr; mounted = MountBootPartition(disk, out mountErr);
+                    // When the mount fails, mountErr holds the reason, and it becomes the failure
                     // message.
-                    if (mounted == 0) { msg = mdb; }
+                    if (mounted == 0) { msg = mountErr; }
                     else
                     {
                         string L = mounted + ":";
@@ -270,7 +270,7 @@ namespace ValriNo.App
                 string msg2 = ok ? "无损升级完成!\r\nU盘数据与分区保持不变, PE已更新为:\r\n" + Path.GetFileName(wim) + "\r\n引导分区仍为隐藏状态。" : "无损升级失败:\r\n" + (msg.Length > 0 ? msg : "未知错误");
                 try
                 {
-                    MethodInvoker railinvokeAct = delegate
+                    MethodInvoker showResultAct = delegate
                     {
                         MessageBox.Show(msg2, "无损升级", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Error);
                         try { wait.Close(); } catch { }
@@ -278,7 +278,7 @@ namespace ValriNo.App
                         ScanUsbDrives();
                         Invalidate(RcContent);
                     };
-                    InvokeUi(railinvokeAct);
+                    InvokeUi(showResultAct);
                 }
                 catch { }
             });
@@ -394,7 +394,7 @@ namespace ValriNo.App
                             // Image bytes are mapped onto 10..96 and capped at 97, leaving 98..99
                             // for the finish. Example: a 400 MiB image with 424 MiB estimated
                             // gives 10 + 400*86/424 = 91. Math.Max keeps the divisor at 1 or more.
-                            int p = 10 + (int)((long)total * 86 / Math.Max(1L, wimSize));
+                            int p = 10 + (int)(total * 86 / Math.Max(1L, wimSize));
                             if (p > 97) p = 97;
                             progress(p);
                         }
