@@ -152,7 +152,7 @@ namespace ValriNo.App
             _txtDesc.MaxLength = 2000;
             _txtDesc.Bounds = new Rectangle(12, 10, ContentW - 24, DescH - 20);
             _txtDesc.CueText = "请描述你遇到的问题、操作步骤和期望结果...";
-            _txtDesc.TextChanged += (objTxtDesc, argsTxtDesc) => SyncDescScroll();
+            _txtDesc.TextChanged += (s, e) => SyncDescScroll();
             _descCard.Controls.Add(_txtDesc);
             _descCard.Watch(_txtDesc);
             Controls.Add(_descCard);
@@ -169,8 +169,8 @@ namespace ValriNo.App
             _zone.DragEnter += OnDragEnterAny;
             _zone.DragDrop += OnDragDropAny;
             _zone.DragLeave += OnDragLeaveZone;
-            _zone.MouseEnter += (objZone, argsZone) => { _zone.Hot = true; };
-            _zone.MouseLeave += (objZone, argsZone) => { _zone.Hot = false; };
+            _zone.MouseEnter += (s, e) => { _zone.Hot = true; };
+            _zone.MouseLeave += (s, e) => { _zone.Hot = false; };
             Controls.Add(_zone);
             // MakeDropTarget is called after Controls.Add so the drop registration lands on a
             // created window handle.
@@ -300,7 +300,7 @@ namespace ValriNo.App
                 RestoreDraft(f);
                 // The draft is saved on FormClosing, which covers every way of closing: the close
                 // box, Esc and the Close call after a successful submit.
-                f.FormClosing += (objSave, argsSave) =>
+                f.FormClosing += (s, e) =>
                 {
                     SaveDraft(f);
                 };
@@ -718,17 +718,14 @@ namespace ValriNo.App
         private void AddThumb(string path)
         {
             Image t = LoadThumb(path);
-            // The path is captured per tile so that Removed and Opened act on this tile's own
-            // screenshot.
-            string captured = path;
-            ThumbItem item = new ThumbItem(t, captured);
-            item.Removed += (objRemoveItem, argsRemoveItem) =>
+            ThumbItem item = new ThumbItem(t, path);
+            item.Removed += (s, e) =>
             {
-                RemoveShot(captured);
+                RemoveShot(path);
             };
-            item.Opened += (objOpenItem, argsOpenItem) =>
+            item.Opened += (s, e) =>
             {
-                OpenViewer(captured);
+                OpenViewer(path);
             };
             item.AllowDrop = true;
             item.DragEnter += OnDragEnterAny;
@@ -981,7 +978,7 @@ namespace ValriNo.App
                     try { _viewer.Close(); } catch { }
                 }
                 _viewer = new ShotViewer(_paths.ToArray(), idx);
-                _viewer.FormClosed += (objViewer, argsViewer) => { _viewer = null; };
+                _viewer.FormClosed += (s, e) => { _viewer = null; };
                 // 把查看器放到本窗口正上方，不铺满整个屏幕
                 try
                 {
@@ -1139,8 +1136,8 @@ namespace ValriNo.App
                 if (inner == null) return;
                 _inner = inner;
                 ApplyColors();
-                inner.Enter += (objInner, argsInner) => { _focus = true; ApplyColors(); };
-                inner.Leave += (objInner, argsInner) => { _focus = false; ApplyColors(); };
+                inner.Enter += (s, e) => { _focus = true; ApplyColors(); };
+                inner.Leave += (s, e) => { _focus = false; ApplyColors(); };
             }
 
             private void ApplyColors()
@@ -1290,23 +1287,23 @@ namespace ValriNo.App
                 // The image card spans x 58 to 702, leaving room for the 44 px arrows at x = 12
                 // and x = 704.
                 _canvas.SetBounds(58, 16, 644, 528);
-                _canvas.Outside += (objCanvas, argsCanvas) => Close();
+                _canvas.Outside += (s, e) => Close();
                 Controls.Add(_canvas);
 
                 // 两侧大箭头翻页
                 _prev = new ArrowButton(true);
                 _prev.SetBounds(12, 248, 44, 64);
-                _prev.Click += (objPrev, argsPrev) => Step(-1);
+                _prev.Click += (s, e) => Step(-1);
                 Controls.Add(_prev);
 
                 _next = new ArrowButton(false);
                 _next.SetBounds(704, 248, 44, 64);
-                _next.Click += (objNext, argsNext) => Step(1);
+                _next.Click += (s, e) => Step(1);
                 Controls.Add(_next);
 
                 ViewerCloseButton close = new ViewerCloseButton();
                 close.SetBounds(708, 12, 40, 40);
-                close.Click += (objClose, argsClose) => Close();
+                close.Click += (s, e) => Close();
                 Controls.Add(close);
 
                 // 隐藏的计数标签（张数提示实际画在图片卡片底部）
@@ -1319,12 +1316,12 @@ namespace ValriNo.App
                 Controls.Add(_counter);
 
                 // 点背景关闭，滚轮翻页
-                MouseClick += (objViewClick, argsViewClick) => { if (argsViewClick.Button == MouseButtons.Left) Close(); };
+                MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) Close(); };
                 // Both MouseDown and MouseClick close the window, so a left press on the dark
                 // background closes it immediately.
-                MouseDown += (objViewDown, argsViewDown) => { if (argsViewDown.Button == MouseButtons.Left) Close(); };
-                _counter.Click += (objCounter, argsCounter) => Close();
-                MouseWheel += (objWheel, argsWheel) => { if (argsWheel.Delta != 0) Step(argsWheel.Delta > 0 ? -1 : 1); };
+                MouseDown += (s, e) => { if (e.Button == MouseButtons.Left) Close(); };
+                _counter.Click += (s, e) => Close();
+                MouseWheel += (s, e) => { if (e.Delta != 0) Step(e.Delta > 0 ? -1 : 1); };
 
                 RefreshView();
             }

@@ -512,16 +512,16 @@ namespace ValriNo.App
                 btnOk.Click += delegate { Accept(); };
                 Controls.Add(btnOk);
                 AcceptButton = btnOk;
-                Button btnCancel2 = new Button();
-                btnCancel2.Text = "取 消";
-                btnCancel2.Width = 130; btnCancel2.Height = 36;
-                btnCancel2.Left = 634; btnCancel2.Top = 462;
-                btnCancel2.BackColor = Color.FromArgb(230, 233, 240);
-                btnCancel2.FlatStyle = FlatStyle.Flat;
-                btnCancel2.FlatAppearance.BorderSize = 0;
-                btnCancel2.Click += delegate { DialogResult = DialogResult.Cancel; };
-                Controls.Add(btnCancel2);
-                CancelButton = btnCancel2;
+                Button btnCancel = new Button();
+                btnCancel.Text = "取 消";
+                btnCancel.Width = 130; btnCancel.Height = 36;
+                btnCancel.Left = 634; btnCancel.Top = 462;
+                btnCancel.BackColor = Color.FromArgb(230, 233, 240);
+                btnCancel.FlatStyle = FlatStyle.Flat;
+                btnCancel.FlatAppearance.BorderSize = 0;
+                btnCancel.Click += delegate { DialogResult = DialogResult.Cancel; };
+                Controls.Add(btnCancel);
+                CancelButton = btnCancel;
 
                 Populate();
                 // Preselects the first row, so Enter or the OK button works without clicking a row

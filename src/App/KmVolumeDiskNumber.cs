@@ -344,9 +344,9 @@ namespace ValriNo.App
             // 返回 letter 上可取的型号原始串 + 厂商；缺省返回 "" 由调用方处理
             public static string ModelOfVolume(char letter)
             {
-                int wmidno;
-                // The disk number produced by the overload is discarded here.
-                return ModelOfVolume(letter, out wmidno);
+                int bus;
+                // The bus type produced by the overload is discarded here.
+                return ModelOfVolume(letter, out bus);
             }
 
         }

@@ -62,8 +62,7 @@ namespace ValriNo.App
                             if (product.Length == 0) return ""; // 无产品名 → 不认
                             // Trim removes the separating space when the vendor is empty, so only
                             // the product name is returned.
-                            string model = (vendor + " " + product).Trim();
-                            return model;
+                            return (vendor + " " + product).Trim();
                         }
                     }
                     finally { Marshal.FreeHGlobal(inBuf); Marshal.FreeHGlobal(outBuf); }

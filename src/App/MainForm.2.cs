@@ -136,7 +136,7 @@ namespace ValriNo.App
             if (ClipHit(new Rectangle(25, 352, 360, 50)))
             {
             using (var pn = new Pen(ClrBkBorder)) g.DrawRectangle(pn, RcBkPathL);
-            { Rectangle pl = RcBkPathL; using (var plate = RoundedPath(new Rectangle(pl.X, RcBkPathL.Y + 2, 40, RcBkPathL.Height - 4), 3)) using (var pb = new SolidBrush(ClrBkPlate)) g.FillPath(pb, plate); }
+            using (var plate = RoundedPath(new Rectangle(RcBkPathL.X, RcBkPathL.Y + 2, 40, RcBkPathL.Height - 4), 3)) using (var pb = new SolidBrush(ClrBkPlate)) g.FillPath(pb, plate);
             DrawFolderIcon(g, new Rectangle(RcBkPathL.X + 10, RcBkPathL.Y + 11, 20, 16), ClrBkPlateIcon);
             DrawText(g, BkBackupPathValue(), new Rectangle(DbPathTextL, RcBkPathL.Y + 11, 240, 18), ClrBkPathText, 8.5f, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawFolderIcon(g, new Rectangle(RcBkFolderL.X, RcBkFolderL.Y + 3, 25, 21), Color.FromArgb(0, 120, 227));
@@ -150,7 +150,7 @@ namespace ValriNo.App
             DrawText(g, "还原镜像支持格式：", new Rectangle(431, 330, 120, 18), ClrBkGreen, 8.5f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             DrawText(g, "gho, iso, wim, esd常用镜像", new Rectangle(547, 330, 250, 18), Color.Black, 8.5f, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             using (var pn = new Pen(ClrBkBorder)) g.DrawRectangle(pn, RcBkPathR);
-            { Rectangle pr = RcBkPathR; using (var plate = RoundedPath(new Rectangle(pr.X, RcBkPathR.Y + 2, 40, RcBkPathR.Height - 4), 3)) using (var pb = new SolidBrush(ClrBkPlate)) g.FillPath(pb, plate); }
+            using (var plate = RoundedPath(new Rectangle(RcBkPathR.X, RcBkPathR.Y + 2, 40, RcBkPathR.Height - 4), 3)) using (var pb = new SolidBrush(ClrBkPlate)) g.FillPath(pb, plate);
             DrawFolderIcon(g, new Rectangle(RcBkPathR.X + 10, RcBkPathR.Y + 11, 20, 16), ClrBkPlateIcon);
             bool hasRs = _bkRestorePath != null && _bkRestorePath.Length > 0;
             DrawText(g, hasRs ? _bkRestorePath : "请选择需要还原的镜像路径", new Rectangle(DbPathTextR, RcBkPathR.Y + 11, 241, 18), hasRs ? ClrBkPathText : ClrBkPlaceholder, 8.5f, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);

@@ -512,8 +512,7 @@ namespace ValriNo.App
         }
         private void OnUsbSysPickClick(Point p)
         {
-            Rectangle back = RcSysBack;
-            if (back.Contains(p)) { SetPage(4); Invalidate(RcContent); return; }
+            if (RcSysBack.Contains(p)) { SetPage(4); Invalidate(RcContent); return; }
             for (int ci = 0; ci < CatNames.Length; ci++)
             {
                 int tabX = 148;
@@ -529,8 +528,7 @@ namespace ValriNo.App
                 Rectangle rr = new Rectangle(0, 224 + k * 64, 800, 64);
                 if (rr.Contains(p)) { _usbSysSel = idx; _usbSysEntry = _usbSysList[idx]; Invalidate(RcContent); return; }
             }
-            Rectangle peOnly = RcSysPeOnly;
-            if (peOnly.Contains(p)) { MakeSelectedUsb(null); return; }
+            if (RcSysPeOnly.Contains(p)) { MakeSelectedUsb(null); return; }
             if (RcSysWith.Contains(p))
             {
                 // The with-system button requires an explicitly picked row; otherwise the user is

@@ -426,8 +426,8 @@ namespace ValriNo.App
                     return false;
                 }
                 // 平台没下发 MD5 -> 退而求其次看登记的大小
-                long want0 = ParseExactByteSize(sizeText);
-                if (want0 <= 0)
+                long wantSize = ParseExactByteSize(sizeText);
+                if (wantSize <= 0)
                 {
                     try
                     {
@@ -436,21 +436,21 @@ namespace ValriNo.App
                         {
                             long v;
                             // A sidecar that is unreadable, non-numeric or zero is ignored.
-                            if (long.TryParse(File.ReadAllText(side).Trim(), out v) && v > 0) want0 = v;
+                            if (long.TryParse(File.ReadAllText(side).Trim(), out v) && v > 0) wantSize = v;
                         }
                     }
                     catch { }
                 }
-                if (want0 > 0)
+                if (wantSize > 0)
                 {
                     // Only an exact match passes. A file off by even one byte is re-downloaded.
-                    if (want0 == local)
+                    if (wantSize == local)
                     {
                         why = "平台未下发 MD5, 大小与记录一致(" + local + " 字节)";
                         AppendDiag("效验(复用前): " + path + " " + why + " -> 跳过下载");
                         return true;
                     }
-                    why = "平台未下发 MD5, 且大小不符(本地 " + local + " / 记录 " + want0 + ")";
+                    why = "平台未下发 MD5, 且大小不符(本地 " + local + " / 记录 " + wantSize + ")";
                     AppendDiag("效验(复用前): " + path + " " + why + " -> 不复用, 重新下载");
                     return false;
                 }
@@ -552,20 +552,20 @@ namespace ValriNo.App
 
             StagingFetcher fetcher = new StagingFetcher(_config, dir,
                 new Action<string>(s => AppendDiag("STAGE-B " + s)),
-                new Action<string, string, int, long, string>((key2, card2, pct, speed, status) =>
+                new Action<string, string, int, long, string>((key, card, pct, speed, status) =>
                 {
                     if (wait == null) return;
                     string sp = speed > 0 ? "  速度 " + FormatSpeed(speed) : "";
                     string stl = status ?? "";
-                    string label = UsbResLabel(key2, card2);
+                    string label = UsbResLabel(key, card);
 
                     // 失败判定: 状态文字里带失败/✗/不完整/错误。
-                    bool fail0 = stl.IndexOf("失败", StringComparison.Ordinal) >= 0 ||
+                    bool failed = stl.IndexOf("失败", StringComparison.Ordinal) >= 0 ||
                                  stl.IndexOf("✗", StringComparison.Ordinal) >= 0 ||
                                  stl.IndexOf("不完整", StringComparison.Ordinal) >= 0 ||
                                  stl.IndexOf("错误", StringComparison.Ordinal) >= 0;
 
-                    if (fail0)
+                    if (failed)
                     {
                         wait.SetMain(prefix + ": " + label + " 下载失败(该项将被跳过)");
                         return;

@@ -110,7 +110,7 @@ namespace ValriNo.App
             // _sel in painting and clicks stays valid. Its FreeGB is 0, so it is marked "不推荐".
             if (_items.Count == 0)
             {
-                _items.Add(new Item { Letter = char.ToUpperInvariant('C'), System = true,
+                _items.Add(new Item { Letter = 'C', System = true,
                     Label = "C:盘 | 容量: -- | 可用: --" });
             }
 
@@ -121,7 +121,7 @@ namespace ValriNo.App
             for (int i = 0; i < _items.Count; i++)
             {
                 var it = _items[i];
-                if (!it.System && it.Letter != char.ToUpperInvariant(' ')
+                if (!it.System && it.Letter != ' '
                     && it.FreeGB >= MinRec && it.FreeGB > bestFree) { bestFree = it.FreeGB; best = i; }
             }
             _recIdx = best;

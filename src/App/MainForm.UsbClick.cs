@@ -19,8 +19,7 @@ namespace ValriNo.App
         {
             if (_fmtDrop)
             {
-                Rectangle r = RcFmtList;
-                if (r.Contains(p))
+                if (RcFmtList.Contains(p))
                 {
                     // Each dropdown row is 27 px tall and the list has a 1 px border at the top;
                     // rows beyond 1 leave the format unchanged.
@@ -31,10 +30,10 @@ namespace ValriNo.App
                     Invalidate(RcContent);
                     return;
                 }
-                { Rectangle fb = RcFmtBox; if (!fb.Contains(p)) _fmtDrop = false; }
+                if (!RcFmtBox.Contains(p)) _fmtDrop = false;
             }
-            { Rectangle r = RcFmtBox; if (r.Contains(p)) { _fmtDrop = !_fmtDrop; Invalidate(RcContent); return; } }
-            { Rectangle r = RcRefreshBtn; if (r.Contains(p)) { Interlocked.Exchange(ref _usbPaintPending, 1); ScanUsbDrives(); Invalidate(RcContent); return; } }
+            if (RcFmtBox.Contains(p)) { _fmtDrop = !_fmtDrop; Invalidate(RcContent); return; }
+            if (RcRefreshBtn.Contains(p)) { Interlocked.Exchange(ref _usbPaintPending, 1); ScanUsbDrives(); Invalidate(RcContent); return; }
             // Area of the "show external disks" toggle; turning it on first shows a warning, then
             // the list is rescanned.
             if (new Rectangle(520, 165, 160, 24).Contains(p))
@@ -79,14 +78,8 @@ namespace ValriNo.App
                 if (new Rectangle(496, 428, 116, 40).Contains(p)) { UsbBigAction("初始化U盘"); return; }
                 if (new Rectangle(345, 500, 120, 36).Contains(p)) { UsbBigAction("ISO格式"); return; }
             }
-            {
-                Rectangle r = new Rectangle(170, 500, 150, 36);
-                if (r.Contains(p)) { UsbBigAction("安装本地PE"); return; }
-            }
-            {
-                Rectangle r = new Rectangle(490, 500, 150, 36);
-                if (r.Contains(p)) { UsbBigAction("启动热键查询"); return; }
-            }
+            if (new Rectangle(170, 500, 150, 36).Contains(p)) { UsbBigAction("安装本地PE"); return; }
+            if (new Rectangle(490, 500, 150, 36).Contains(p)) { UsbBigAction("启动热键查询"); return; }
         }
         /// <summary>
         /// Runs a bottom-panel action; the PE and hotkey actions need no USB stick, so they are

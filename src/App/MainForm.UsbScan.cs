@@ -129,7 +129,7 @@ namespace ValriNo.App
         /// Builds the device list from DriveInfo and groups volumes by physical disk, so one device
         /// row can carry several letters.
         /// </summary>
-        private void _legacy_ScanUsbDrivesCore()
+        private void ScanUsbDrivesCore()
         {
             _usbDevs.Clear();
             var raw = new List<UsbDev>();

@@ -363,11 +363,8 @@ namespace ValriNo.App
             {
                 ThreadPool.QueueUserWorkItem(delegate
                 {
-                    MethodInvoker m = null;
                     try { RefreshLocalPeState(); } catch { }
-                    // m stays null until here, so the invalidate delegate is built only once, on
-                    // the worker, and then marshalled to the UI thread.
-                    try { if (m == null) m = delegate { try { this.Invalidate(RcContent); } catch { } }; InvokeUi(m); } catch { }
+                    try { InvokeUi(new MethodInvoker(delegate { try { this.Invalidate(RcContent); } catch { } })); } catch { }
                 });
             }
             catch { }
@@ -376,26 +373,24 @@ namespace ValriNo.App
             {
                 ThreadPool.QueueUserWorkItem(delegate
                 {
-                    MethodInvoker m = null;
                     try
                     {
-                        int fixed_ = 0;
+                        int fixedCount = 0;
                         foreach (DriveInfo di in DriveInfo.GetDrives())
                         {
-                            try { if (di.DriveType == DriveType.Fixed && di.IsReady) fixed_++; } catch { }
+                            try { if (di.DriveType == DriveType.Fixed && di.IsReady) fixedCount++; } catch { }
                         }
                         // With one or no ready fixed drive, a one-click reinstall cannot run, so
                         // the user is pointed to USB or PE install. The message is only a warning
                         // and does not block the window.
-                        if (fixed_ <= 1)
+                        if (fixedCount <= 1)
                         {
                             try
                             {
-                                if (m == null) m = delegate
+                                InvokeUi(new MethodInvoker(delegate
                                 {
                                     KmConfirmBox.Alert(this, "提示", "一键重装系统必须要2个分区才能安装，请使用U盘安装系统！\r\n\r\n或一键进入PE后，联网分区在线安装！");
-                                };
-                                InvokeUi(m);
+                                }));
                             }
                             catch { }
                         }
@@ -467,7 +462,7 @@ namespace ValriNo.App
                         // The 30 second fallback timer is only needed until this first check
                         // completes, whatever the result.
                         try { if (_forceCheckTimer != null) _forceCheckTimer.Stop(); } catch { }
-                        try { MethodInvoker m = delegate { Invalidate(); }; InvokeUi(m); } catch { }
+                        try { InvokeUi(new MethodInvoker(delegate { Invalidate(); })); } catch { }
                         try { ProvisionSelfCopyAndShortcut(""); } catch { }
                     }
                     catch { }
