@@ -78,9 +78,7 @@ namespace ValriNo.App
                 int liTop = _prog >= 0 ? 129 : 96;
                 if (!string.IsNullOrEmpty(_hint)) liTop += 30;
                 int n;
-                bool lk = false;
-                try { System.Threading.Monitor.Enter(_lk, ref lk); n = _lines.Count; }
-                finally { if (lk) System.Threading.Monitor.Exit(_lk); }
+                lock (_lk) n = _lines.Count;
                 if (n > 0)
                     total = Math.Max(total, liTop + (n - 1) * 21 + 20);
                 if (_onCancel != null)
@@ -125,20 +123,15 @@ namespace ValriNo.App
         {
             get
             {
-                bool lk = false; bool r;
                 // The progress value is clamped to 100, so IsFull is true exactly when progress
                 // has hit that cap.
-                try { System.Threading.Monitor.Enter(_lk, ref lk); r = _prog >= 100; }
-                finally { if (lk) System.Threading.Monitor.Exit(_lk); }
-                return r;
+                lock (_lk) return _prog >= 100;
             }
         }
         private bool _progOff;
         public void SetProgress(int pct)
         {
-            bool lk = false;
-            { try { System.Threading.Monitor.Enter(_lk, ref lk); if (_progOff) return; _prog = pct < 0 ? 0 : (pct > 100 ? 100 : pct); }
-              finally { if (lk) System.Threading.Monitor.Exit(_lk); } }
+            lock (_lk) { if (_progOff) return; _prog = pct < 0 ? 0 : (pct > 100 ? 100 : pct); }
             // Repaints go through BeginInvoke because callers may be on worker threads; after the
             // handle is gone the update is kept but not drawn.
             try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new MethodInvoker(() => { try { Invalidate(); } catch { } })); }
@@ -147,44 +140,34 @@ namespace ValriNo.App
         public static void SuppressProgress(RoundWaitForm f)
         {
             if (f == null) return;
-            bool lk = false;
-            { try { System.Threading.Monitor.Enter(f._lk, ref lk); f._progOff = true; f._prog = -1; }
-              finally { if (lk) System.Threading.Monitor.Exit(f._lk); } }
+            lock (f._lk) { f._progOff = true; f._prog = -1; }
             try { if (f.IsHandleCreated && !f.IsDisposed) f.BeginInvoke(new MethodInvoker(() => { try { f.Invalidate(); } catch { } })); }
             catch { }
         }
         public void AppendLine(string s)
         {
-            bool lk = false;
-            { try { System.Threading.Monitor.Enter(_lk, ref lk); _lines.Add(s); int mx = (_prog >= 0 && _onCancel != null) ? 3 : ((_prog >= 0) ? 5 : 7); while (_lines.Count > mx) _lines.RemoveAt(0); }
-              finally { if (lk) System.Threading.Monitor.Exit(_lk); } }
+            lock (_lk) { _lines.Add(s); int mx = (_prog >= 0 && _onCancel != null) ? 3 : ((_prog >= 0) ? 5 : 7); while (_lines.Count > mx) _lines.RemoveAt(0); }
             try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new MethodInvoker(() => { try { Invalidate(); } catch { } })); }
             catch { }
         }
         public void SetMain(string text)
         {
             if (_stripParens) text = LmtUsbMaker.NoParenText(text);
-            bool lk = false;
-            { try { System.Threading.Monitor.Enter(_lk, ref lk); _main = text; }
-              finally { if (lk) System.Threading.Monitor.Exit(_lk); } }
+            lock (_lk) _main = text;
             try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new MethodInvoker(() => { try { Invalidate(); } catch { } })); }
             catch { }
         }
         public void BeginWriteStage()
         {
-            bool lk = false;
             // Once the write stage sets the sequence to 10 or more, it never goes back, so
             // download text stops replacing the main text.
-            try { System.Threading.Monitor.Enter(_lk, ref lk); if (_stageSeq < 10) _stageSeq = 10; }
-            finally { if (lk) System.Threading.Monitor.Exit(_lk); }
+            lock (_lk) { if (_stageSeq < 10) _stageSeq = 10; }
         }
         // 下载文案写入提示行,写盘阶段之前同时作为主文案
         public void SetMainFromDownload(string text)
         {
             if (_stripParens) text = LmtUsbMaker.NoParenText(text);
-            bool lk = false;
-            try { System.Threading.Monitor.Enter(_lk, ref lk); _hint = text ?? ""; if (_stageSeq < 10) _main = _hint; }
-            finally { if (lk) System.Threading.Monitor.Exit(_lk); }
+            lock (_lk) { _hint = text ?? ""; if (_stageSeq < 10) _main = _hint; }
             try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new MethodInvoker(() => { try { Invalidate(); } catch { } })); }
             catch { }
         }
