@@ -686,7 +686,8 @@ namespace ValriNo.App
             }));
         }
         /// <summary>
-        /// Progress here only moves forward. OnEngineItemProgress below sets _progPct directly and can move it back.
+        /// Progress here only moves forward. OnEngineItemProgress below sets _progPct directly and
+        /// can move it back.
         /// </summary>
         void OnEngineProgress(int pct) { InvokeUi(new MethodInvoker(() => { _progPct = Math.Max(_progPct, pct); InvalidateDyn(); })); }
         void OnEngineItemProgress(ItemProgressInfo ip)
